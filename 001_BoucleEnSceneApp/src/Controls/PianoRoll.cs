@@ -682,7 +682,7 @@ public sealed class PianoRoll : Control
             pasted = _clipboard.Select(n =>
             {
                 var note = n.WithPosition(start + n.Start - first, n.Length);
-                note.Pitch = n.Pitch + transpose;
+                note = note with { Pitch = n.Pitch + transpose };
                 return note;
             });
         }
@@ -868,7 +868,7 @@ public sealed class PianoRoll : Control
                     {
                         var moved = n.WithPosition(n.Start + move, n.Length);
                         // Pitches move by lanes, so drums step from one drum to the next.
-                        moved.Pitch = _rowOf[n.Pitch] >= 0 ? _rows[_rowOf[n.Pitch] - rows] : n.Pitch;
+                        moved = moved with { Pitch = _rowOf[n.Pitch] >= 0 ? _rows[_rowOf[n.Pitch] - rows] : n.Pitch };
                         return moved;
                     }).ToArray();
                 MovePreview(_rowOf[handled.Pitch] >= 0 ? _rows[_rowOf[handled.Pitch] - rows] : handled.Pitch);
@@ -901,7 +901,7 @@ public sealed class PianoRoll : Control
                 changes = _groupStart.Select(n =>
                 {
                     var adjusted = n;
-                    adjusted.Velocity = ClampVelocity(n.Velocity + delta, steps);
+                    adjusted = adjusted with { Velocity = ClampVelocity(n.Velocity + delta, steps) };
                     return adjusted;
                 }).ToArray();
                 break;

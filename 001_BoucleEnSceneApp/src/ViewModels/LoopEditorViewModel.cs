@@ -253,7 +253,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
         {
             if (AudioLoop is not { } a || IsWarp == value) return;
             RecordUndo(null);
-            a.Warp = value ? WarpMode.Warp : WarpMode.Jump;
+            a.Warp = value ? WarpMode.Warp : WarpMode.Repitch;
             OnPropertyChanged();
         }
     }

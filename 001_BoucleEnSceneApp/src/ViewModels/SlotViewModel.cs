@@ -85,7 +85,7 @@ public sealed partial class SlotViewModel : ObservableObject
         {
             SlotState.Recording or SlotState.OverdubRecording => "●",
             SlotState.Playing => "▶",
-            SlotState.PendingStart or SlotState.PendingStop => blink ? "▶" : "▷",
+            SlotState.Queued or SlotState.QueuedStop => blink ? "▶" : "▷",
             _ => loop == null ? (Track.Armed && Track.IsMidi ? "○" : "") : "▷",
         };
         // A pending slot without a loop still blinks, using colour 1. Overdubbing flashes between
@@ -95,7 +95,7 @@ public sealed partial class SlotViewModel : ObservableObject
             SlotState.Recording => Palette.Recording,
             SlotState.OverdubRecording => blink ? Palette.Recording : Palette.EmptySlot,
             SlotState.Playing => Palette.Brush(loop!.Color, 255),
-            SlotState.PendingStart or SlotState.PendingStop => Palette.Brush(loop?.Color ?? 1, (byte)(blink ? 255 : 110)),
+            SlotState.Queued or SlotState.QueuedStop => Palette.Brush(loop?.Color ?? 1, (byte)(blink ? 255 : 110)),
             _ => loop == null ? Palette.EmptySlot : Palette.Brush(loop.Color, 140),
         };
         // Progress is the fraction of the current pass, from 0 up to just under 1. Mod keeps it in

@@ -26,4 +26,6 @@ public enum SlotState
     QueuedStop,
     QueuedRecord,
     Recording,
+    /// <summary>Recording layered onto the take already there (overdub).</summary>
+    OverdubRecording,
 }

@@ -514,7 +514,7 @@ public sealed class LiveEngine
             if (track.Kind == TrackKind.Midi)
             {
                 // External MIDI: nothing to render.
-                if (track.Instrument == InstrumentKind.LocalSynth) rt.Instrument?.Render(left, right);
+                if (track.Instrument == InstrumentKind.Internal) rt.Instrument?.Render(left, right);
             }
             else
             {
@@ -544,7 +544,7 @@ public sealed class LiveEngine
     {
         AudioLoopData? data = loop.Data;
         if (data is null) return;
-        StretchedAudio? stretched = loop.Warp == WarpMode.Musical ? data.Stretched : null;
+        StretchedAudio? stretched = loop.Warp == WarpMode.Warp ? data.Stretched : null;
         float[] source = stretched?.Samples ?? data.Samples;
         int length = source.Length / 2;
         double sourceBpm = stretched?.Bpm ?? loop.OriginalBpm;
@@ -1267,7 +1267,7 @@ public sealed class LiveEngine
     {
         // Audio tracks take no MIDI, so every note and controller aimed at them is dropped here.
         if (track.Kind != TrackKind.Midi) return;
-        if (track.Instrument == InstrumentKind.LocalSynth) track.Runtime.Instrument?.Send(message);
+        if (track.Instrument == InstrumentKind.Internal) track.Runtime.Instrument?.Send(message);
         else _output.SendMidi(track, message, TimestampAt(frameOffset));
     }
 
@@ -1366,7 +1366,7 @@ public sealed class LiveEngine
             PlayLivePedal(track, message.Data2 >= 64, frameOffset);
             return;
         }
-        if (track.Kind == TrackKind.Midi && track.Instrument == InstrumentKind.LocalSynth)
+        if (track.Kind == TrackKind.Midi && track.Instrument == InstrumentKind.Internal)
         {
             rt.Instrument?.Send(message.WithChannel(track.EffectiveChannel));
         }
@@ -1478,7 +1478,7 @@ public sealed class LiveEngine
                 points.Add(new MidiControl(0, number, points[^1].Value));
             if (points.Count > 0 && points[^1].Tick == tick)
             {
-                MidiControl last = points[^1]; last.Value = value; points[^1] = last;
+                points[^1] = points[^1] with { Value = value };
             }
             // Only a changed value is a new point.
             else if (points.Count == 0 || points[^1].Value != value)

@@ -1,5 +1,4 @@
 using System.Linq;
-using BoucleEnScene.Core.Playback;
 
 namespace BoucleEnScene.Core.Model;
 

@@ -49,14 +49,14 @@ internal static class FunkDemo
         var tracks = project.Tracks;
 
         // Only the drum track passes the extra trailing true argument.
-        var drums   = DemoKit.Setup(tracks[0], "Batterie",      program: 0,  pad: 5,  volume: 0.85f, pan: 0f, true);
-        var bass    = DemoKit.Setup(tracks[1], "Basse slap",    program: 36, pad: 9,  volume: 0.8f,  pan: 0f);
-        var guitar  = DemoKit.Setup(tracks[2], "Guitare",       program: 27, pad: 13, volume: 0.55f, pan: -0.5f);
-        var epiano  = DemoKit.Setup(tracks[3], "Clavinet",      program: 7,  pad: 17, volume: 0.55f, pan: 0.4f);
-        var rhodes  = DemoKit.Setup(tracks[4], "Rhodes",        program: 4,  pad: 37, volume: 0.65f, pan: -0.2f);
-        var brass   = DemoKit.Setup(tracks[5], "Cuivres",       program: 61, pad: 57, volume: 0.6f,  pan: 0.25f);
-        var organ   = DemoKit.Setup(tracks[6], "Orgue",         program: 16, pad: 49, volume: 0.4f,  pan: 0.1f);
-        var synth   = DemoKit.Setup(tracks[7], "Synthé",        program: 81, pad: 45, volume: 0.6f,  pan: 0.05f);
+        var drums   = DemoKit.Setup(tracks[0], "Batterie",      program: 0,  color: 5,  volume: 0.85f, pan: 0f, true);
+        var bass    = DemoKit.Setup(tracks[1], "Basse slap",    program: 36, color: 9,  volume: 0.8f,  pan: 0f);
+        var guitar  = DemoKit.Setup(tracks[2], "Guitare",       program: 27, color: 13, volume: 0.55f, pan: -0.5f);
+        var epiano  = DemoKit.Setup(tracks[3], "Clavinet",      program: 7,  color: 17, volume: 0.55f, pan: 0.4f);
+        var rhodes  = DemoKit.Setup(tracks[4], "Rhodes",        program: 4,  color: 37, volume: 0.65f, pan: -0.2f);
+        var brass   = DemoKit.Setup(tracks[5], "Cuivres",       program: 61, color: 57, volume: 0.6f,  pan: 0.25f);
+        var organ   = DemoKit.Setup(tracks[6], "Orgue",         program: 16, color: 49, volume: 0.4f,  pan: 0.1f);
+        var synth   = DemoKit.Setup(tracks[7], "Synthé",        program: 81, color: 45, volume: 0.6f,  pan: 0.05f);
 
         // The scratched guitar opens the song and comes back in the verse, the solo and the ending.
         var scratched = DemoKit.Loop(guitar, "Guitare grattée", 2, Scratch(Vamp));

@@ -1,5 +1,3 @@
-using BoucleEnScene.Core.Sequencing;
-
 namespace BoucleEnScene.Core.Model;
 
 /// <summary>
@@ -85,12 +83,12 @@ internal static class JazzDemo
         sax.SetLoop(SoloScene, DemoKit.Loop(sax, "Solo sax", 8, SaxSolo(), SaxCurves()));
 
         // Valse : chaque pupitre sur les mesures à 3 temps de la scène.
-        drums.SetLoop(ValseScene, DemoKit.Loop(drums, "Valse", 1, WaltzDrums(), time: Waltz));
-        bass.SetLoop(ValseScene, DemoKit.Loop(bass, "Basse valse", 4, WaltzBass(), time: Waltz));
+        drums.SetLoop(ValseScene, DemoKit.Loop(drums, "Valse", 1, WaltzDrums(), signature: Waltz));
+        bass.SetLoop(ValseScene, DemoKit.Loop(bass, "Basse valse", 4, WaltzBass(), signature: Waltz));
         // In each 3/4 bar, the pedal goes down 12 ticks after beat 2 (96 + 12) and comes up 2
         // ticks before the next bar.
-        piano.SetLoop(ValseScene, DemoKit.Loop(piano, "Piano valse", 4, WaltzPiano(), DemoKit.Pedal([.. Enumerable.Range(0, 4).Select(bar => (bar * WaltzBar + 96 + 12, (bar + 1) * WaltzBar - 2))]), time: Waltz));
-        vibes.SetLoop(ValseScene, DemoKit.Loop(vibes, "Vibraphone valse", 4, WaltzTune(), [new MidiControl(0, 1, 50)], time: Waltz));
+        piano.SetLoop(ValseScene, DemoKit.Loop(piano, "Piano valse", 4, WaltzPiano(), DemoKit.Pedal([.. Enumerable.Range(0, 4).Select(bar => (bar * WaltzBar + 96 + 12, (bar + 1) * WaltzBar - 2))]), signature: Waltz));
+        vibes.SetLoop(ValseScene, DemoKit.Loop(vibes, "Vibraphone valse", 4, WaltzTune(), [new MidiControl(0, 1, 50)], signature: Waltz));
 
         // Ballade (72 au métronome, sans changer la mesure) : piano arpégé, cordes, basse et saxophone.
         piano.SetLoop(BalladeScene, DemoKit.Loop(piano, "Piano ballade", 4, Rolled(), BalladPedal()));

@@ -35,9 +35,9 @@ internal static class PopRockDemo
             ("Fin", 3));
 
         var rt = project.Tracks;
-        // The same DemoKit.Setup call builds all eight tracks; only the drums pass drum: true and
+        // The same DemoKit.Setup call builds all eight tracks; only the drums pass drums: true and
         // leave the last positional value at 0.
-        var drums = DemoKit.Setup(rt[0], "Batterie", 0, 5, 0.85f, 0, drum: true);
+        var drums = DemoKit.Setup(rt[0], "Batterie", 0, 5, 0.85f, 0, drums: true);
         var bass = DemoKit.Setup(rt[1], "Basse", 33, 9, 0.80f);
         var guitar = DemoKit.Setup(rt[2], "Guitare", 29, 13, 0.6f, -0.45f);
         var keys = DemoKit.Setup(rt[3], "Piano", 0, 37, 0.7f, 0.25f);
@@ -441,7 +441,7 @@ internal static class PopRockDemo
             yield return DemoKit.N(bar * 384, 96, Chorus[bar].Root, 92); // basse sur le premier temps
             for (var beat = 0; beat < 4; beat++)
                 foreach (var note in DemoKit.Chord(bar * 384 + beat * 96, 48, Chorus[bar].Triad,
-                    beat == 0 ? 100 : 80, delay: 12))
+                    beat == 0 ? 100 : 80, shift: 12))
                     yield return note;
         }
     }
@@ -490,15 +490,15 @@ internal static class PopRockDemo
     /// </summary>
     private static IEnumerable<MidiNote> Swell(Harmony[] chords, int velocity = 50, int growth = 11) =>
         chords.SelectMany((chord, bar) =>
-            DemoKit.Chord(bar * 384, 378, chord.Triad, velocity + bar * growth, delay: 12));
+            DemoKit.Chord(bar * 384, 378, chord.Triad, velocity + bar * growth, shift: 12));
 
     private static IEnumerable<MidiNote> ChorusStrings()
     {
         for (var bar = 0; bar < 3; bar++)
-            foreach (var note in DemoKit.Chord(bar * 384, 378, Chorus[bar].Triad, 64, delay: 12))
+            foreach (var note in DemoKit.Chord(bar * 384, 378, Chorus[bar].Triad, 64, shift: 12))
                 yield return note;
         // Bar four holds C for only half a bar, then a single note 74 fills ticks 1344 to 1632.
-        foreach (var note in DemoKit.Chord(1152, 192, C.Triad, 66, delay: 12))
+        foreach (var note in DemoKit.Chord(1152, 192, C.Triad, 66, shift: 12))
             yield return note;
         yield return DemoKit.N(1344, 288, 74, 72);
     }
@@ -506,7 +506,7 @@ internal static class PopRockDemo
     private static FinalBeat StringsFinal()
     {
         var notes = new List<MidiNote>();
-        notes.AddRange(DemoKit.Chord(288, 480, G.Triad, 92, delay: 12));
+        notes.AddRange(DemoKit.Chord(288, 480, G.Triad, 92, shift: 12));
         notes.Add(DemoKit.N(288, 480, 79, 90));
         return new FinalBeat { Notes = [.. notes] };
     }

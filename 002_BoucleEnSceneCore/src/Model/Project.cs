@@ -1,5 +1,4 @@
 using BoucleEnScene.Core.Model;
-using BoucleEnScene.Core.Platform;
 
 namespace BoucleEnScene.Core.Model;
 

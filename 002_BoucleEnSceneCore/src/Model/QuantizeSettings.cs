@@ -1,5 +1,3 @@
-using BoucleEnScene.Core.Platform;
-
 namespace BoucleEnScene.Core.Model;
 
 /// <summary>How a recording is snapped to the grid.</summary>

@@ -70,7 +70,7 @@ public sealed class Track
 
     /// <summary>Does the track play on the drum channel (channel 10, index 9)?</summary>
     [JsonIgnore]
-    public bool PlaysDrums => Instrument == InstrumentKind.None ? Drums : Channel == 9;
+    public bool PlaysDrums => Instrument == InstrumentKind.Internal ? Drums : Channel == 9;
 
     /// <summary>The input port's name (`null` = any port).</summary>
     public string? InputPort { get; set; }
@@ -100,7 +100,7 @@ public sealed class Track
 
     /// <summary>The channel that actually goes out to the instrument.</summary>
     [JsonIgnore]
-    public int EffectiveChannel => Instrument != InstrumentKind.None ? Channel : Drums ? 9 : 0;
+    public int EffectiveChannel => Instrument != InstrumentKind.Internal ? Channel : Drums ? 9 : 0;
 
     /// <summary>The loop associated with the track in the given scene.</summary>
     public Loop? GetLoop(int slot)

@@ -133,7 +133,7 @@ public sealed partial class LiveSession
         // Drum tracks always use bank 0.
         var messages = SoundFontInstrument.ProgramMessages(track.EffectiveChannel,
             track.Drums ? 0 : track.Bank, track.Program);
-        if (track.Instrument == InstrumentKind.SoundFont && instrument is not null)
+        if (track.Instrument == InstrumentKind.Internal && instrument is not null)
         {
             // Sent through Engine.Post, so the instrument is not changed while the engine is
             // rendering it.
@@ -240,7 +240,7 @@ public sealed partial class LiveSession
             }
             else
             {
-                Engine.LaunchLoop(track, scene, recording: false, start: false);
+                Engine.LaunchLoop(track, scene, record: false, start: false);
             }
         }
         else if (track.Armed && track.Kind == TrackKind.Midi)
@@ -269,7 +269,7 @@ public sealed partial class LiveSession
         // replacing it.
         if (CreateMidiLoop(trackIndex, scene, Project.RecordLengthBars) is null)
             return;
-        Engine.LaunchLoop(track, scene, recording: true, start: start);
+        Engine.LaunchLoop(track, scene, record: true, start: start);
     }
 
     /// <summary>Crée une boucle MIDI vide dans la case demandée.</summary>
@@ -1045,7 +1045,7 @@ public sealed partial class LiveSession
             // Shifted notes outside 0–127 are dropped, their note-offs included.
             if (shifted is < 0 or > 127)
                 return;
-            message.Data1 = (byte)shifted;
+            message = message with { Data1 = (byte)shifted };
         }
 
         var tracks = Project.Tracks;

@@ -1,0 +1,51 @@
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using BoucleEnScene.Midi;
+using BoucleEnScene.Midi.Alsa;
+using Xunit;
+
+namespace BoucleEnScene.Tests;
+
+/// <summary>
+/// Runs against the sequencer stand-in (stubs/alsa, loaded through LD_LIBRARY_PATH), whose
+/// device plays a FIFO and writes what it receives to a file.
+/// </summary>
+public class AlsaTests
+{
+    // The stand-in reads the process environment, which Environment.SetEnvironmentVariable leaves alone.
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [Fact]
+    public void AlsaSeqBackend_ReadsAndWritesTheDevicePorts()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var fifo = Path.Combine(dir, "in.fifo");
+        var file = Path.Combine(dir, "out.mid");
+        setenv("ALSA_STUB_IN_FIFO", fifo, 1);
+        setenv("ALSA_STUB_OUT_FILE", file, 1);
+
+        using var backend = new AlsaSeqBackend("Tests");
+        var keys = Assert.Single(backend.GetInputPorts(), p => p.Name == "Stand-in Keys");
+        var synth = Assert.Single(backend.GetOutputPorts(), p => p.Name == "Stand-in Synth");
+
+        var received = new BlockingCollection<MidiMessage>();
+        using (var input = backend.OpenInput(keys))
+        {
+            input.MessageReceived += (_, message, _) => received.Add(message);
+            // Two notes with one status: each must come back with its own status byte.
+            File.WriteAllBytes(fifo, [0x90, 60, 100, 0x90, 60, 0]);
+            Assert.True(received.TryTake(out var on, 5000));
+            Assert.True(received.TryTake(out var off, 5000));
+            Assert.Equal(MidiMessage.NoteOn(0, 60, 100), on);
+            Assert.True(off.IsNoteOff);
+        }
+
+        using (var output = backend.OpenOutput(synth))
+        {
+            output.Send(MidiMessage.NoteOn(1, 64, 90));
+            output.Send(MidiMessage.NoteOff(1, 64));
+        }
+        Assert.Equal(new byte[] { 0x91, 64, 90, 0x81, 64, 0 }, File.ReadAllBytes(file));
+    }
+}

@@ -48,4 +48,22 @@ public class AlsaTests
         }
         Assert.Equal(new byte[] { 0x91, 64, 90, 0x81, 64, 0 }, File.ReadAllBytes(file));
     }
+
+    [Fact]
+    public void AlsaSeqBackend_ReportsAPortThatExits()
+    {
+        using var backend = new AlsaSeqBackend("Tests");
+        var gone = new BlockingCollection<Func<MidiPortInfo, bool>>();
+        backend.PortsChanged += gone.Add;
+
+        // Another client's output port is a source this backend lists, until that client closes it.
+        MidiPortInfo port;
+        using (var other = new AlsaSeqBackend("Other"))
+        using (other.OpenOutput(Assert.Single(other.GetOutputPorts(), p => p.Name == "Stand-in Synth")))
+            port = Assert.Single(backend.GetInputPorts(), p => p.Name == "Stand-in Synth");
+
+        Assert.True(gone.TryTake(out var exited, 5000));
+        Assert.True(exited(port));
+        Assert.False(exited(backend.GetOutputPorts()[0]));
+    }
 }

@@ -50,17 +50,19 @@ public static class MidiFileInteraction
                             open[(on.Channel, on.NoteNumber)] = queue = new Queue<Note>();
                         queue.Enqueue(note);
                         break;
-                    case NoteOnEvent or NoteOffEvent:
-                        var (channel, number) = timed.Event is NoteOnEvent silent
-                            ? (silent.Channel, silent.NoteNumber)
-                            : (((NoteOffEvent)timed.Event).Channel, ((NoteOffEvent)timed.Event).NoteNumber);
-                        if (open.TryGetValue((channel, number), out var started) && started.Count > 0)
-                        {
-                            var closed = started.Dequeue();
-                            closed.Length = timed.Time - closed.Time;
-                        }
+                    case NoteOnEvent silent:
+                        Close(silent.Channel, silent.NoteNumber, timed.Time);
+                        break;
+                    case NoteOffEvent off:
+                        Close(off.Channel, off.NoteNumber, timed.Time);
                         break;
                 }
+            }
+
+            void Close(byte channel, byte number, long time)
+            {
+                if (open.TryGetValue((channel, number), out var started) && started.TryDequeue(out var note))
+                    note.Length = time - note.Time;
             }
         }
         notes.RemoveAll(n => n.Length < 0);

@@ -233,7 +233,7 @@ public sealed partial class SceneViewModel : ObservableObject
     /// Built from Index, so a scene that has moved to a new row maps to a different controller
     /// target.
     /// </summary>
-    public LearnTarget LearnTarget => new(BindingAction.SelectScene, Index: Index);
+    public LearnTarget LearnTarget => new(BindingAction.LaunchScene, Scene: Index);
 
     [RelayCommand]
     void Launch() => main.OnSceneLaunch(this);

@@ -573,7 +573,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
 	public static string Describe(LearnTarget t) => t.Action switch
 	{
-		BindingAction.Launch => $"boucle piste {t.Track + 1}, scène {t.Scene + 1}",
+		BindingAction.LaunchSlot => $"boucle piste {t.Track + 1}, scène {t.Scene + 1}",
 		BindingAction.LaunchScene => $"scène {t.Scene + 1}",
 		BindingAction.StopTrack => $"arrêt de la piste {t.Track + 1}",
 		BindingAction.TrackVolume => $"volume de la piste {t.Track + 1}",
@@ -581,37 +581,37 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		BindingAction.TrackArm => $"armement de la piste {t.Track + 1}",
 		BindingAction.TrackMute => $"mute de la piste {t.Track + 1}",
 		BindingAction.TrackSolo => $"solo de la piste {t.Track + 1}",
-		BindingAction.TrackSelect => $"sélection de la piste {t.Track + 1}",
+		BindingAction.SelectTrack => $"sélection de la piste {t.Track + 1}",
 		BindingAction.StopAll => "tout arrêter",
-		BindingAction.Play => "lecture / arrêt",
+		BindingAction.PlayStop => "lecture / arrêt",
 		BindingAction.Stop => "stop",
 		BindingAction.Record => "enregistrement",
 		BindingAction.Overdub => "overdub",
 		BindingAction.Metronome => "métronome",
-		BindingAction.Tap => "tap tempo",
+		BindingAction.TapTempo => "tap tempo",
 		BindingAction.Tempo => "tempo",
 		BindingAction.TempoUp => "tempo +1",
 		BindingAction.TempoDown => "tempo −1",
 		BindingAction.TempoHalf => "tempo ÷ 2",
 		BindingAction.TempoDouble => "tempo × 2",
-		BindingAction.RecordQuantize => "quantifier l'enregistrement",
-		BindingAction.RecordEnds => "quantifier les fins de notes",
-		BindingAction.GridStrength => "force de quantification",
+		BindingAction.QuantizeOnRecord => "quantifier l'enregistrement",
+		BindingAction.QuantizeEnds => "quantifier les fins de notes",
+		BindingAction.QuantizeStrength => "force de quantification",
 		BindingAction.Swing => "swing",
 		BindingAction.OctaveDown => "octave −",
 		BindingAction.OctaveUp => "octave +",
-		BindingAction.Volume => "volume général",
-		BindingAction.Pan => "panoramique général",
+		BindingAction.MasterVolume => "volume général",
+		BindingAction.MasterPan => "panoramique général",
 		BindingAction.AddScene => "ajouter une scène",
 		BindingAction.AddMidiTrack => "ajouter une piste MIDI",
 		BindingAction.AddAudioTrack => "ajouter une piste audio",
 		BindingAction.Panic => "panique",
-		BindingAction.Quantize => "quantifier la boucle",
-		BindingAction.Unquantize => "dé-quantifier la boucle",
-		BindingAction.DoubleLength => "doubler la boucle",
-		BindingAction.Clear => "effacer la boucle",
-		BindingAction.Undo => "annuler",
-		BindingAction.Redo => "rétablir",
+		BindingAction.EditorQuantize => "quantifier la boucle",
+		BindingAction.EditorUnquantize => "dé-quantifier la boucle",
+		BindingAction.EditorDouble => "doubler la boucle",
+		BindingAction.EditorClear => "effacer la boucle",
+		BindingAction.EditorUndo => "annuler",
+		BindingAction.EditorRedo => "rétablir",
 		_ => t.Action.ToString(),
 	};
 
@@ -619,12 +619,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	{
 		ICommand? command = action switch
 		{
-			ControlActionKind.Quantize => Editor.QuantizeCommand,
-			ControlActionKind.Unquantize => Editor.UnquantizeCommand,
-			ControlActionKind.DoubleLength => Editor.DoubleLengthCommand,
-			ControlActionKind.Clear => Editor.ClearCommand,
-			ControlActionKind.Undo => UndoCommand,
-			ControlActionKind.Redo => RedoCommand,
+			ControlActionKind.EditorQuantize => Editor.QuantizeCommand,
+			ControlActionKind.EditorUnquantize => Editor.UnquantizeCommand,
+			ControlActionKind.EditorDouble => Editor.DoubleLengthCommand,
+			ControlActionKind.EditorClear => Editor.ClearCommand,
+			ControlActionKind.EditorUndo => UndoCommand,
+			ControlActionKind.EditorRedo => RedoCommand,
 			_ => null,
 		};
 		// Actions with no command here, or whose command cannot run now, are ignored.
@@ -1145,18 +1145,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	{
 		var linked = page.Where(a => a.Kind != ControlActionKind.None).ToList();
 		// A page of only device CCs is shown as one label instead of listing every number.
-		if (linked.Count > 0 && linked.All(a => a.Kind == ControlActionKind.DeviceCC))
+		if (linked.Count > 0 && linked.All(a => a.Kind == ControlActionKind.ControlChange))
 			return "CC de l'instrument";
 		return string.Join(", ", linked.Select(a => a.Kind switch
 		{
 			ControlActionKind.TrackVolume => "volume",
 			ControlActionKind.TrackPan => "panoramique",
 			ControlActionKind.Tempo => "tempo",
-			ControlActionKind.Master => "Master",
+			ControlActionKind.MasterVolume => "Master",
 			ControlActionKind.MasterPan => "panoramique Master",
-			ControlActionKind.Strength => "force",
+			ControlActionKind.QuantizeStrength => "force",
 			ControlActionKind.Swing => "swing",
-			ControlActionKind.DeviceCC => "CC " + a.Number,
+			ControlActionKind.ControlChange => "CC " + a.Number,
 			_ => a.Kind.ToString(),
 		}).Distinct());
 	}
@@ -1340,10 +1340,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 				OnPropertyChanged(property);
 			ShowSurfaceStatus();
 		}
-		RefreshMoved(ref _shownStrength, Project.RecordQuantize.Strength, nameof(QuantizeStrength), BindingAction.GridStrength);
+		RefreshMoved(ref _shownStrength, Project.RecordQuantize.Strength, nameof(QuantizeStrength), BindingAction.QuantizeStrength);
 		RefreshMoved(ref _shownSwing, Project.RecordQuantize.Swing, nameof(Swing), BindingAction.Swing);
-		RefreshMoved(ref _shownMaster, Project.MasterVolume, nameof(MasterVolume), BindingAction.Volume);
-		RefreshMoved(ref _shownMasterPan, Project.MasterPan, nameof(MasterPan), BindingAction.Pan);
+		RefreshMoved(ref _shownMaster, Project.MasterVolume, nameof(MasterVolume), BindingAction.MasterVolume);
+		RefreshMoved(ref _shownMasterPan, Project.MasterPan, nameof(MasterPan), BindingAction.MasterPan);
 		// Must run before the tracks refresh, since their cells read CellsSharing from this count.
 		CountClones();
 		foreach (var track in Tracks)

@@ -157,7 +157,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
             Session.Settings.Controller = Controller?.Value == chosen.Name ? preset.Name : Controller?.Value;
             // Surfaces are rebuilt from the files on disk before LoadChoices, otherwise the list
             // would still hold the replaced copy and the restored preset would be missing.
-            _main.SetupSurfaces(reloadFiles: true);
+            _main.SetupSurfaces(reload: true);
             _main.SaveSettings();
             LoadChoices();
             _main.Status = $"« {preset.Name} » : retour au preset livré. Votre copie est gardée : {kept}";
@@ -194,7 +194,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         var a = Session.Settings;
         // The saved input is used only in external mode; a device that is no longer connected
         // falls back to the internal clock.
-        ClockSource = a.ClockMode == ClockMode.ExternalMidi
+        ClockSource = a.ClockMode == ClockMode.External
             ? ClockSources.FirstOrDefault(o => o.Value == a.ClockInput) ?? ClockSources[0] : ClockSources[0];
         // Only one output can be shown, so the first saved output still present is selected; the
         // others are dropped on the next Apply.
@@ -229,7 +229,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         // The current choice is written to the settings before reloading so that LoadChoices
         // selects it again rather than the last applied value.
         Session.Settings.Controller = Controller?.Value;
-        _main.SetupSurfaces(reloadFiles: true);
+        _main.SetupSurfaces(reload: true);
         LoadChoices();
     }
 
@@ -306,7 +306,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         // Explicit per-controller port choices are discarded on Apply, so port assignment comes
         // from the chosen controller again.
         a.ControllerPorts.Clear();
-        a.ClockMode = ClockSource?.Value is not null ? ClockMode.ExternalMidi : ClockMode.Internal;
+        a.ClockMode = ClockSource?.Value is not null ? ClockMode.External : ClockMode.Internal;
         a.ClockInput = ClockSource?.Value;
         a.ClockOutputs = ClockTarget?.Value is { } target ? new() { target } : new();
         a.MidiOutputOffsetMs = MidiOffset;
@@ -325,7 +325,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         a.OscEnabled = OscEnabled;
         a.Osc = osc;
         Session.ApplySettings();
-        _main.SetupSurfaces(reloadFiles: true);
+        _main.SetupSurfaces(reload: true);
         // The OSC status is announced only when something about OSC actually changed and it is on,
         // so an unrelated Apply does not overwrite the status line.
         if (oscChanged && OscEnabled) _main.Status = Session.OscOfPreferencesState ?? "";

@@ -174,7 +174,7 @@ public sealed record ControlEntry(
     string? Key,
     string? Address,
     ControlAction Action,
-    ControlAction? ShiftAction,
+    ControlAction ShiftAction,
     KnobEncoding Encoding,
     ButtonLed? Led,
     bool Associated = false);

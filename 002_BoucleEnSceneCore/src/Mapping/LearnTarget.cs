@@ -4,8 +4,7 @@ namespace BoucleEnScene.Core.Mapping;
 public sealed record LearnTarget(BindingAction Action, int Track = -1, int Scene = -1)
 {
     /// <summary>Is this a continuous action, driven by a controller's value?</summary>
-    public bool IsContinuous => Action is BindingAction.TransportScrub or BindingAction.TrackVolume or BindingAction.TrackPan
-        or BindingAction.TrackTransposition or BindingAction.TrackSpeed or BindingAction.PedalBlend or BindingAction.PedalPosition;
+    public bool IsContinuous => Control.AssociationFormat.Action(this).IsContinuous;
 }
 
 /// <summary>The association of a MIDI event with an action.</summary>

@@ -6,10 +6,10 @@ namespace BoucleEnScene.Core.Model;
 public sealed class AssociationSource
 {
     /// <summary>Identité stable du gabarit utilisé au moment de l'apprentissage.</summary>
-    public string Controller { get; set; } = "";
+    public string? Controller { get; set; }
 
     /// <summary>Port système ayant fourni les affectations.</summary>
-    public string Port { get; set; } = "";
+    public string? Port { get; set; }
 
     /// <summary>Affectations associées à cette source.</summary>
     public List<ControlDefinition> Items { get; set; } = new();

@@ -86,7 +86,7 @@ public sealed class CompiledController
 	public int OscPort { get; }
 	public IPAddress OscBind { get; } = IPAddress.Loopback;
 	public IPNetwork[] OscAllow { get; } = [];
-	// l'OSC des Préférences : une liste vide n'autorise personne d'autre que cet ordinateur
+	// l'OSC des Préférences : une liste vide n'autorise personne
 	public bool OscAllowsOnlyItsList { get; }
 
 	private CompiledController(ControllerDefinition definition, string? filePath, bool builtIn,
@@ -108,7 +108,7 @@ public sealed class CompiledController
 
 		InputPattern = Pattern("match.input", definition.Match?.Input);
 		// sans sortie nommée, les LEDs partent vers le port de même nom que l'entrée
-		OutputPattern = Pattern("match.output", definition.Match?.Output ?? definition.Match?.Input);
+		OutputPattern = definition.Match?.Output is { } output ? Pattern("match.output", output) : InputPattern;
 
 		if (definition.Colors is not null)
 			foreach (var (name, value) in definition.Colors)
@@ -221,13 +221,12 @@ public sealed class CompiledController
 		return _palette[token];
 	}
 
-	// cet ordinateur est toujours accepté ; sinon la liste, et sans liste tout le
-	// réseau, sauf pour l'OSC des Préférences
+	// les appareils de la liste ; sans liste, tout le réseau, sauf pour l'OSC des
+	// Préférences qui n'accepte que sa liste
 	public bool AcceptsOscFrom(IPAddress sender)
 	{
 		if (sender.IsIPv4MappedToIPv6) sender = sender.MapToIPv4();
-		return IPAddress.IsLoopback(sender) || OscAllow.Any(n => n.Contains(sender))
-			|| (OscAllow.Length == 0 && !OscAllowsOnlyItsList);
+		return OscAllow.Any(n => n.Contains(sender)) || (OscAllow.Length == 0 && !OscAllowsOnlyItsList);
 	}
 
 	public override string ToString() => Name;

@@ -18,15 +18,17 @@ internal sealed class BarClock
     /// <summary>The tick on which the running bar began.</summary>
     public long BarStart { get; private set; }
 
-    /// <summary>The number of the running bar, 0 for the bar a reset begins.</summary>
+    /// <summary>The number of the running bar, counted from the last reset's grid.</summary>
     public long BarIndex { get; private set; }
 
-    /// <summary>Begins bar 0 at <paramref name="tick"/>, with <see cref="Next"/>.</summary>
+    /// <summary>Places the clock on the grid at <paramref name="tick"/>: tick 0 is the downbeat of bar 0 and the
+    /// bars up to <paramref name="tick"/> count with <see cref="Next"/>.</summary>
     public void Reset(long tick)
     {
-        BarStart = tick;
-        BarIndex = 0;
         Signature = Next;
+        BarIndex = Math.DivRem(tick, Signature.TicksPerBar, out long offset);
+        if (offset < 0) BarIndex--;
+        BarStart = BarIndex * Signature.TicksPerBar;
     }
 
     /// <summary>Called on every processed tick: a tick that reaches the end of the running bar begins the

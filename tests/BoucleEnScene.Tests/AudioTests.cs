@@ -109,10 +109,10 @@ public sealed class AudioTests : IDisposable
     public async Task ImportedFilePlaysInItsSlotAndReopensWithTheProject()
     {
         using var session = new LiveSession(new AppSettings(), new NullMidiBackend(), Rate, TimeSpan.Zero);
-        var track = session.AddTrack(TrackKind.Audio)!;
+        session.AddTrack(TrackKind.Audio);
         int index = session.Project.Tracks.Count - 1;
         var loop = await session.ImportAudioAsync(index, 0, WriteWav("beat 120bpm.wav", 48000, 96000));
-        Assert.Equal((120, 384), (loop.OriginalBpm, loop.LengthTicks));
+        Assert.Equal((120.0, 384), (loop.OriginalBpm, loop.LengthTicks));
         session.ToggleLoop(index, 0);
         Assert.True(RunTo(session.Engine, 300) > 0);
 

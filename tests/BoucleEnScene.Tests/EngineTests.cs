@@ -111,20 +111,25 @@ public class EngineTests
     {
         var (engine, project, tracks) = Setup(1);
         project.CountInBars = 1;
+        project.LaunchQuantization = LaunchQuantization.None;
         tracks[0].Armed = true;
-        tracks[0].SetLoop(0, Loop());
+        var loop = Loop();
+        tracks[0].SetLoop(0, loop);
         engine.Play();
         Assert.Equal(0, RunTo(engine, 100));
         engine.LaunchLoop(tracks[0], 0, true);
         RunTo(engine, 101);
         Assert.Equal("-1.1.1", engine.FormatPosition());
-        // The count clicks with the metronome off.
+        // The count clicks with the metronome off, and what is played during it is not recorded.
+        Strike(engine, tracks[0], 50, 200, 220);
         Assert.True(RunTo(engine, 484) > 0);
         Assert.Equal(-1, tracks[0].Runtime.PlayingSlot);
         RunTo(engine, 485);
         Assert.True(tracks[0].Runtime.Recording);
         Assert.Equal(485, tracks[0].Runtime.LoopStartTick);
         Assert.Equal("1.1.1", engine.FormatPosition());
+        RunTo(engine, 485 + 384);
+        Assert.Empty(loop.Notes);
     }
 
     [Fact]
@@ -136,10 +141,6 @@ public class EngineTests
         track.Armed = true;
         session.TriggerSlot(1, 0);
         session.TogglePlay();
-        // Struck during the count: not part of the take.
-        RunTo(session.Engine, 100);
-        session.PlayLive(MidiMessage.NoteOn(0, 50, 100), 0);
-        session.PlayLive(MidiMessage.NoteOff(0, 50), 0);
         RunTo(session.Engine, 500);
         session.PlayLive(MidiMessage.NoteOn(0, 60, 100), 0);
         RunTo(session.Engine, 530);

@@ -866,7 +866,7 @@ public sealed class LiveEngine
     private long TimestampAt(int frameOffset) =>
         _blockTimestamp + (long)(frameOffset * (double)Stopwatch.Frequency / SampleRate);
 
-    private long NextBoundary(long tick) => _bars.NextBoundary(_project.LaunchQuantization, tick);
+    private long NextBoundary(long tick) => tick < _countInEnd ? _countInEnd : _bars.NextBoundary(_project.LaunchQuantization, tick);
 
     internal void ProcessTick(long tick, int frameOffset)
     {

@@ -63,6 +63,10 @@ public static class ChoiceDialog
         return result;
     }
 
+    /// <summary>The same dialog, with the choices written out in the call.</summary>
+    public static Task<int> Show(Window owner, string title, string message, params string[] choices)
+        => Show(owner, title, message, (IReadOnlyList<string>)choices);
+
     // Un Window.Show ne travaille quu une fois montré : on attend `Opened`.
     private static Task Opened(Window window)
     {

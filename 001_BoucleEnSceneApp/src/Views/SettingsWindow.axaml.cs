@@ -9,19 +9,8 @@ using BoucleEnScene.App.ViewModels;
 
 namespace BoucleEnScene.App.Views;
 
-public class SettingsWindow : Window
+public partial class SettingsWindow : Window
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    internal Avalonia.Controls.Button CancelButton;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    internal Avalonia.Controls.Button OkButton;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    internal Avalonia.Controls.Button OpenControllersButton;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    internal Avalonia.Controls.Button RestorePresetButton;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    internal Avalonia.Controls.Button BrowseButton;
-
     public SettingsWindow()
     {
         InitializeComponent();
@@ -58,21 +47,5 @@ public class SettingsWindow : Window
             if (DataContext is SettingsViewModel vm)
                 await vm.BrowseSoundFont();
         };
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        CancelButton = this.FindNameScope()?.Find<Avalonia.Controls.Button>("CancelButton");
-        OkButton = this.FindNameScope()?.Find<Avalonia.Controls.Button>("OkButton");
-        OpenControllersButton = this.FindNameScope()?.Find<Avalonia.Controls.Button>("OpenControllersButton");
-        RestorePresetButton = this.FindNameScope()?.Find<Avalonia.Controls.Button>("RestorePresetButton");
-        BrowseButton = this.FindNameScope()?.Find<Avalonia.Controls.Button>("BrowseButton");
     }
 }

@@ -88,7 +88,7 @@ public sealed class SettingsTests : IDisposable
         row.RemoveCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
 
-        Assert.All(associations.Sources, s => Assert.Empty(s.Rows));
+        Assert.True(associations.IsEmpty);
         window.Close();
     }
 }

@@ -7,7 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using BoucleEnScene.Core.Model;
-using BoucleEnScene.Core.Services;
 
 namespace BoucleEnScene.App.Controls
 {
@@ -51,7 +50,7 @@ namespace BoucleEnScene.App.Controls
             AvaloniaProperty.Register<CurveLane, int>(nameof(Snap), 24);
 
         public static readonly StyledProperty<int> NumberProperty =
-            AvaloniaProperty.Register<CurveLane, int>(nameof(Number), CurveNumbers.Bend);
+            AvaloniaProperty.Register<CurveLane, int>(nameof(Number), MidiControl.PitchBend);
 
         private const double Inset = 3;
         private const double FreeStepPixels = 4;
@@ -106,7 +105,7 @@ namespace BoucleEnScene.App.Controls
         public TimeSignature Signature { get => GetValue(SignatureProperty); set => SetValue(SignatureProperty, value); }
         public int Snap { get => GetValue(SnapProperty); set => SetValue(SnapProperty, value); }
         public int Number { get => GetValue(NumberProperty); set => SetValue(NumberProperty, value); }
-        private bool IsBend => Number == CurveNumbers.Bend;
+        private bool IsBend => Number == MidiControl.PitchBend;
 
         /// <summary>
         /// Levé une fois par geste, à la première retouche.
@@ -138,8 +137,8 @@ namespace BoucleEnScene.App.Controls
             // Bend steps are twentieths of the half-range around the centre. A raw value 0.53 of
             // the half-range above centre becomes 11/20 = 0.55, so the centre itself is always
             // reachable.
-            if (steps && number == CurveNumbers.Bend)
-                raw = CurveNumbers.BendCenter + Math.Round((raw - CurveNumbers.BendCenter) / CurveNumbers.BendCenter * 20) / 20 * CurveNumbers.BendCenter;
+            if (steps && number == MidiControl.PitchBend)
+                raw = MidiControl.BendCenter + Math.Round((raw - MidiControl.BendCenter) / MidiControl.BendCenter * 20) / 20 * MidiControl.BendCenter;
             else if (steps)
                 raw = Math.Round(raw / 5) * 5;
             // The second clamp keeps rounded steps inside 0..max. Without it, a step could round
@@ -153,11 +152,11 @@ namespace BoucleEnScene.App.Controls
         /// </summary>
         internal static string ValueText(int number, int value)
         {
-            if (number == CurveNumbers.Bend)
+            if (number == MidiControl.PitchBend)
             {
                 // The centre shows as 0 %, and a value of twice the centre would show as +100 %.
                 // Values below the centre go toward -100 %.
-                var percent = (int)Math.Round((value - CurveNumbers.BendCenter) * 100.0 / CurveNumbers.BendCenter);
+                var percent = (int)Math.Round((value - MidiControl.BendCenter) * 100.0 / MidiControl.BendCenter);
                 // Negative numbers already carry their own sign, so only positive values get "+".
                 // Zero shows as "0 %".
                 return percent > 0 ? $"+{percent} %" : $"{percent} %";
@@ -190,7 +189,7 @@ namespace BoucleEnScene.App.Controls
             var number = Number;
             if (IsBend)
             {
-                var middle = Y(number, CurveNumbers.BendCenter);
+                var middle = Y(number, MidiControl.BendCenter);
                 context.DrawLine(RestPen, new Point(KeyWidth, middle), new Point(right, middle));
             }
 

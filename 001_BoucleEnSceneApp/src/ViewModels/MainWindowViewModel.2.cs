@@ -95,6 +95,18 @@ public static class Palette
 
     /** Une couleur par intensité et par index, construite à la demande. */
     static readonly Dictionary<(int, byte), IBrush> Cache = [];
+
+    /** La couleur d'index donné, mêlée au fond : 255 la donne pleine, 0 ne laisse que le fond. */
+    public static IBrush Brush(int index, byte intensity = 255)
+    {
+        if (Cache.TryGetValue((index, intensity), out var brush)) return brush;
+        var color = ColorOf(index);
+        byte Mix(byte from, byte to) => (byte)(from + (to - from) * intensity / 255);
+        brush = new SolidColorBrush(Color.FromRgb(
+            Mix(Ground.R, color.R), Mix(Ground.G, color.G), Mix(Ground.B, color.B)));
+        Cache[(index, intensity)] = brush;
+        return brush;
+    }
 }
 
 /** Couleur d'un domaine : l'index, un nom, et la pastille, calculée une fois par couleur. */
@@ -102,6 +114,9 @@ public sealed record ColorChoice(int Index, string Name)
 {
     public IBrush Brush => Palette.Brush(Index, 255);
 }
+
+/** Les choix d'un champ du formulaire, en lecture seule. */
+public sealed class EditorList<T>(IList<T> items) : System.Collections.ObjectModel.ReadOnlyCollection<T>(items);
 
 /** Une valeur du domaine et l'étiquette d'interface associée. */
 public sealed record Option<T>(T Value, string Label)

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Avalonia.Threading;
 using BoucleEnScene.Audio;
+using BoucleEnScene.Core;
 using BoucleEnScene.Core.Control;
 using BoucleEnScene.Core.Engine;
 using BoucleEnScene.Core.IO;
@@ -171,11 +172,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
 	public static IReadOnlyList<Option<LaunchQuantization>> LaunchQuantizations { get; } =
 	[
-		new(LaunchQuantization.None, "Aucune"),
-		new(LaunchQuantization.Beat, "1 temps"),
-		new(LaunchQuantization.Bar, "1 mesure"),
-		new(LaunchQuantization.TwoBars, "2 mesures"),
-		new(LaunchQuantization.FourBars, "4 mesures"),
+		new(BoucleEnScene.Core.Model.LaunchQuantization.None, "Aucune"),
+		new(BoucleEnScene.Core.Model.LaunchQuantization.Beat, "1 temps"),
+		new(BoucleEnScene.Core.Model.LaunchQuantization.Bar, "1 mesure"),
+		new(BoucleEnScene.Core.Model.LaunchQuantization.TwoBars, "2 mesures"),
+		new(BoucleEnScene.Core.Model.LaunchQuantization.FourBars, "4 mesures"),
 	];
 
 	public static IReadOnlyList<Option<int>> RecordLengths { get; } =
@@ -777,7 +778,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			new FormField("Nom", scene.Name),
 			new FormField("Tempo", scene.Tempo, "En BPM, appliqué au lancement de la scène. Vide : tempo du projet."),
 			new FormField("Signature", scene.Signature, "Par exemple 3/4 ou 7/8. Vide : signature du projet."),
-			new FormField("Couleur", scene.ColorName, choices: scene.ColorChoices));
+			new FormField("Couleur", scene.ColorName, Choices: scene.ColorChoices));
 		if (answer is not [var name, var tempo, var signature, var color]) return;
 		scene.Name = name.Trim();
 		scene.Tempo = tempo.Trim();
@@ -943,7 +944,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	/// <summary>Whether the project differs from its saved file; when the comparison fails, it is taken as changed.</summary>
 	public bool HasUnsavedChanges()
 	{
-		try { return Session.CheckModified(autoSave: false); }
+		try { return Session.CheckModified(autosave: false); }
 		catch (Exception ex)
 		{
 			ErrorLog.Write("Comparaison avec le projet enregistré", ex);
@@ -978,7 +979,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		if (!_started || Interlocked.Exchange(ref _checking, 1) == 1) return;
 		_ = Task.Run(() =>
 		{
-			try { Session.CheckModified(autoSave: true); }
+			try { Session.CheckModified(autosave: true); }
 			catch (Exception ex)
 			{
 				ErrorLog.Write("Sauvegarde automatique", ex);

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BoucleEnScene.App.Services;
 using BoucleEnScene.Core.Mapping;
 using BoucleEnScene.Core.Model;
 

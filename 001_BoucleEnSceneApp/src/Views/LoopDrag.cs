@@ -82,6 +82,26 @@ internal sealed class LoopDrag : IGridDrag
         _layer.Children.AddRange(new Control[] { _originHole, _targetHole, _frame, _held });
     }
 
+    public void Update(Point pointer, KeyModifiers modifiers)
+    {
+        var spot = LayerPlace.SpotAt(_spots, _layer, _grid, pointer);
+        var target = spot?.Slot;
+        // A new target: the replica of what it holds (none on an empty or the origin cell) is
+        // rebuilt, under the held clip.
+        if (!ReferenceEquals(target, _target))
+        {
+            _target = target;
+            _targetRect = spot?.Rect ?? default;
+            if (_displaced is not null) _layer.Children.Remove(_displaced);
+            _displaced = target is { HasLoop: true } && !ReferenceEquals(target, _origin) ? Replica(target) : null;
+            if (_displaced is not null) _layer.Children.Insert(_layer.Children.IndexOf(_held), _displaced);
+        }
+        // The held clip follows the pointer, grabbed at the same point as at the press.
+        if (_layer.TranslatePoint(pointer, _grid) is { } point)
+            Place(_held, new Rect(point - _grab, _originRect.Size), visible: true);
+        Update(modifiers);
+    }
+
     public void Update(KeyModifiers modifiers)
     {
         // Control copies; Control plus Shift clones. Shift alone does nothing.

@@ -120,7 +120,7 @@ public partial class MainWindow : Window, IUiServices
         place.Detached = detach;
         ShowDetached(panel);
         RefreshPanels();
-        if (ViewModel is { LearnMode: true }) UpdateAssociationLabels(keepFocus: true);
+        if (ViewModel is { LearnMode: true }) UpdateAssociationLabels(rebuild: true);
     }
 
     void ShowDetached(Detachable panel)
@@ -177,7 +177,7 @@ public partial class MainWindow : Window, IUiServices
         _dragSource = null;
 
         // Le point où l'on a saisi, dans le calque des glissements.
-        var grip = TranslatePoint(_dragStart, DragLayer) ?? default;
+        var grip = this.TranslatePoint(_dragStart, DragLayer) ?? default;
         if (source is SlotViewModel slot && slot.Track.Model.GetLoop(slot.Scene) is { } loop
             && ViewModel is { } window1)
         {
@@ -195,7 +195,7 @@ public partial class MainWindow : Window, IUiServices
                 .OrderBy(row => ((SceneViewModel)row.DataContext!).Index)
                 .Select((row, index) => slots.Where(s => ((SlotViewModel)s.DataContext!).Scene == index)
                     .Append<Control>(row).ToArray()).ToArray();
-            StartGridDrag(new LineDrag(GridContent, DragLayer, rows, scene.Index, across: false, grip,
+            StartGridDrag(new LineDrag(GridContent, DragLayer, rows, scene.Index, horizontal: false, grip,
                 (window, to) => window.MoveScene(scene.Model, window.Scenes[to])), e);
         }
         else if (source is TrackViewModel track)
@@ -205,7 +205,7 @@ public partial class MainWindow : Window, IUiServices
             StartGridDrag(new LineDrag(GridContent, DragLayer,
                 columns.OrderBy(column => ((TrackViewModel)column.DataContext!).Index)
                     .Select(column => new Control[] { column }).ToArray(),
-                track.Index, across: true, grip,
+                track.Index, horizontal: true, grip,
                 (window, to) => window.MoveTrack(track.Model, window.Tracks[to])), e);
         }
         else if (source is LibraryNode file)

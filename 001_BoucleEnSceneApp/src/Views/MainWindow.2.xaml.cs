@@ -23,7 +23,7 @@ public partial class MainWindow : Window, IUiServices
         // each must expose these property and command names.
         var row = new Border();
         row.Classes.Add("scene");
-        row[!Border.BackgroundProperty] = new Binding("RowBrush");
+        row[!Border.BackgroundProperty] = new Binding("ButtonBrush");
         Assoc.SetAction(row, "LaunchScene");
         row.Tag = "scenerow";
 
@@ -35,9 +35,9 @@ public partial class MainWindow : Window, IUiServices
         menu.Items.Add(MenuEntry("Monter", "MoveUpCommand"));
         menu.Items.Add(MenuEntry("Descendre", "MoveDownCommand"));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuEntry("Supprimer la scène", "DeleteCommand"));
+        menu.Items.Add(MenuEntry("Supprimer la scène", "RemoveCommand"));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuEntry("Retirer l'association", "ClearAssociationCommand"));
+        menu.Items.Add(MenuEntry("Retirer l'association", "UnbindCommand"));
         row.ContextMenu = menu;
 
         // The 26-pixel first column holds only the launch button; everything else shares the
@@ -47,7 +47,7 @@ public partial class MainWindow : Window, IUiServices
 
         var launch = new Button();
         launch.Classes.Add("launch");
-        launch[!ContentControl.ContentProperty] = new Binding("LaunchGlyph");
+        launch[!ContentControl.ContentProperty] = new Binding("Icon");
         launch[!Button.CommandProperty] = new Binding("LaunchCommand");
         ToolTip.SetTip(launch, "Lancer la scène");
         grid.Children.Add(launch);
@@ -65,7 +65,7 @@ public partial class MainWindow : Window, IUiServices
         name.FontSize = MinPedalLaneHeight;
         label.Children.Add(name);
         var info = new TextBlock();
-        info[!TextBlock.TextProperty] = new Binding("Summary");
+        info[!TextBlock.TextProperty] = new Binding("Details");
         info.FontSize = 10;
         info.Opacity = 0.75;
         info.VerticalAlignment = VerticalAlignment.Center;

@@ -11,10 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using BoucleEnScene.App.ViewModels;
-using BoucleEnScene.Core.Catalogue;
 using BoucleEnScene.Core.Model;
-using BoucleEnScene.Core.Modulation;
-using BoucleEnScene.Core.Playback;
 
 namespace BoucleEnScene.App.Views;
 
@@ -74,8 +71,6 @@ public partial class MainWindow : Window, IUiServices
         public WindowState FullScreenReturn { get; set; }
     }
 
-    private const double MinPedalLaneHeight = 20d;
-
     /// <summary>
     /// Built once and shared by every colour list; the bindings read Brush and Name from each
     /// ColorChoice item.
@@ -90,7 +85,7 @@ public partial class MainWindow : Window, IUiServices
                 new Border
                 {
                     // The swatch reuses the pedal lane minimum height as its edge, so the square
-                    // is 20 by 20 and changes size if that constant changes.
+                    // is 12 by 12 and changes size if that constant changes.
                     Width = MinPedalLaneHeight,
                     Height = MinPedalLaneHeight,
                     CornerRadius = new CornerRadius(2d),

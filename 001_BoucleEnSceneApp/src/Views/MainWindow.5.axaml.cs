@@ -25,7 +25,7 @@ public partial class MainWindow : Window, IUiServices
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Stretch,
             Padding = new Thickness(6, 6, 2, 0),
-            [!TextBlock.TextProperty] = new Binding("IsInstrument") { Converter = BoolText.TrackKind },
+            [!TextBlock.TextProperty] = new Binding("IsMidi") { Converter = BoolText.TrackKind },
         };
 
         TextBlock name = new()
@@ -83,7 +83,7 @@ public partial class MainWindow : Window, IUiServices
                     new MenuItem { Header = "Déplacer vers la gauche", [!MenuItem.CommandProperty] = new Binding("MoveLeftCommand") },
                     new MenuItem { Header = "Déplacer vers la droite", [!MenuItem.CommandProperty] = new Binding("MoveRightCommand") },
                     new Separator(),
-                    new MenuItem { Header = "Supprimer la piste", [!MenuItem.CommandProperty] = new Binding("DeleteCommand") },
+                    new MenuItem { Header = "Supprimer la piste", [!MenuItem.CommandProperty] = new Binding("RemoveCommand") },
                 },
             },
             Child = new Grid
@@ -96,13 +96,13 @@ public partial class MainWindow : Window, IUiServices
         // repeats for stop, arm, mute, solo, volume and pan.
         Assoc.SetAction(header, "SelectTrack");
 
-        // Each slot cell is built fresh by BuildSlotCell for every SlotViewModel the template
+        // Each slot cell is built fresh by CreateSlotCell for every SlotViewModel the template
         // receives.
         ItemsControl slots = new()
         {
             Margin = new Thickness(2, 1, 2, 1),
             [!ItemsControl.ItemsSourceProperty] = new Binding("Slots"),
-            ItemTemplate = new FuncDataTemplate<SlotViewModel>((_, _) => BuildSlotCell()),
+            ItemTemplate = new FuncDataTemplate<SlotViewModel>((_, _) => CreateSlotCell()),
         };
 
         Button stop = new()
@@ -122,8 +122,8 @@ public partial class MainWindow : Window, IUiServices
         {
             Classes = { "arm" },
             Content = "● Rec",
-            [!ToggleButton.IsCheckedProperty] = new Binding("IsArmed"),
-            [!Visual.IsVisibleProperty] = new Binding("IsInstrument"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("Armed"),
+            [!Visual.IsVisibleProperty] = new Binding("IsMidi"),
             [ToolTip.TipProperty] = "Armer : le clavier joue cette piste et l'enregistre",
         };
         Assoc.SetAction(arm, "TrackArm");
@@ -133,7 +133,7 @@ public partial class MainWindow : Window, IUiServices
             Classes = { "mute" },
             Content = "M",
             [Grid.ColumnProperty] = 2,
-            [!ToggleButton.IsCheckedProperty] = new Binding("IsMuted"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("Mute"),
             [ToolTip.TipProperty] = "Mute",
         };
         Assoc.SetAction(mute, "TrackMute");
@@ -143,7 +143,7 @@ public partial class MainWindow : Window, IUiServices
             Classes = { "solo" },
             Content = "S",
             [Grid.ColumnProperty] = 4,
-            [!ToggleButton.IsCheckedProperty] = new Binding("IsSoloed"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("Solo"),
             [ToolTip.TipProperty] = "Solo",
         };
         Assoc.SetAction(solo, "TrackSolo");
@@ -179,13 +179,13 @@ public partial class MainWindow : Window, IUiServices
                 {
                     Classes = { "meter", "peak" },
                     Minimum = 0, Maximum = 1,
-                    [!RangeBase.ValueProperty] = new Binding("Peak"),
+                    [!RangeBase.ValueProperty] = new Binding("MeterPeak"),
                 },
                 new ProgressBar
                 {
                     Classes = { "meter", "level" },
                     Minimum = 0, Maximum = 1,
-                    [!RangeBase.ValueProperty] = new Binding("Level"),
+                    [!RangeBase.ValueProperty] = new Binding("Meter"),
                 },
             },
         };
@@ -209,9 +209,9 @@ public partial class MainWindow : Window, IUiServices
         {
             Classes = { "small" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            [!Visual.IsVisibleProperty] = new Binding("UsesSoundFont"),
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Instruments"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedInstrument"),
+            [!Visual.IsVisibleProperty] = new Binding("IsInternal"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Presets"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("Preset"),
             [ToolTip.TipProperty] = "Instrument de la SoundFont",
         };
 
@@ -220,24 +220,24 @@ public partial class MainWindow : Window, IUiServices
             Classes = { "small" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
             PlaceholderText = "Port MIDI",
-            [!Visual.IsVisibleProperty] = new Binding("IsExternalSynth"),
-            [!ItemsControl.ItemsSourceProperty] = new Binding("MidiOutputs"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedMidiOutput"),
+            [!Visual.IsVisibleProperty] = new Binding("IsExternal"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("OutputPorts"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("OutputPort"),
         };
 
         StackPanel outChannel = new()
         {
             Orientation = Orientation.Horizontal,
             Spacing = 4,
-            [!Visual.IsVisibleProperty] = new Binding("IsExternalSynth"),
+            [!Visual.IsVisibleProperty] = new Binding("IsExternal"),
             Children =
             {
                 new TextBlock { Classes = { "label" }, Text = "Canal" },
                 new ComboBox
                 {
                     Classes = { "small" },
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("OutputChannels"),
-                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("OutputChannel"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Channels"),
+                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("Channel"),
                 },
             },
         };
@@ -258,8 +258,8 @@ public partial class MainWindow : Window, IUiServices
                     Classes = { "small" },
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     [Grid.ColumnProperty] = 1,
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("MidiInputs"),
-                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedMidiInput"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("InputPorts"),
+                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("InputPort"),
                     [ToolTip.TipProperty] = "Le clavier qui joue cette piste, armée ou non. Tous : elle joue quand elle est armée ou sélectionnée.",
                 },
                 new TextBlock
@@ -291,14 +291,14 @@ public partial class MainWindow : Window, IUiServices
                 new StackPanel
                 {
                     Spacing = 3,
-                    [!Visual.IsVisibleProperty] = new Binding("IsInstrument"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsMidi"),
                     Children =
                     {
                         new CheckBox
                         {
                             Content = "Synthé externe",
                             FontSize = 11,
-                            [!ToggleButton.IsCheckedProperty] = new Binding("IsExternalSynth"),
+                            [!ToggleButton.IsCheckedProperty] = new Binding("IsExternal"),
                         },
                         instrument,
                         midiOut,
@@ -314,7 +314,7 @@ public partial class MainWindow : Window, IUiServices
             Classes = { "small", "edit", "trackSettings" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
             [!ItemsControl.ItemsSourceProperty] = new Binding("Colors"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedColor"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("Color"),
             ItemTemplate = (IDataTemplate)this.FindResource("ColorItem")!,
         };
 

@@ -35,7 +35,7 @@ public partial class MainWindow : Window, IUiServices
         // Items bound to IsMidiTrack or IsAudioTrack only show for that kind of track; items
         // without a visibility binding show on every slot.
         var newLoop = new MenuItem { Header = "Nouvelle boucle MIDI" };
-        newLoop.Bind(MenuItem.CommandProperty, new Binding("NewMidiLoopCommand"));
+        newLoop.Bind(MenuItem.CommandProperty, new Binding("CreateLoopCommand"));
         newLoop.Bind(IsVisibleProperty, new Binding("IsMidiTrack"));
         ctx.Items.Add(newLoop);
         var importMidi = new MenuItem { Header = "Importer un fichier .mid…" };
@@ -51,21 +51,21 @@ public partial class MainWindow : Window, IUiServices
         exportMidi.Bind(IsVisibleProperty, new Binding("IsMidiTrack"));
         ctx.Items.Add(exportMidi);
         var duplicateLoop = new MenuItem { Header = "Dupliquer" };
-        duplicateLoop.Bind(MenuItem.CommandProperty, new Binding("DuplicateMidiLoopCommand"));
+        duplicateLoop.Bind(MenuItem.CommandProperty, new Binding("DuplicateCommand"));
         ctx.Items.Add(duplicateLoop);
         var cloneLoop = new MenuItem { Header = "Cloner" };
-        cloneLoop.Bind(MenuItem.CommandProperty, new Binding("CreateMidiCloneCommand"));
+        cloneLoop.Bind(MenuItem.CommandProperty, new Binding("CloneCommand"));
         ctx.Items.Add(cloneLoop);
         var detachClone = new MenuItem { Header = "Détacher le clone" };
-        detachClone.Bind(MenuItem.CommandProperty, new Binding("DetachMidiCloneCommand"));
+        detachClone.Bind(MenuItem.CommandProperty, new Binding("DetachCommand"));
         detachClone.Bind(IsVisibleProperty, new Binding("IsClone"));
         ctx.Items.Add(detachClone);
         var delete = new MenuItem { Header = "Supprimer" };
-        delete.Bind(MenuItem.CommandProperty, new Binding("DeleteSelectedCommand"));
+        delete.Bind(MenuItem.CommandProperty, new Binding("DeleteCommand"));
         ctx.Items.Add(delete);
         ctx.Items.Add(new Separator());
         var clear = new MenuItem { Header = "Retirer l'association" };
-        clear.Bind(MenuItem.CommandProperty, new Binding("ClearSlotCommand"));
+        clear.Bind(MenuItem.CommandProperty, new Binding("UnbindCommand"));
         ctx.Items.Add(clear);
         border.ContextMenu = ctx;
 
@@ -84,8 +84,8 @@ public partial class MainWindow : Window, IUiServices
         launch.Classes.Add("launch");
         // The "blank" class is applied when LaunchGlyph is null or empty, letting styles render an
         // empty slot's button differently while the content binding stays the same.
-        launch.BindClass("blank", new Binding("LaunchGlyph") { Converter = StringConverters.IsNullOrEmpty }, null!);
-        launch.Bind(ContentControl.ContentProperty, new Binding("LaunchGlyph"));
+        launch.BindClass("blank", new Binding("Icon") { Converter = StringConverters.IsNullOrEmpty }, null!);
+        launch.Bind(ContentControl.ContentProperty, new Binding("Icon"));
         launch.Bind(Button.CommandProperty, new Binding("LaunchCommand"));
         ToolTip.SetTip(launch, "Lancer / enregistrer");
         grid.Children.Add(launch);
@@ -112,10 +112,10 @@ public partial class MainWindow : Window, IUiServices
         // Right-docked children must be added before barsLine, the last child, which fills the
         // remaining space; reordering would make the label stop short of the badges.
         DockPanel.SetDock(durText, Dock.Right);
-        durText.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+        durText.Bind(TextBlock.TextProperty, new Binding("Badges"));
         // Hidden when the text is empty so the dock margin does not leave a gap before the clone
         // badge.
-        durText.Bind(IsVisibleProperty, new Binding("DurationText") { Converter = StringConverters.IsNotNullOrEmpty });
+        durText.Bind(IsVisibleProperty, new Binding("Badges") { Converter = StringConverters.IsNotNullOrEmpty });
         nameLine.Children.Add(durText);
         // Two overlapping 6-by-6 squares offset by 3 pixels draw the clone badge; the half-pixel
         // coordinates keep the 1-pixel stroke aligned to the pixel grid.
@@ -136,7 +136,7 @@ public partial class MainWindow : Window, IUiServices
             Foreground = new SolidColorBrush(Color.FromRgb(240, 240, 240)),
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        barsLine.Bind(TextBlock.TextProperty, new Binding("BarsLabel"));
+        barsLine.Bind(TextBlock.TextProperty, new Binding("Name"));
         nameLine.Children.Add(barsLine);
         body.Content = nameLine;
         grid.Children.Add(body);
@@ -159,7 +159,7 @@ public partial class MainWindow : Window, IUiServices
             Tag = "loopgrip",
             Cursor = new Cursor(StandardCursorType.SizeAll),
         };
-        grip.Bind(IsVisibleProperty, new Binding("HasMidiLoop"));
+        grip.Bind(IsVisibleProperty, new Binding("HasLoop"));
         ToolTip.SetTip(grip, "Glisser pour déplacer la boucle (avec Ctrl : la copier ; Ctrl + Maj : la cloner)");
         // Hit testing is off so presses on the dots fall through to the grip border and start the
         // drag from there.
@@ -193,7 +193,7 @@ public partial class MainWindow : Window, IUiServices
         Grid.SetColumnSpan(meter, 2);
         meter.Classes.Add("meter");
         meter.Classes.Add("slotProgress");
-        meter.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Binding("Position"));
+        meter.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Binding("Progress"));
         grid.Children.Add(meter);
 
         return border;

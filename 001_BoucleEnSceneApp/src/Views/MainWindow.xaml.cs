@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -29,6 +30,10 @@ public partial class MainWindow : Window, IUiServices
     public MainWindow()
     {
         InitializeComponent();
+        // The grid's item templates and the colour lists' one are built in code.
+        TrackList.ItemTemplate = new FuncDataTemplate<TrackViewModel>((_, _) => BuildTrackColumn());
+        SceneList.ItemTemplate = new FuncDataTemplate<SceneViewModel>((_, _) => BuildSceneRow());
+        Resources["ColorItem"] = ColorChoiceTemplate;
         SetupPanels();
         if (Screens.Primary is { } screen)
         {
@@ -268,7 +273,7 @@ public partial class MainWindow : Window, IUiServices
     private bool _closeConfirmed;
 
     private const double DefaultBrowserWidth = 300, MinBrowserWidth = 160;
-    private (double X, double Width)? _browserGrip;
+    private (double Mouse, double From)? _browserGrip;
 
     private Detachable _editorPanel = null!;
     private Detachable _browserPanel = null!;

@@ -1,0 +1,191 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BoucleEnScene.App.ViewModels;
+using BoucleEnScene.App.Views;
+using BoucleEnScene.Audio;
+using BoucleEnScene.Core.Model;
+using BoucleEnScene.Core.Session;
+using BoucleEnScene.Midi;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(BoucleEnScene.Tests.HeadlessApp))]
+
+namespace BoucleEnScene.Tests;
+
+public static class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<BoucleEnScene.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>The window's jobs, through the view models the window binds.</summary>
+public class ViewModelTests
+{
+    static ViewModelTests()
+    {
+        // Settings the view models save go to a scratch folder, not the user's.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+    }
+
+    private sealed class FakeUi : IUiServices
+    {
+        public string? Folder;
+        public Task<string?> PickFileToOpen(string title, string filterName, params string[] patterns) => Task.FromResult<string?>(null);
+        public Task<string?> PickFolder(string title) => Task.FromResult(Folder);
+        public Task<string?> PickFileToSave(string title, string suggestedName, string extension, string filterName) => Task.FromResult<string?>(null);
+        public Task ShowSettings(SettingsViewModel settings) => Task.CompletedTask;
+        public Task ShowAssociations(AssociationsViewModel associations) => Task.CompletedTask;
+        public Task OpenFolder(string path) => Task.CompletedTask;
+        public Task OpenFile(string path) => Task.CompletedTask;
+        public Task ShowAbout() => Task.CompletedTask;
+        public Task ShowShortcuts() => Task.CompletedTask;
+        public void Close() { }
+        public Task<string[]?> AskFields(string title, params FormField[] fields) => Task.FromResult<string[]?>(null);
+        public Task<int> Ask(string title, string message, params string[] choices) => Task.FromResult(1);
+    }
+
+    private static MainWindowViewModel NewViewModel(FakeUi? ui = null)
+    {
+        var settings = new AppSettings { TemplatesSeeded = true, LibraryFolders = [] };
+        var session = new LiveSession(settings, new NullMidiBackend(), 48000, TimeSpan.FromMilliseconds(5));
+        return new MainWindowViewModel(session, new SilentAudioOutput(48000, "test")) { Ui = ui ?? new FakeUi() };
+    }
+
+    private static void Settle()
+    {
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+    }
+
+    [AvaloniaFact]
+    public void Grid_AddsTracksAndScenes_CopiesALoop_AndUndoes()
+    {
+        var vm = NewViewModel();
+        int tracks = vm.Tracks.Count, scenes = vm.Scenes.Count;
+        vm.AddMidiTrackCommand.Execute(null);
+        vm.AddSceneCommand.Execute(null);
+        Settle();
+        Assert.Equal(tracks + 1, vm.Tracks.Count);
+        Assert.Equal(scenes + 1, vm.Scenes.Count);
+
+        vm.CreateLoop(vm.Tracks[1].Slots[0]);
+        var loop = vm.Tracks[1].Model.GetLoop(0)!;
+        vm.MoveLoop(loop, vm.Tracks[1].Slots[2], copy: true, clone: false);
+        Settle();
+        Assert.NotNull(vm.Tracks[1].Model.GetLoop(0));
+        Assert.NotNull(vm.Tracks[1].Model.GetLoop(2));
+
+        vm.UndoCommand.Execute(null);
+        Settle();
+        Assert.Null(vm.Tracks[1].Model.GetLoop(2));
+    }
+
+    [AvaloniaFact]
+    public void Transport_TypedTempoTakesACommaAndKeepsTheTempoOnBadText()
+    {
+        var vm = NewViewModel();
+        vm.TempoText = "120,5";
+        Assert.Equal(120.5, vm.Bpm);
+        vm.TempoText = "vite";
+        Assert.Equal(120.5, vm.Bpm);
+        vm.TempoUpCommand.Execute(null);
+        Assert.Equal(121, vm.Bpm);   // 120.5 rounds to even first
+    }
+
+    [AvaloniaFact]
+    public void Editor_EditsTheSelectedLoopAndUndoesIt()
+    {
+        var vm = NewViewModel();
+        vm.CreateLoop(vm.Tracks[1].Slots[0]);
+        var loop = vm.Tracks[1].Model.GetLoop(0)!;
+        Assert.Same(loop, vm.Editor.Loop);
+        Assert.True(vm.Editor.IsMidi);
+        int before = loop.LengthTicks;
+
+        vm.Editor.LengthBars = 3;
+        Assert.Equal(3 * vm.TimeSignature.TicksPerBar, loop.LengthTicks);
+        vm.Editor.UndoCommand.Execute(null);
+        Assert.Equal(before, loop.LengthTicks);
+    }
+
+    [AvaloniaFact]
+    public void Library_AddsBrowsesAndRemovesAFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllBytes(Path.Combine(folder, "boucle.mid"), []);
+        var vm = NewViewModel(new FakeUi { Folder = folder });
+
+        vm.Library.AddFolderCommand.Execute(null);
+        Settle();
+        var root = Assert.Single(vm.Library.Roots);
+        root.IsExpanded = true;
+        Assert.Contains(root.Children, n => n.Name == "boucle.mid" && !n.IsFolder);
+
+        vm.Library.Selected = root;
+        vm.Library.RemoveFolderCommand.Execute(null);
+        Assert.Empty(vm.Library.Roots);
+    }
+
+    [AvaloniaFact]
+    public void StageMode_LeavesLearnMode()
+    {
+        var vm = NewViewModel();
+        vm.ToggleAssociationCommand.Execute(null);
+        Assert.True(vm.LearnMode);
+        vm.ToggleStageModeCommand.Execute(null);
+        Assert.True(vm.StageMode);
+        Assert.False(vm.LearnMode);
+    }
+
+    private static (MainWindowViewModel, MainWindow) OpenDemo()
+    {
+        var vm = NewViewModel();
+        vm.Session.NewProject(DemoStyle.Electro);
+        Settle();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Settle();
+        return (vm, window);
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_ShowsTheDemoGrid()
+    {
+        var (vm, window) = OpenDemo();
+        Assert.Equal(vm.Tracks.Count, window.FindControl<ItemsControl>("TrackList")!.ItemCount);
+        Assert.Equal(vm.Scenes.Count, window.FindControl<ItemsControl>("SceneList")!.ItemCount);
+        var name = vm.Tracks.SelectMany(t => t.Slots).First(s => s.HasLoop).Name;
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_DraggingALoopWithCtrlCopiesIt()
+    {
+        var (vm, window) = OpenDemo();
+        var slots = window.GetVisualDescendants().OfType<Border>()
+            .Where(b => b.Tag as string == "slot" && b.IsEffectivelyVisible).ToList();
+        var from = slots.First(b => b.DataContext is SlotViewModel { HasLoop: true });
+        var source = (SlotViewModel)from.DataContext!;
+        var to = slots.First(b => b.DataContext is SlotViewModel { HasLoop: false } s && s.Track == source.Track);
+        var target = (SlotViewModel)to.DataContext!;
+        var grip = from.GetVisualDescendants().OfType<Border>().First(b => b.Tag as string == "loopgrip");
+
+        Point Center(Visual v) => v.TranslatePoint(new Point(v.Bounds.Width / 2, v.Bounds.Height / 2), window)!.Value;
+        var held = RawInputModifiers.LeftMouseButton | RawInputModifiers.Control;
+        window.MouseDown(Center(grip), MouseButton.Left, RawInputModifiers.Control);
+        window.MouseMove(Center(grip) + new Vector(0, 10), held);
+        window.MouseMove(Center(to), held);
+        window.MouseUp(Center(to), MouseButton.Left, RawInputModifiers.Control);
+        Settle();
+
+        Assert.NotNull(source.Track.Model.GetLoop(source.Scene));
+        Assert.NotNull(target.Track.Model.GetLoop(target.Scene));
+        window.Close();
+    }
+}

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using BoucleEnScene.Core.Mapping;
+using BoucleEnScene.Core.Control;
 using BoucleEnScene.Core.Session;
 using BoucleEnScene.Midi;
 using Xunit;

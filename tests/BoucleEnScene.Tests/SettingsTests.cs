@@ -11,16 +11,7 @@ using BoucleEnScene.Core.Session;
 using BoucleEnScene.Midi;
 using Xunit;
 
-[assembly: AvaloniaTestApplication(typeof(BoucleEnScene.Tests.HeadlessApp))]
-
 namespace BoucleEnScene.Tests;
-
-/// <summary>The program's own App, on Avalonia's headless platform.</summary>
-public static class HeadlessApp
-{
-    public static Avalonia.AppBuilder BuildAvaloniaApp()
-        => Avalonia.AppBuilder.Configure<BoucleEnScene.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-}
 
 /// <summary>Les Préférences et la fenêtre des associations, par leurs modèles de vue.</summary>
 public sealed class SettingsTests : IDisposable

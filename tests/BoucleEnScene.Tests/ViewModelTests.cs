@@ -13,15 +13,7 @@ using BoucleEnScene.Core.Session;
 using BoucleEnScene.Midi;
 using Xunit;
 
-[assembly: AvaloniaTestApplication(typeof(BoucleEnScene.Tests.HeadlessApp))]
-
 namespace BoucleEnScene.Tests;
-
-public static class HeadlessApp
-{
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<BoucleEnScene.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-}
 
 /// <summary>The window's jobs, through the view models the window binds.</summary>
 public class ViewModelTests

@@ -71,7 +71,8 @@ public sealed class OscTests : IDisposable
         // The message arrives in a bundle, as TouchOSC and others send them.
         var message = Message("/1/push1", 1);
         Send(port, [.. Text("#bundle"), .. new byte[8], .. BigEndian(message.Length), .. message]);
-        Assert.True(SpinWait.SpinUntil(() => session.Engine.Bpm == Math.Round(before) + 1, 3000));
+        // The tempo change is queued for the engine, which applies it on its next block.
+        Assert.True(SpinWait.SpinUntil(() => { session.Engine.Process(new float[512], 0); return session.Engine.Bpm == Math.Round(before) + 1; }, 3000));
     }
 
     [Fact]

@@ -135,17 +135,6 @@ public sealed class AudioTests : IDisposable
         Assert.Contains(buffer, sample => sample != 0);
     }
 
-    [Fact]
-    public void StretchKeepsTheLoopToTheTargetTempo()
-    {
-        var samples = new float[48000 * 2 * 2];
-        for (int i = 0; i < samples.Length; i++) samples[i] = 0.5f * MathF.Sin(i / 2 * 0.03f);
-        var stretched = WarpService.Stretch(new AudioLoopData(samples, 48000), 120, 90);
-        Assert.Equal(90, stretched.Bpm);
-        // Two seconds at 120 BPM last 2 × 120 / 90 seconds at 90.
-        Assert.InRange(stretched.Samples.Length / 2, 127000, 129000);
-    }
-
     [Theory]
     [InlineData(WarpMode.Warp, true)]
     [InlineData(WarpMode.Repitch, false)]

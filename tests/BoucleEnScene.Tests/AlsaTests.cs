@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
+using BoucleEnScene.Core.Session;
 using BoucleEnScene.Midi;
 using BoucleEnScene.Midi.Alsa;
 using Xunit;
@@ -17,7 +18,7 @@ public class AlsaTests
     private static extern int setenv(string name, string value, int overwrite);
 
     [Fact]
-    public void AlsaSeqBackend_ReadsAndWritesTheDevicePorts()
+    public void PortManager_ReadsAndWritesTheDevicePortsThroughAlsaSeqBackend()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var fifo = Path.Combine(dir, "in.fifo");
@@ -25,24 +26,23 @@ public class AlsaTests
         setenv("ALSA_STUB_IN_FIFO", fifo, 1);
         setenv("ALSA_STUB_OUT_FILE", file, 1);
 
-        using var backend = new AlsaSeqBackend("Tests");
-        var keys = Assert.Single(backend.GetInputPorts(), p => p.Name == "Stand-in Keys");
-        var synth = Assert.Single(backend.GetOutputPorts(), p => p.Name == "Stand-in Synth");
-
-        var received = new BlockingCollection<MidiMessage>();
-        using (var input = backend.OpenInput(keys))
+        using (var ports = new MidiPortManager(new AlsaSeqBackend("Tests")))
         {
-            input.MessageReceived += (_, message, _) => received.Add(message);
+            Assert.Contains(ports.InputPorts(), p => p.Name == "Stand-in Keys");
+            Assert.Contains(ports.OutputPorts(), p => p.Name == "Stand-in Synth");
+
+            var received = new BlockingCollection<(string Port, MidiMessage Message)>();
+            ports.MessageReceived += (port, message, _) => received.Add((port, message));
+            ports.SetInputs(["Stand-in Keys"]);
             // Two notes with one status: each must come back with its own status byte.
             File.WriteAllBytes(fifo, [0x90, 60, 100, 0x90, 60, 0]);
             Assert.True(received.TryTake(out var on, 5000));
             Assert.True(received.TryTake(out var off, 5000));
-            Assert.Equal(MidiMessage.NoteOn(0, 60, 100), on);
-            Assert.True(off.IsNoteOff);
-        }
+            Assert.Equal(("Stand-in Keys", MidiMessage.NoteOn(0, 60, 100)), on);
+            Assert.True(off.Message.IsNoteOff);
+            ports.SetInputs([]);
 
-        using (var output = backend.OpenOutput(synth))
-        {
+            var output = ports.GetOutput("Stand-in Synth")!;
             output.Send(MidiMessage.NoteOn(1, 64, 90));
             output.Send(MidiMessage.NoteOff(1, 64));
         }

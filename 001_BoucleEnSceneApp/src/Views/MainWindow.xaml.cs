@@ -30,10 +30,11 @@ public partial class MainWindow : Window, IUiServices
     public MainWindow()
     {
         InitializeComponent();
-        // The grid's item templates and the colour lists' one are built in code.
+        // The grid's item templates and the colour lists' one are built in code; the colour one is
+        // the application's, so a detached panel window finds it too.
         TrackList.ItemTemplate = new FuncDataTemplate<TrackViewModel>((_, _) => BuildTrackColumn());
         SceneList.ItemTemplate = new FuncDataTemplate<SceneViewModel>((_, _) => BuildSceneRow());
-        Resources["ColorItem"] = ColorChoiceTemplate;
+        Application.Current!.Resources["ColorItem"] = ColorChoiceTemplate;
         SetupPanels();
         if (Screens.Primary is { } screen)
         {

@@ -3,11 +3,14 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BoucleEnScene.App.ViewModels;
 using BoucleEnScene.App.Views;
 using BoucleEnScene.Audio;
+using BoucleEnScene.Core.IO;
 using BoucleEnScene.Core.Model;
 using BoucleEnScene.Core.Session;
 using BoucleEnScene.Midi;
@@ -179,5 +182,28 @@ public class ViewModelTests
         Assert.NotNull(source.Track.Model.GetLoop(source.Scene));
         Assert.NotNull(target.Track.Model.GetLoop(target.Scene));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_AFileDroppedOnASlotLoads()
+    {
+        var (vm, window) = OpenDemo();
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "boucle.mid");
+        var midi = vm.Session.Project.Tracks.SelectMany(t => t.Slots).OfType<MidiLoop>().First();
+        MidiFileIO.Export(file, 120, [("boucle", midi, 0)]);
+        var cell = window.GetVisualDescendants().OfType<Border>().First(b => b.Tag as string == "slot"
+            && b.IsEffectivelyVisible && b.DataContext is SlotViewModel { HasLoop: false, IsMidiTrack: true });
+        var slot = (SlotViewModel)cell.DataContext!;
+
+        var data = new DataObject();
+        var dropped = window.StorageProvider.TryGetFileFromPathAsync(new Uri(file)).GetAwaiter().GetResult()!;
+        data.Set(DataFormats.Files, new IStorageItem[] { dropped });
+        var at = cell.TranslatePoint(new Point(cell.Bounds.Width / 2, cell.Bounds.Height / 2), window)!.Value;
+        window.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+        window.DragDrop(at, RawDragEventType.DragOver, data, DragDropEffects.Copy);
+        window.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Copy);
+        Settle();
+
+        Assert.IsType<MidiLoop>(slot.Track.Model.GetLoop(slot.Scene));
     }
 }

@@ -243,6 +243,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
             a.LengthTicks = Math.Max(96, (int)Math.Round(beats) * 96);
             OnPropertyChanged();
             OnPropertyChanged(nameof(LengthBeats));
+            OnPropertyChanged(nameof(LengthBars));
         }
     }
 

@@ -35,9 +35,9 @@ internal sealed class FileDrag : IGridDrag
         _grid = grid;
         _layer = layer;
         _path = path;
-        // Only the .mid extension, case-insensitive, counts as MIDI; every other file is treated
-        // as audio.
-        _midi = Path.GetExtension(path).Equals(".mid", System.StringComparison.OrdinalIgnoreCase);
+        // The .mid and .midi extensions, case-insensitive, count as MIDI; every other file is
+        // treated as audio.
+        _midi = Path.GetExtension(path).ToLowerInvariant() is ".mid" or ".midi";
         _zoom = LayerPlace.Zoom(grid, layer);
         _spots = LayerPlace.Spots(slots, grid);
         // Le nom du fichier suit le pointeur, à côté du curseur.

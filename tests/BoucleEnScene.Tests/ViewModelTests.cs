@@ -184,11 +184,13 @@ public class ViewModelTests
         window.Close();
     }
 
-    [AvaloniaFact]
-    public void MainWindow_AFileDroppedOnASlotLoads()
+    [AvaloniaTheory]
+    [InlineData(".mid")]
+    [InlineData(".midi")]
+    public void MainWindow_AFileDroppedOnASlotLoads(string extension)
     {
         var (vm, window) = OpenDemo();
-        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "boucle.mid");
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "boucle" + extension);
         var midi = vm.Session.Project.Tracks.SelectMany(t => t.Slots).OfType<MidiLoop>().First();
         MidiFileIO.Export(file, 120, [("boucle", midi, 0)]);
         var cell = window.GetVisualDescendants().OfType<Border>().First(b => b.Tag as string == "slot"

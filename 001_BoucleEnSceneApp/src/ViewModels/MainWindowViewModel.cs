@@ -845,13 +845,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	{
 		if (slot.Track.IsMidi)
 		{
-			if (Path.GetExtension(path).Equals(".mid", StringComparison.OrdinalIgnoreCase))
+			if (Path.GetExtension(path).ToLowerInvariant() is ".mid" or ".midi")
 				await ImportMidiFile(slot, path);
 			else
 				Status = "Les fichiers audio vont sur une piste audio (menu Pistes › Ajouter une piste audio).";
 			return;
 		}
-		if (Path.GetExtension(path).Equals(".mid", StringComparison.OrdinalIgnoreCase))
+		if (Path.GetExtension(path).ToLowerInvariant() is ".mid" or ".midi")
 		{
 			Status = "Les fichiers MIDI vont sur une piste MIDI.";
 			return;

@@ -53,10 +53,11 @@ public sealed class OscTests : IDisposable
     }
 
     [Fact]
-    public void LearnedOscAddress_DrivesItsAction()
+    public async Task LearnedOscAddressFromThisComputer_DrivesItsActionAndIsKeptInProjectAndDefaults()
     {
         int port = FreePort();
-        using var session = Open(port, "127.0.0.1");
+        // The starting setup: this computer only, and no allowed list.
+        using var session = Open(port);
         LearnedAssociation? learned = null;
         session.AssociationLearned += a => learned = a;
         session.LearnMode = true;
@@ -65,15 +66,29 @@ public sealed class OscTests : IDisposable
         Send(port, Message("/1/push1", 1));
         Assert.True(SpinWait.SpinUntil(() => learned is not null, 3000));
         Assert.Equal(LiveSession.OscDeviceName, learned!.Controller);
-
         session.LearnMode = false;
+        var saved = Sources(session.Project);
+        Assert.Single(saved);
+
+        var path = Path.Combine(_dir, "projet.bes");
+        session.SaveProject(path);
+        session.SaveDefaultAssociations();
+        await session.OpenProjectAsync(path);
+        Assert.Equal(saved, Sources(session.Project));
+
         double before = session.Engine.Bpm;
         // The message arrives in a bundle, as TouchOSC and others send them.
         var message = Message("/1/push1", 1);
         Send(port, [.. Text("#bundle"), .. new byte[8], .. BigEndian(message.Length), .. message]);
         // The tempo change is queued for the engine, which applies it on its next block.
         Assert.True(SpinWait.SpinUntil(() => { session.Engine.Process(new float[512], 0); return session.Engine.Bpm == Math.Round(before) + 1; }, 3000));
+
+        session.NewProject();
+        Assert.Equal(saved, Sources(session.Project));
     }
+
+    private static List<(string?, string)> Sources(BoucleEnScene.Core.Model.Project project)
+        => project.Associations!.SelectMany(s => s.Items.Select(i => (s.Controller, AssociationFormat.Describe(i)))).ToList();
 
     [Fact]
     public void SenderOutsideTheAllowedList_IsReportedOnce()
@@ -85,14 +100,14 @@ public sealed class OscTests : IDisposable
         session.Message += m => { lock (messages) messages.Add(m); };
         session.OscSenderRefused += () => Interlocked.Increment(ref refused);
 
-        Send(port, Message("/1/fader1", 0.5f));
-        Send(port, Message("/1/fader1", 0.6f));
-        Assert.True(SpinWait.SpinUntil(() => refused > 0, 3000));
-        Thread.Sleep(300);
+        // Another device of the network, handed to the session as the listener does.
+        var sender = IPAddress.Parse("192.168.1.20");
+        session.HandleOsc(port, sender, "/1/fader1", 0.5);
+        session.HandleOsc(port, sender, "/1/fader1", 0.6);
 
         Assert.Equal(1, refused);
-        Assert.Single(messages, m => m.Contains("127.0.0.1"));
-        Assert.Equal(["127.0.0.1"], session.RefusedOscSenders);
+        Assert.Single(messages, m => m.Contains("192.168.1.20"));
+        Assert.Equal(["192.168.1.20"], session.RefusedOscSenders);
     }
 
     [Fact]

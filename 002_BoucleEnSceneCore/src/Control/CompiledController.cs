@@ -86,7 +86,7 @@ public sealed class CompiledController
 	public int OscPort { get; }
 	public IPAddress OscBind { get; } = IPAddress.Loopback;
 	public IPNetwork[] OscAllow { get; } = [];
-	// l'OSC des Préférences : une liste vide n'autorise personne
+	// l'OSC des Préférences : une liste vide n'autorise personne d'autre que cet ordinateur
 	public bool OscAllowsOnlyItsList { get; }
 
 	private CompiledController(ControllerDefinition definition, string? filePath, bool builtIn,
@@ -221,12 +221,13 @@ public sealed class CompiledController
 		return _palette[token];
 	}
 
-	// les appareils de la liste ; sans liste, tout le réseau, sauf pour l'OSC des
-	// Préférences qui n'accepte que sa liste
+	// cet ordinateur est toujours accepté ; sinon la liste, et sans liste tout le
+	// réseau, sauf pour l'OSC des Préférences
 	public bool AcceptsOscFrom(IPAddress sender)
 	{
 		if (sender.IsIPv4MappedToIPv6) sender = sender.MapToIPv4();
-		return OscAllow.Any(n => n.Contains(sender)) || (OscAllow.Length == 0 && !OscAllowsOnlyItsList);
+		return IPAddress.IsLoopback(sender) || OscAllow.Any(n => n.Contains(sender))
+			|| (OscAllow.Length == 0 && !OscAllowsOnlyItsList);
 	}
 
 	public override string ToString() => Name;

@@ -52,10 +52,11 @@ public static class ProjectValidator
             if (source is null)
                 continue;
             var items = (source.Items ?? []).ToList();
-            // An association is kept when it compiles on its own, with exactly one action.
+            // An association is kept when it compiles on its own, with exactly one action; an OSC
+            // one compiles against a default osc section, as it plays on the device that holds it.
             var kept = source.Controller is null && source.Port is null ? []
                 : items.Where(item => item?.Type is not null && AssociationFormat.ActionOf(item) is not null
-                                      && CompiledController.ForAssociations(new ControllerDefinition { Name = "", Associations = [item] }).IsValid)
+                                      && CompiledController.ForAssociations(new ControllerDefinition { Name = "", Osc = new(), Associations = [item] }).IsValid)
                        .ToList();
             removed += items.Count - kept.Count;
             if (kept.Count > 0)

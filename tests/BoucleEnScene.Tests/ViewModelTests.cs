@@ -81,15 +81,28 @@ public class ViewModelTests
     }
 
     [AvaloniaFact]
-    public void Transport_TypedTempoTakesACommaAndKeepsTheTempoOnBadText()
+    public async Task Transport_EnterInTheTempoBoxAppliesACommaAndBadTextReverts()
     {
-        var vm = NewViewModel();
-        vm.TempoText = "120,5";
+        var (vm, window) = OpenDemo();
+        var box = window.FindControl<TextBox>("TempoBox")!;
+        async Task Type(string text)
+        {
+            box.Focus();
+            box.SelectAll();
+            window.KeyTextInput(text);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            vm.Session.Engine.Process(new float[512], 0);   // the engine takes the tempo, as the audio callback does
+            await Task.Delay(150);                          // a few frames of the window's refresh
+        }
+        await Type("120,5");
         Assert.Equal(120.5, vm.Bpm);
-        vm.TempoText = "vite";
+        Assert.False(box.IsFocused);
+        await Type("vite");
         Assert.Equal(120.5, vm.Bpm);
+        Assert.Equal("120.50", box.Text);
         vm.TempoUpCommand.Execute(null);
         Assert.Equal(121, vm.Bpm);   // 120.5 rounds to even first
+        window.Close();
     }
 
     [AvaloniaFact]

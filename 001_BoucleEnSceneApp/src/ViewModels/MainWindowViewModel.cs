@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	/// <summary>The tempo as it is shown and typed.</summary>
 	public string TempoText
 	{
-		get => Bpm.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+		get => _handedText ?? Bpm.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 		set
 		{
 			// A comma is accepted as the decimal sign: "120,5" parses as 120.5. Bad or infinite
@@ -221,8 +221,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
 				System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var bpm)
 				&& double.IsFinite(bpm))
 				Bpm = bpm;
-			OnPropertyChanged(nameof(TempoText));
+			Reannounce(nameof(TempoText), value);
 		}
+	}
+
+	/// <summary>The text a box has just handed in, read back by one announcement only.</summary>
+	private string? _handedText;
+
+	/// <summary>
+	/// Re-announces a text box's property so the box shows the value again: a binding passes on
+	/// only a text that differs from the last one it saw, so the handed text is announced first.
+	/// </summary>
+	private void Reannounce(string property, string handed)
+	{
+		_handedText = handed;
+		OnPropertyChanged(property);
+		_handedText = null;
+		OnPropertyChanged(property);
 	}
 
 	// tempo modifying buttons
@@ -318,7 +333,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	/// <summary>The signature as it is shown and typed.</summary>
 	public string SignatureText
 	{
-		get => _signature.ToString();
+		get => _handedText ?? _signature.ToString();
 		set
 		{
 			if (BoucleEnScene.Core.Model.TimeSignature.TryParse(value, out var signature))
@@ -331,7 +346,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			{
 				Status = "Signature invalide : écrivez par exemple 7/8 (dénominateur 1, 2, 4, 8, 16 ou 32).";
 			}
-			OnPropertyChanged(nameof(SignatureText));
+			Reannounce(nameof(SignatureText), value);
 		}
 	}
 

@@ -30,6 +30,7 @@ public partial class MainWindow : Window, IUiServices
             MinWidth = 280,
             MinHeight = 200,
             Content = panel.Content,
+            Focusable = true,
         };
         var viewModel = panel == _editorPanel;
         if (viewModel)

@@ -92,7 +92,9 @@ public class ViewModelTests
             window.KeyTextInput(text);
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             vm.Session.Engine.Process(new float[512], 0);   // the engine takes the tempo, as the audio callback does
-            await Task.Delay(150);                          // a few frames of the window's refresh
+            // The window shows the engine's tempo on one of its next frames.
+            for (int i = 0; i < 100 && vm.Bpm != vm.Session.Engine.Bpm; i++)
+                await Task.Delay(30);
         }
         await Type("120,5");
         Assert.Equal(120.5, vm.Bpm);

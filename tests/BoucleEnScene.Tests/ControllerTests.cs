@@ -156,7 +156,7 @@ public sealed class ControllerTests : IDisposable
         Assert.Equal(saved, Sources(session.Project));
     }
 
-    private static List<(string?, string?, string)> Sources(Project project)
+    internal static List<(string?, string?, string)> Sources(Project project)
         => project.Associations!.SelectMany(s => s.Items.Select(i => (s.Controller, s.Port, AssociationFormat.Describe(i)))).ToList();
 }
 

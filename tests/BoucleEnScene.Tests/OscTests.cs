@@ -67,14 +67,14 @@ public sealed class OscTests : IDisposable
         Assert.True(SpinWait.SpinUntil(() => learned is not null, 3000));
         Assert.Equal(LiveSession.OscDeviceName, learned!.Controller);
         session.LearnMode = false;
-        var saved = Sources(session.Project);
+        var saved = ControllerTests.Sources(session.Project);
         Assert.Single(saved);
 
         var path = Path.Combine(_dir, "projet.bes");
         session.SaveProject(path);
         session.SaveDefaultAssociations();
         await session.OpenProjectAsync(path);
-        Assert.Equal(saved, Sources(session.Project));
+        Assert.Equal(saved, ControllerTests.Sources(session.Project));
 
         double before = session.Engine.Bpm;
         // The message arrives in a bundle, as TouchOSC and others send them.
@@ -84,11 +84,8 @@ public sealed class OscTests : IDisposable
         Assert.True(SpinWait.SpinUntil(() => { session.Engine.Process(new float[512], 0); return session.Engine.Bpm == Math.Round(before) + 1; }, 3000));
 
         session.NewProject();
-        Assert.Equal(saved, Sources(session.Project));
+        Assert.Equal(saved, ControllerTests.Sources(session.Project));
     }
-
-    private static List<(string?, string)> Sources(BoucleEnScene.Core.Model.Project project)
-        => project.Associations!.SelectMany(s => s.Items.Select(i => (s.Controller, AssociationFormat.Describe(i)))).ToList();
 
     [Fact]
     public void SenderOutsideTheAllowedList_IsReportedOnce()

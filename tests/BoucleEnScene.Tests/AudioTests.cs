@@ -135,6 +135,24 @@ public sealed class AudioTests : IDisposable
         Assert.Contains(buffer, sample => sample != 0);
     }
 
+    [Fact]
+    public void StopFadesTheAudioLoopOutAtOnceAndNotOnTheNextStart()
+    {
+        var data = new AudioLoopData([.. Enumerable.Repeat(0.5f, 96000 * 2)], 48000);
+        var track = new Track { Kind = TrackKind.Audio, Slots = [new AudioLoop { LengthTicks = 384, OriginalBpm = 120, Warp = WarpMode.Repitch, Gain = 1, Data = data }] };
+        var engine = new LiveEngine(new Project { Tracks = [track], Scenes = [new Scene()] }, Rate);
+        engine.Play();
+        RunTo(engine, 100);
+        engine.LaunchLoop(track, 0);   // starts on the bar, tick 384
+        RunTo(engine, 500);
+        engine.Stop();
+        var buffer = new float[1024];   // 512 frames, as long as two fades
+        engine.Process(buffer, 0);
+        Assert.Contains(buffer, sample => sample != 0);
+        engine.Play();
+        Assert.Equal(0, RunTo(engine, 800));
+    }
+
     [Theory]
     [InlineData(WarpMode.Warp, true)]
     [InlineData(WarpMode.Repitch, false)]

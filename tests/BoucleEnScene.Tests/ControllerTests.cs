@@ -94,6 +94,65 @@ public sealed class ControllerTests : IDisposable
     }
 
     [Fact]
+    public void GridPadOnChannelTwo_LightsAgainAfterGoingDark()
+    {
+        // No "empty" light: an empty slot turns its pad off on the grid's channel.
+        File.WriteAllText(Path.Combine(User, "pads.json"), """
+            { "name": "Pads", "match": { "input": "^Pads$" },
+              "grid": { "rows": 2, "columns": 2, "firstNote": 36, "channel": 2, "leds": { "stopped": { "value": 5 } } } }
+            """);
+        var backend = new FakeMidiBackend("Pads");
+        using var session = Open(backend);
+        var (lit, dark) = (MidiMessage.NoteOn(0, 38, 5), MidiMessage.NoteOn(1, 38, 0));
+        session.CreateMidiLoop(0, 0, 1);
+        Assert.True(SpinWait.SpinUntil(() => backend.Output.Times(lit) == 1, 3000));
+        int darkBefore = backend.Output.Times(dark);
+        session.DeleteLoop(0, 0);
+        Assert.True(SpinWait.SpinUntil(() => backend.Output.Times(dark) > darkBefore, 3000));
+        session.CreateMidiLoop(0, 0, 1);
+        Assert.True(SpinWait.SpinUntil(() => backend.Output.Times(lit) == 2, 3000));
+    }
+
+    [Fact]
+    public void TrackMode_FallsBackToTheFirstWhenTheMapLosesIt()
+    {
+        const string modes = """
+            { "name": "Modes", "match": { "input": "^Pads$" }, "trackModes": [MODES],
+              "controls": [ { "type": "note", "number": 50, "action": "trackMode:mute" } ] }
+            """;
+        File.WriteAllText(Path.Combine(User, "modes.json"), modes.Replace("MODES", "\"loopStop\", \"solo\", \"mute\""));
+        var backend = new FakeMidiBackend("Pads");
+        using var session = Open(backend);
+        var surface = session.Surfaces.OfType<MappedSurface>().Single();
+        backend.Input.Play(MidiMessage.NoteOn(0, 50, 127));
+        Assert.Equal("mute", surface.TrackMode);
+
+        File.WriteAllText(Path.Combine(User, "modes.json"), modes.Replace("MODES", "\"loopStop\""));
+        surface.Replace(CompiledController.Load(Path.Combine(User, "modes.json"), false));
+        Assert.Equal("loopStop", surface.TrackMode);
+    }
+
+    [Fact]
+    public void WrittenAssociations_KeepNumberListsAndRanges()
+    {
+        var path = Path.Combine(User, "liste.json");
+        File.WriteAllText(path, """{ "name": "Liste", "match": { "input": "^Pads$" } }""");
+        ControllerFileWriter.WriteAssociations(path,
+        [
+            new ControlDefinition { Type = "cc", Numbers = [20, 21], Action = new StringList(["trackVolume:1", "trackVolume:2"]), Min = 0.2, Max = 0.8, Step = 0.1 },
+            new ControlDefinition { Type = "note", Number = 36, Count = 4, Action = new StringList(["trackStop:1", "trackStop:2", "trackStop:3", "trackStop:4"]) },
+        ]);
+
+        var written = CompiledController.Load(path, false);
+        Assert.True(written.IsValid, string.Join(" · ", written.Errors));
+        var (list, counted) = (written.Definition.Associations[0], written.Definition.Associations[1]);
+        Assert.Equal([20, 21], list.Numbers);
+        Assert.Equal((0.2, 0.8, 0.1), (list.Min, list.Max, list.Step));
+        Assert.Equal(4, counted.Count);
+        Assert.Equal(6, written.AssociatedMidi.Count);
+    }
+
+    [Fact]
     public void LearnedNoteCcAndKey_TriggerTheirActions()
     {
         File.WriteAllText(Path.Combine(User, "pads.json"), Pads);
@@ -188,6 +247,7 @@ internal sealed class FakeMidiOutput(MidiPortInfo port) : IMidiOutput
     public MidiPortInfo Port => port;
     public void Send(MidiMessage message) { lock (_sent) _sent.Add(message); }
     public void SendRaw(ReadOnlySpan<byte> bytes) { }
-    public bool Sent(MidiMessage message) { lock (_sent) return _sent.Contains(message); }
+    public bool Sent(MidiMessage message) => Times(message) > 0;
+    public int Times(MidiMessage message) { lock (_sent) return _sent.Count(message.Equals); }
     public void Dispose() { }
 }

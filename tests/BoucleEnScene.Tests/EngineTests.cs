@@ -222,6 +222,10 @@ public class EngineTests
         using var session = new LiveSession(new AppSettings(), new NullMidiBackend(), Rate, TimeSpan.Zero);
         session.NewProject(DemoStyle.PopRock);
         await session.LoadSoundFontAsync(SoundFontBank.FindDefault()!);
+        var before = session.Project.Tracks[0].Runtime.Instrument;
+        // A bank loaded again reaches the tracks that already have an instrument.
+        await session.LoadSoundFontAsync(SoundFontBank.FindDefault()!);
+        Assert.NotSame(before, session.Project.Tracks[0].Runtime.Instrument);
         session.LaunchScene(0);
         Assert.True(RunTo(session.Engine, 384) > 0.01f);
     }

@@ -65,6 +65,18 @@ public class ModelTests
     }
 
     [Fact]
+    public void MoveScene_TakesAlongTheSlotsOfATrackShortOfRows()
+    {
+        var project = new Project { Scenes = [new Scene(), new Scene(), new Scene()] };
+        var loop = new MidiLoop();
+        var track = new Track { Slots = [loop] };
+        project.AddTrack(track);
+
+        project.MoveScene(0, 2);
+        Assert.Same(loop, track.GetLoop(2));
+    }
+
+    [Fact]
     public void Clone_SharesNotesButNotPassesOrTransposition_UntilDetached()
     {
         var source = new MidiLoop { Passes = 2, Notes = [MidiNote.Create(0, 96, 60, 100)] };

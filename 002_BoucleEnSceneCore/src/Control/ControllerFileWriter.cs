@@ -73,16 +73,29 @@ public static class ControllerFileWriter
 		var lines = associations.Select(a =>
 		{
 			var fields = new List<string> { "\"type\": " + Value(a.Type) };
-			if (a.Type.Equals("key", StringComparison.OrdinalIgnoreCase)) fields.Add("\"key\": " + Value(a.Key));
-			else if (a.Type.Equals("osc", StringComparison.OrdinalIgnoreCase)) fields.Add("\"address\": " + Value(a.Address));
+			if (a.Type.Equals("key", StringComparison.OrdinalIgnoreCase))
+			{
+				fields.Add("\"key\": " + Value(a.Key));
+				if (a.Keys is not null) fields.Add("\"keys\": " + Value(a.Keys));
+			}
+			else if (a.Type.Equals("osc", StringComparison.OrdinalIgnoreCase))
+			{
+				fields.Add("\"address\": " + Value(a.Address));
+				if (a.Addresses is not null) fields.Add("\"addresses\": " + Value(a.Addresses));
+			}
 			else
 			{
-				// canal physique : l'ordre canal ⇒ numéro
+				// canal physique : l'ordre canal ⇒ numéro ; une liste de numéros peut tenir lieu de numéro
 				fields.Add($"\"channel\": {a.Channel}");
-				fields.Add($"\"number\": {a.Number}");
+				if (a.Number is not null) fields.Add($"\"number\": {a.Number}");
+				if (a.Numbers is not null) fields.Add("\"numbers\": " + Value(a.Numbers));
+				if (a.Count != 0) fields.Add($"\"count\": {a.Count}");
 			}
 			fields.Add("\"action\": " + Value(a.Action));
 			if (!a.Encoding.Equals("absolute", StringComparison.OrdinalIgnoreCase)) fields.Add("\"encoding\": " + Value(a.Encoding));
+			if (a.Min is not null) fields.Add("\"min\": " + Value(a.Min));
+			if (a.Max is not null) fields.Add("\"max\": " + Value(a.Max));
+			if (a.Step is not null) fields.Add("\"step\": " + Value(a.Step));
 			if (a.Shift is not null) fields.Add("\"shift\": " + Value(a.Shift));
 			if (a.Led is not null) fields.Add("\"led\": " + Value(a.Led));
 			// The name is put in first place after the other fields are built, so it always leads

@@ -98,6 +98,8 @@ public sealed class MappedSurface : IControlSurface, IDisposable
             }
 
             _controller = controller;
+            // A map with fewer track modes than the selected one starts again from its first mode.
+            if (_trackMode >= controller.TrackModes.Length) _trackMode = 0;
             // Emptying the cache makes the next Update resend every light under the new map.
             _leds.Clear();
         }
@@ -781,7 +783,8 @@ public sealed class MappedSurface : IControlSurface, IDisposable
                 switch (state)
                 {
                     case null:
-                        Set(new MidiKey(_controller.GridIsControlChange, _controller.GridChannel, number), 0);
+                        Set(new MidiKey(_controller.GridIsControlChange, _controller.GridChannel, number), 0,
+                            padKey: new MidiKey(_controller.GridIsControlChange, 0, number));
                         break;
                     case Led led:
                         {

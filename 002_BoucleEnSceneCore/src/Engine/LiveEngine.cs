@@ -323,7 +323,7 @@ public sealed class LiveEngine
             if (track.Instrument == InstrumentKind.External)
             {
                 _output.SendMidi(track, MidiMessage.ControlChange(track.Channel, 123, 0), TimestampAt(0));
-                _output.SendMidi(track, MidiMessage.ControlChange(track.Channel, 120, 0), TimestampAt(0));
+                _output.SendMidi(track, MidiMessage.ControlChange(track.Channel, 121, 0), TimestampAt(0));
             }
         }
     });
@@ -533,13 +533,15 @@ public sealed class LiveEngine
         if (rt.FadeOutRemaining > 0 && rt.FadingLoop is AudioLoop outgoing)
         {
             RenderAudioLoop(outgoing, rt.FadingLoopStart, left, right, samplesPerTick, ref rt.FadeOutRemaining, false);
+            // With the transport stopped the position stands still, so the fade moves on by itself.
+            if (!_playing) rt.FadingLoopStart -= left.Length / samplesPerTick;
             if (rt.FadeOutRemaining == 0) rt.FadingLoop = null;
         }
     }
 
     // Reads the pre-stretched buffer in the stretching warp mode, falling back to the
     // recorded one until it arrives.
-    private void RenderAudioLoop(AudioLoop loop, long loopStart, Span<float> left, Span<float> right,
+    private void RenderAudioLoop(AudioLoop loop, double loopStart, Span<float> left, Span<float> right,
         double samplesPerTick, ref int fade, bool fadeIn)
     {
         AudioLoopData? data = loop.Data;
@@ -819,6 +821,8 @@ public sealed class LiveEngine
         {
             TrackRuntime rt = track.Runtime;
             StopLoopNow(track, 0);
+            // The position goes back to 0 below: a fading loop goes on from where the stop found it.
+            rt.FadingLoopStart -= _position;
             rt.PendingSlot = -1;
             rt.PendingStop = false;
             rt.PendingRecord = false;

@@ -88,7 +88,7 @@ public sealed class TrackRuntime
     internal readonly Skip[] Skips = new Skip[64];
     internal int SkipCount;
     internal Loop? FadingLoop;
-    internal long FadingLoopStart;
+    internal double FadingLoopStart;
     internal int FadeOutRemaining;
     internal int FadeInRemaining;
 

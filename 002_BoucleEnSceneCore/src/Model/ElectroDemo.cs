@@ -235,7 +235,7 @@ internal static class ElectroDemo
                 yield return note;
         foreach (var note in DemoKit.Chord(1152, 288, G.Triad, 62))
             yield return note;
-        yield return DemoKit.N(1344, 288, 64, 66);
+        yield return DemoKit.N(1344, 192, 64, 66);
     }
 
     // Nappe tenue : un accord par mesure.

@@ -449,7 +449,7 @@ internal static class FunkDemo
             [
                 ..DemoKit.Chord(0, 24, voicing, 118),
                 ..DemoKit.Chord(168, 24, voicing, 112),
-                ..DemoKit.Chord(288, 384, voicing, 122)
+                ..DemoKit.Chord(288, 432, voicing, 122)
             ],
             Controls = [.. Fall(576, 720)]
         };

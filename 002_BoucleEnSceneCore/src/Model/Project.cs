@@ -136,8 +136,12 @@ public sealed class Project
         // Scenes and slots are published separately, so a reader between the two can see the new
         // scene order with the old slots.
         Replace(ref _scenes, scenes => Moved(scenes, from, to));
+        // A track added before Normalize may be short of rows: it takes one slot per scene first.
         foreach (var track in Tracks)
+        {
+            track.EnsureSlots(Scenes.Count);
             track.Slots = Moved(track.Slots, from, to);
+        }
     }
 
     private static T[] Moved<T>(T[] items, int from, int to)

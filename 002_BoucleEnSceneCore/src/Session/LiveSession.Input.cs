@@ -90,10 +90,12 @@ public sealed partial class LiveSession
         Settings.SoundFontPath = path;
         // The preview instrument is dropped, so the next preview builds one from the new bank.
         _previewInstrument = null;
-        // Existing instances keep the old bank; only tracks without an instrument get one from the
-        // new bank.
+        // Existing instances hold the old bank, so every track gets a new one from the new bank.
         foreach (var track in Project.Tracks)
+        {
+            track.Runtime.Instrument = null;
             AssignInstrument(track);
+        }
     }
 
     /// <summary>

@@ -66,7 +66,12 @@ public sealed class Sdl3AudioOutput : IAudioOutput
         };
         _stream = SDL.SDL3.SDL_OpenAudioDeviceStream(unchecked((SDL.SDL_AudioDeviceID)(-1)), &spec, null, IntPtr.Zero);
         if (_stream == null)
-            throw new InvalidOperationException(SDL.SDL3.SDL_GetError());
+        {
+            // No Dispose follows a failed constructor, so the audio subsystem is released here.
+            var error = SDL.SDL3.SDL_GetError();
+            SDL.SDL3.SDL_QuitSubSystem(SDL.SDL_InitFlags.SDL_INIT_AUDIO);
+            throw new InvalidOperationException(error);
+        }
         // Under pulseaudio the reported device frames are raised to at least the hinted period, so
         // Latency never counts less.
         if (SDL.SDL3.SDL_GetAudioDeviceFormat(SDL.SDL3.SDL_GetAudioStreamDevice(_stream), &actual, &actualFrames)

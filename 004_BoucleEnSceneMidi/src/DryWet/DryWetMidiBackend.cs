@@ -37,6 +37,7 @@ public sealed class DryWetMidiBackend : IMidiBackend
 sealed class DryWetMidiInput : IMidiInput
 {
     readonly InputDevice _device;
+    bool _disposed;
 
     /// <summary>
     /// Device format gives raw wire bytes that TryParse can read.
@@ -63,9 +64,13 @@ sealed class DryWetMidiInput : IMidiInput
         long timestamp = Stopwatch.GetTimestamp();
 
         byte[] bytes;
-        // One converter is shared by device callbacks, so conversion is serialised.
+        // One converter is shared by device callbacks, so conversion is serialised; a callback
+        // still running when Dispose comes converts nothing.
         lock (_converter)
+        {
+            if (_disposed) return;
             bytes = _converter.Convert(e.Event);
+        }
 
         // Messages TryParse rejects, such as SysEx, are dropped silently.
         if (MidiMessage.TryParse(bytes, out var message))
@@ -74,11 +79,16 @@ sealed class DryWetMidiInput : IMidiInput
 
     public void Dispose()
     {
-        // Unsubscribes before stopping, so no handler runs against a disposed converter.
+        // Unsubscribes before stopping; a handler already under way sees _disposed, set under the
+        // converter's lock, and never reaches a disposed converter.
         _device.EventReceived -= OnEventReceived;
         _device.StopEventsListening();
         _device.Dispose();
-        _converter.Dispose();
+        lock (_converter)
+        {
+            _disposed = true;
+            _converter.Dispose();
+        }
     }
 }
 

@@ -11,6 +11,7 @@ using BoucleEnScene.App.ViewModels;
 using BoucleEnScene.App.Views;
 using BoucleEnScene.Audio;
 using BoucleEnScene.Core.IO;
+using BoucleEnScene.Core.Mapping;
 using BoucleEnScene.Core.Model;
 using BoucleEnScene.Core.Session;
 using BoucleEnScene.Midi;
@@ -171,6 +172,42 @@ public class ViewModelTests
         Assert.Equal(vm.Scenes.Count, window.FindControl<ItemsControl>("SceneList")!.ItemCount);
         var name = vm.Tracks.SelectMany(t => t.Slots).First(s => s.HasLoop).Name;
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_AShortcutHeldWhenTheWindowLosesTheKeyboardActsOnTheNextPress()
+    {
+        var (vm, window) = OpenDemo();
+        vm.Session.LearnMode = true;
+        vm.Session.LearnTarget = new LearnTarget(BindingAction.Metronome);
+        Assert.True(vm.Session.LearnKey("M"));
+        vm.Session.LearnMode = false;
+        bool metronome = vm.Session.Project.Metronome;
+        void Press()
+        {
+            window.KeyPress(Key.M, RawInputModifiers.None, PhysicalKey.M, "m");
+            vm.Session.Engine.Process(new float[512], 0);
+        }
+
+        Press();
+        Assert.NotEqual(metronome, vm.Session.Project.Metronome);
+        // The platform tells the window it lost the keyboard; no key-up follows.
+        var impl = window.PlatformImpl!;
+        ((Action)impl.GetType().GetProperty("Deactivated")!.GetValue(impl)!)();
+        Press();
+        Assert.Equal(metronome, vm.Session.Project.Metronome);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FormDialog_MadeOnlyOfChoicesOpensAndCancels()
+    {
+        var (_, window) = OpenDemo();
+        var shown = FormDialog.Show(window, "Couleur", [new FormField("Couleur", "Rouge", Choices: [new FormChoice("Rouge", null)])]);
+        Settle();
+        window.OwnedWindows.Single().Close();
+        Assert.Null(await shown);
         window.Close();
     }
 

@@ -244,7 +244,7 @@ public sealed class PianoRoll : Control
     {
         AffectsRender<PianoRoll>(RowHeightProperty, KeyWidthProperty, DrumKeysProperty, SignatureProperty, MidiLoopProperty,
             PlayheadProperty, VersionProperty, ZoomProperty, SnapProperty, SelectionProperty, LiveKeysProperty);
-        AffectsMeasure<PianoRoll>(RowHeightProperty, KeyWidthProperty, MidiLoopProperty, VersionProperty, ZoomProperty);
+        AffectsMeasure<PianoRoll>(RowHeightProperty, KeyWidthProperty, SignatureProperty, MidiLoopProperty, VersionProperty, ZoomProperty);
 
         DrumKeysProperty.Changed.AddClassHandler<PianoRoll>((roll, _) =>
         {

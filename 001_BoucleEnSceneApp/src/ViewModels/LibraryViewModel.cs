@@ -96,10 +96,11 @@ public sealed partial class LibraryViewModel : ObservableObject
             return;
         }
         // Finds the root that holds the selection, either the root itself or anything beneath it.
-        // The separator stops "/a/b" from matching a selection under "/a/bc".
+        // The separator stops "/a/b" from matching a selection under "/a/bc"; a root such as "/"
+        // already ends with one.
         LibraryNode? root = Roots.FirstOrDefault(
             r => Selected.Path == r.Path
-                 || Selected.Path.StartsWith(r.Path + Path.DirectorySeparatorChar));
+                 || Selected.Path.StartsWith(Path.TrimEndingDirectorySeparator(r.Path) + Path.DirectorySeparatorChar));
         if (root is null)
         {
             return;

@@ -111,9 +111,8 @@ public static class FormDialog
                 },
             },
         };
-        // Focuses the first text box; a form made only of choice lists has no text box, and
-        // boxes[0] then throws on opening.
-        dialog.Opened += (_, _) => { boxes[0].Focus(); boxes[0].SelectAll(); };
+        // Focuses the first text box; a form made only of choice lists has none to focus.
+        dialog.Opened += (_, _) => { if (boxes.FirstOrDefault() is { } first) { first.Focus(); first.SelectAll(); } };
 
         await dialog.ShowDialog(owner);
         return result;

@@ -149,14 +149,16 @@ public partial class MainWindow : Window, IUiServices
     /// The window's place and size go back into its panel, in the workspace being edited.
     void KeepPlace(Detachable panel, Window window)
     {
-        // A hidden window, one not shown as this panel's, or a fullscreen one keeps nothing, so
-        // the saved place stays the last normal or maximized one and fullscreen is never stored.
-        if (panel.Window != window || !window.IsVisible || window.WindowState == WindowState.FullScreen)
+        // A hidden window, one not shown as this panel's, or a fullscreen or minimized one keeps
+        // nothing, so the saved place stays the last normal or maximized one and neither state is
+        // ever stored.
+        if (panel.Window != window || !window.IsVisible
+            || window.WindowState is WindowState.FullScreen or WindowState.Minimized)
             return;
         var place = (panel.PlaceIn(_workspace).Window ??= new WindowPlace());
         place.Maximized = window.WindowState == WindowState.Maximized;
-        // When maximized or minimized, position and size are the maximized ones; only the flag is
-        // kept so that restoring finds the last normal rectangle.
+        // When maximized, position and size are the maximized ones; only the flag is kept so that
+        // restoring finds the last normal rectangle.
         if (window.WindowState != WindowState.Normal) return;  // the place a maximize hides
         place.X = window.Position.X;
         place.Y = window.Position.Y;

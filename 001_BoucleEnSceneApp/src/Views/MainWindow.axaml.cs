@@ -325,15 +325,18 @@ public partial class MainWindow : Window, IUiServices
         e.Handled = true;
     }
 
-    /// <summary>Releases MIDI notes held from the computer and clears the key guards — every path where the
-    /// window loses the keyboard: deactivation, and a shortcut dialog stealing it mid-hold (the dialog takes
-    /// focus and no key-up reaches this window).</summary>
+    /// <summary>Releases MIDI notes and shortcuts held from the computer and clears the key guards — every
+    /// path where the window loses the keyboard: deactivation, and a shortcut dialog stealing it mid-hold (the
+    /// dialog takes focus and no key-up reaches this window).</summary>
     private void ReleaseHeldNotes()
     {
         foreach (int note in _heldNotes.Values)
             ViewModel?.PlayComputerNote(note, false);
+        foreach (var key in _heldShortcuts)
+            ViewModel?.HandleKey(key.ToString(), false);
         _heldNotes.Clear();
         _heldKeys.Clear();
+        _heldShortcuts.Clear();
     }
 
     /// <summary>Wheel steps the BPM by 1, or by 0.1 with Shift.</summary>

@@ -100,7 +100,7 @@ public sealed partial class LibraryViewModel : ObservableObject
         // already ends with one.
         LibraryNode? root = Roots.FirstOrDefault(
             r => Selected.Path == r.Path
-                 || Selected.Path.StartsWith(Path.TrimEndingDirectorySeparator(r.Path) + Path.DirectorySeparatorChar));
+                 || Selected.Path.StartsWith(r.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
         if (root is null)
         {
             return;

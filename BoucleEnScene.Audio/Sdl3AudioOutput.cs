@@ -47,7 +47,7 @@ public sealed class Sdl3AudioOutput : IAudioOutput
         // frames.
         int deviceFrames = _driver == "pulseaudio" ? _reserveFrames : Math.Min(bufferFrames, 256);
         fixed (byte* name = "SDL_AUDIO_DEVICE_SAMPLE_FRAMES"u8)
-        fixed (byte* value = Encoding(deviceFrames))
+        fixed (byte* value = NulTerminatedAscii(deviceFrames))
             SDL.SDL3.SDL_SetHint(name, value);
         SDL.SDL_AudioSpec actual;
         int actualFrames;
@@ -84,7 +84,7 @@ public sealed class Sdl3AudioOutput : IAudioOutput
     /// <summary>
     /// The hint API takes a NUL-terminated ASCII string, hence the trailing zero.
     /// </summary>
-    private static byte[] Encoding(int value) => System.Text.Encoding.ASCII.GetBytes(value + "\0");
+    private static byte[] NulTerminatedAscii(int value) => Encoding.ASCII.GetBytes(value + "\0");
 
     public unsafe void Start(AudioRenderCallback render)
     {
@@ -117,7 +117,7 @@ public sealed class Sdl3AudioOutput : IAudioOutput
 
             // An empty queue after priming is a dropout; it counts only if sound was heard within
             // the last two reserves, so running dry during silence doesn't grow the buffer.
-            if (framesQueued == 0 & primed)
+            if (framesQueued == 0 && primed)
             {
                 if (_framesSinceSound < 2L * _reserveFrames)
                 {

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace BoucleEnScene.Midi;
 
 public interface IMidiBackend : System.IDisposable

@@ -17,11 +17,11 @@ public readonly record struct MidiMessage(byte Status, byte Data1 = 0, byte Data
     /// <summary>
     /// Note-on with velocity 0 counts as note-off, so IsNoteOn and IsNoteOff never both hold.
     /// </summary>
-    public bool IsNoteOn => (Status & 0xF0) == 0x90 && Data2 > 0;
-    public bool IsNoteOff => (Status & 0xF0) == 0x80 || ((Status & 0xF0) == 0x90 && Data2 == 0);
+    public bool IsNoteOn => (Status & 0xF0) == NoteOnCmd && Data2 > 0;
+    public bool IsNoteOff => (Status & 0xF0) == NoteOffCmd || ((Status & 0xF0) == NoteOnCmd && Data2 == 0);
     public bool IsNote => IsNoteOn || IsNoteOff;
-    public bool IsControlChange => (Status & 0xF0) == 0xB0;
-    public bool IsPitchBend => (Status & 0xF0) == 0xE0;
+    public bool IsControlChange => (Status & 0xF0) == ControlChangeCmd;
+    public bool IsPitchBend => (Status & 0xF0) == PitchBendCmd;
 
     /// <summary>14 bits, 0-16383; 8192 is centre.</summary>
     public int PitchBendValue => Data1 | (Data2 << 7);
@@ -33,32 +33,32 @@ public readonly record struct MidiMessage(byte Status, byte Data1 = 0, byte Data
     public int Length => Command switch
     {
         0xF1 or 0xF3 => 2,        // time code quarter frame, song select
-        0xF2 => 3,                // song position
+        SongPosition => 3,
         < 0xF0 => Status is >= 0xC0 and < 0xE0 ? 2 : 3,
         _ => 1,
     };
 
     public static MidiMessage NoteOn(int channel, int note, int velocity)
-        => new((byte)(0x90 | (channel & 0x0F)), (byte)(note & 0x7F), (byte)(velocity & 0x7F));
+        => new((byte)(NoteOnCmd | (channel & 0x0F)), (byte)(note & 0x7F), (byte)(velocity & 0x7F));
 
     public static MidiMessage NoteOff(int channel, int note, int velocity = 0)
-        => new((byte)(0x80 | (channel & 0x0F)), (byte)(note & 0x7F), (byte)(velocity & 0x7F));
+        => new((byte)(NoteOffCmd | (channel & 0x0F)), (byte)(note & 0x7F), (byte)(velocity & 0x7F));
 
     public static MidiMessage ControlChange(int channel, int controller, int value)
-        => new((byte)(0xB0 | (channel & 0x0F)), (byte)(controller & 0x7F), (byte)(value & 0x7F));
+        => new((byte)(ControlChangeCmd | (channel & 0x0F)), (byte)(controller & 0x7F), (byte)(value & 0x7F));
 
     /// <summary>
     /// Splits a 14-bit value into low and high 7 bits: 8192 gives Data1 0, Data2 64.
     /// </summary>
     public static MidiMessage PitchBend(int channel, int value)
-        => new((byte)(0xE0 | (channel & 0x0F)), (byte)(value & 0x7F), (byte)((value >> 7) & 0x7F));
+        => new((byte)(PitchBendCmd | (channel & 0x0F)), (byte)(value & 0x7F), (byte)((value >> 7) & 0x7F));
 
     public static MidiMessage ProgramChange(int channel, int program)
-        => new((byte)(0xC0 | (channel & 0x0F)), (byte)(program & 0x7F));
+        => new((byte)(ProgramChangeCmd | (channel & 0x0F)), (byte)(program & 0x7F));
 
     /// <summary>System common "song position pointer" - relocates the song in 16th notes.</summary>
     public static MidiMessage SongPositionPointer(int sixteenths)
-        => new(0xF2, (byte)(sixteenths & 0x7F), (byte)((sixteenths >> 7) & 0x7F));
+        => new(SongPosition, (byte)(sixteenths & 0x7F), (byte)((sixteenths >> 7) & 0x7F));
 
     /// <summary>
     /// System messages have no channel and come back unchanged.
@@ -97,18 +97,18 @@ public readonly record struct MidiMessage(byte Status, byte Data1 = 0, byte Data
 
     public override string ToString() => Command switch
     {
-        0x90 when Data2 > 0 => $"Note On  ch{Channel + 1} {NoteName(Data1)} ({Data1}) vel {Data2}",
-        0x80 or 0x90 => $"Note Off ch{Channel + 1} {NoteName(Data1)} ({Data1})",
-        0xA0 => $"Aftertouch ch{Channel + 1} {Data1} = {Data2}",
-        0xB0 => $"CC ch{Channel + 1} #{Data1} = {Data2}",
-        0xC0 => $"Program ch{Channel + 1} {Data1}",
-        0xD0 => $"Pressure ch{Channel + 1} {Data1}",
-        0xE0 => $"Pitch bend ch{Channel + 1} {PitchBendValue - 8192}",
-        0xF8 => "Clock",
-        0xFA => "Start",
-        0xFB => "Continue",
-        0xFC => "Stop",
-        0xF2 => $"Song position {Data1 | (Data2 << 7)}",
+        NoteOnCmd when Data2 > 0 => $"Note On  ch{Channel + 1} {NoteName(Data1)} ({Data1}) vel {Data2}",
+        NoteOffCmd or NoteOnCmd => $"Note Off ch{Channel + 1} {NoteName(Data1)} ({Data1})",
+        PolyPressureCmd => $"Aftertouch ch{Channel + 1} {Data1} = {Data2}",
+        ControlChangeCmd => $"CC ch{Channel + 1} #{Data1} = {Data2}",
+        ProgramChangeCmd => $"Program ch{Channel + 1} {Data1}",
+        ChannelPressureCmd => $"Pressure ch{Channel + 1} {Data1}",
+        PitchBendCmd => $"Pitch bend ch{Channel + 1} {PitchBendValue - 8192}",
+        Clock => "Clock",
+        Start => "Start",
+        Continue => "Continue",
+        Stop => "Stop",
+        SongPosition => $"Song position {Data1 | (Data2 << 7)}",
         _ => $"0x{Status:X2} {Data1} {Data2}",
     };
 
@@ -120,7 +120,7 @@ public readonly record struct MidiMessage(byte Status, byte Data1 = 0, byte Data
     /// <summary>MIDI note number to scientific pitch name; 60 is C4.</summary>
     public static string NoteName(int note) => $"{Names[note % 12]}{(note / 12) - 1}";
 
-    // Constants kept next to the type rather than in a separate Status class.
+    // Status bytes of the channel commands and system messages.
     public const byte NoteOffCmd = 0x80;
     public const byte NoteOnCmd = 0x90;
     public const byte PolyPressureCmd = 0xA0;

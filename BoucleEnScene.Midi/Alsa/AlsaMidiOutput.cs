@@ -1,4 +1,3 @@
-using BoucleEnScene.Midi.Alsa;
 using static BoucleEnScene.Midi.Alsa.AlsaNative;
 
 namespace BoucleEnScene.Midi.Alsa;

@@ -125,8 +125,7 @@ sealed class DryWetMidiOutput : IMidiOutput
         {
             if (_disposed) return;
             message.CopyTo(_buffer);
-            var e = _converter.Convert(_buffer, 0, message.Length);
-            _device.SendEvent(e);
+            _device.SendEvent(_converter.Convert(_buffer, 0, message.Length));
         }
     }
 

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using BoucleEnScene.Core.Mapping;
 using BoucleEnScene.Midi;
 
@@ -54,7 +52,7 @@ public static class AssociationFormat
     };
 
     /// <summary>Élément d'entrée d'une définition (type évalué sans casse, canal n'existant que pour la MIDI).</summary>
-    public static (string Type, int Channel, int Number, string? Texture)? Element(ControlDefinition value)
+    public static (string Type, int Channel, int Number, string? Text)? Element(ControlDefinition value)
     {
         switch (value.Type.ToLowerInvariant())
         {
@@ -76,7 +74,7 @@ public static class AssociationFormat
     public static bool SameElement(ControlDefinition a, ControlDefinition b)
     {
         if (Element(a) is { } left && Element(b) is { } right)
-            return left.Type == right.Type && left.Channel == right.Channel && left.Number == right.Number && left.Texture == right.Texture;
+            return left.Type == right.Type && left.Channel == right.Channel && left.Number == right.Number && left.Text == right.Text;
         return false;
     }
 

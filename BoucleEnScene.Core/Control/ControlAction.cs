@@ -42,7 +42,7 @@ public readonly record struct ControlAction(
 		or ControlActionKind.QuantizeStrength or ControlActionKind.Swing
 		or ControlActionKind.Knob or ControlActionKind.ControlChange;
 
-	public bool IsEditor => (int)Kind is >= 46 and <= 51;
+	public bool IsEditor => Kind is >= ControlActionKind.EditorQuantize and <= ControlActionKind.EditorRedo;
 
 	// une action tenue tant que le bouton reste enfoncé
 	public bool IsMomentary => Kind == ControlActionKind.Shift;

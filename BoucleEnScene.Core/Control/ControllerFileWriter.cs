@@ -26,18 +26,18 @@ public static class ControllerFileWriter
 		var span = raw.AsSpan(hasBom ? Utf8Bom.Length : 0);
 
 		// le texte tel que tapé, puis le tableau nouveau — tout le reste sans toucher
-		var (startIndex, endIndex, end, noProperty) = Locate(span);
+		var (valueStart, valueEnd, objectEnd, noProperty) = Locate(span);
 		var formatted = Format(associations);
-		var text = startIndex < 0
+		var text = valueStart < 0
 			// la première association du fichier : la propriété se crée après la dernière valeur
-			? Concat(span[..end], (noProperty ? "" : ",") + "\n  \"associations\": " + formatted, span[end..])
-			: Concat(span[..startIndex], formatted, span[endIndex..]);
+			? Concat(span[..objectEnd], (noProperty ? "" : ",") + "\n  \"associations\": " + formatted, span[objectEnd..])
+			: Concat(span[..valueStart], formatted, span[valueEnd..]);
 
 		Write(path, (hasBom ? "\uFEFF" : "") + text);
 	}
 
 	// la valeur de la propriété « associations » de l'objet racine, ses octets
-	private static (int PropertyStart, int ValueEnd, int ObjectEnd, bool NoProperty) Locate(ReadOnlySpan<byte> json)
+	private static (int ValueStart, int ValueEnd, int ObjectEnd, bool NoProperty) Locate(ReadOnlySpan<byte> json)
 	{
 		// Comments and trailing commas are accepted here so that hand-edited files can be read.
 		// The skipped comments are still kept in the output, because the splice works on raw
@@ -55,11 +55,11 @@ public static class ControllerFileWriter
 			// last occurrence wins.
 			var found = string.Equals(reader.GetString(), "associations", StringComparison.OrdinalIgnoreCase);
 			reader.Read();
-			var propertyStart = (int)reader.TokenStartIndex;
+			var valueStart = (int)reader.TokenStartIndex;
 			reader.Skip();
 			objectEnd = (int)reader.BytesConsumed;
 			properties++;
-			if (found) (start, valueEnd) = (propertyStart, objectEnd);
+			if (found) (start, valueEnd) = (valueStart, objectEnd);
 		}
 		return (start, valueEnd, objectEnd, properties == 0);
 	}

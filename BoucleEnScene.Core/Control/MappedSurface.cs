@@ -14,7 +14,7 @@ namespace BoucleEnScene.Core.Control;
 /// input into actions on the <see cref="LiveSession" />. At the end of every tick it shows its
 /// state on the hardware over MIDI.
 /// </summary>
-public sealed class MappedSurface : IControlSurface, IDisposable
+public sealed class MappedSurface : IControlSurface
 {
     /// <summary>
     /// Relative notches needed per unit on a control without an explicit step.
@@ -223,19 +223,19 @@ public sealed class MappedSurface : IControlSurface, IDisposable
         {
             if (action.Kind == ControlActionKind.Knob)
             {
-                var knobPage = _controller.KnobPages.GetValueOrDefault(_knobPage) ?? [];
+                var pageActions = _controller.KnobPages.GetValueOrDefault(_knobPage) ?? [];
                 // A page with a single action applies to every knob. Otherwise the knob's index
                 // picks its action, and an index outside the page does nothing.
-                var page = knobPage.Length == 1 ? knobPage[0]
-                    : entry.Index >= 0 && entry.Index < knobPage.Length ? knobPage[entry.Index]
+                var pageAction = pageActions.Length == 1 ? pageActions[0]
+                    : entry.Index >= 0 && entry.Index < pageActions.Length ? pageActions[entry.Index]
                     : ControlAction.None;
-                if (page.IsContinuous)
+                if (pageAction.IsContinuous)
                 {
-                    Continuous(page, entry, value, raw);
+                    Continuous(pageAction, entry, value, raw);
                 }
                 else if (pressed)
                 {
-                    Trigger(page, entry.Index);
+                    Trigger(pageAction, entry.Index);
                 }
             }
             else
@@ -405,10 +405,10 @@ public sealed class MappedSurface : IControlSurface, IDisposable
 
         // These are the only controllers listed here as heard by the internal synth. Any other
         // number is flagged in the banner.
-        var unaudible = track.Instrument == InstrumentKind.Internal && number is not (1 or 7 or 10 or 11 or 64 or 91 or 93);
+        var inaudible = track.Instrument == InstrumentKind.Internal && number is not (1 or 7 or 10 or 11 or 64 or 91 or 93);
         var name = ControlChangeName(number);
         var label = name.StartsWith("CC ") ? name : $"{name} (CC {number})";
-        _session.Notify($"{label} : {rounded} — {track.Name}{(unaudible ? " (sans effet sur le synthé intégré)" : "")}");
+        _session.Notify($"{label} : {rounded} — {track.Name}{(inaudible ? " (sans effet sur le synthé intégré)" : "")}");
     }
 
     /// <summary>A readable name for the common MIDI controllers, used in the notification banner.</summary>
@@ -690,7 +690,7 @@ public sealed class MappedSurface : IControlSurface, IDisposable
         // loopStop blinks while a stop is queued and lights while any slot is playing.
         return mode switch
         {
-            "loopStop" => track.Runtime.PendingStop ? 2 : track.Runtime.PlayingSlot != -1 ? 1 : 0,
+            "loopStop" => track.Runtime.PendingStop ? 2 : track.Runtime.PlayingSlot != TrackRuntime.None ? 1 : 0,
             "solo" => track.Solo ? 1 : 0,
             "mute" => track.Mute ? 1 : 0,
             "arm" => track.Armed ? 1 : 0,
@@ -738,8 +738,8 @@ public sealed class MappedSurface : IControlSurface, IDisposable
 
     private void UpdateGrid()
     {
-        var grid = _controller.Definition.Grid?.Leds;
-        if (grid == null)
+        var leds = _controller.Definition.Grid?.Leds;
+        if (leds == null)
         {
             return;
         }
@@ -752,7 +752,7 @@ public sealed class MappedSurface : IControlSurface, IDisposable
                 var track = _session.TrackAt(TrackOffset + column);
                 var sceneIndex = SceneOffset + row;
                 // A slot outside the project shows as Empty. A null Empty sends 0 for that pad.
-                Led? state = grid.Empty;
+                Led? state = leds.Empty;
                 var baseColor = 0;
                 if (track != null && sceneIndex < project.Scenes.Count)
                 {
@@ -762,13 +762,13 @@ public sealed class MappedSurface : IControlSurface, IDisposable
                     // define a few.
                     state = track.Runtime.GetSlotState(sceneIndex, loop != null) switch
                     {
-                        SlotState.Playing => grid.Playing ?? grid.Stopped,
-                        SlotState.Recording => grid.Recording ?? grid.Playing,
-                        SlotState.Queued => grid.Queued ?? grid.Playing,
-                        SlotState.QueuedStop => grid.QueuedStop ?? grid.Queued ?? grid.Playing,
-                        SlotState.QueuedRecord => grid.QueuedRecord ?? grid.Recording ?? grid.Queued,
-                        SlotState.Stopped => grid.Stopped,
-                        _ => track.Armed && track.Kind is TrackKind.Midi ? grid.EmptyArmed ?? grid.Empty : grid.Empty,
+                        SlotState.Playing => leds.Playing ?? leds.Stopped,
+                        SlotState.Recording => leds.Recording ?? leds.Playing,
+                        SlotState.Queued => leds.Queued ?? leds.Playing,
+                        SlotState.QueuedStop => leds.QueuedStop ?? leds.Queued ?? leds.Playing,
+                        SlotState.QueuedRecord => leds.QueuedRecord ?? leds.Recording ?? leds.Queued,
+                        SlotState.Stopped => leds.Stopped,
+                        _ => track.Armed && track.Kind is TrackKind.Midi ? leds.EmptyArmed ?? leds.Empty : leds.Empty,
                     };
                 }
 

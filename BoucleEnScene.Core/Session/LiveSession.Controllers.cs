@@ -683,9 +683,9 @@ public sealed partial class LiveSession
                 // A file generated for a single port goes back under that port; any other file
                 // goes under its controller name.
                 string? port = PortOfGeneratedFile(carrier.Definition);
-                string? app = port is null ? carrier.Name : null;
-                int index = sources.FindIndex(s => s.Controller == app && s.Port == port);
-                var existing = index < 0 ? new AssociationSource { Controller = app, Port = port } : sources[index];
+                string? controller = port is null ? carrier.Name : null;
+                int index = sources.FindIndex(s => s.Controller == controller && s.Port == port);
+                var existing = index < 0 ? new AssociationSource { Controller = controller, Port = port } : sources[index];
                 var merged = existing.With(LastOfEachElement([existing,
                     new AssociationSource { Items = carrier.Definition.Associations }]));
                 if (index >= 0) sources[index] = merged;

@@ -203,7 +203,7 @@ public sealed partial class LiveSession
             var track = tracks[index];
             // Only armed MIDI tracks that are not playing start recording.
             if (!track.Armed || track.Kind != TrackKind.Midi
-                || track.Runtime.PlayingSlot != -1)
+                || track.Runtime.PlayingSlot != TrackRuntime.None)
                 continue;
             // The search starts at the selected scene and goes down the grid; a track with no
             // empty slot there is skipped.
@@ -472,13 +472,13 @@ public sealed partial class LiveSession
     {
         var data = await AudioFileLoader.LoadAsync(path);
         double bpm = AudioFileLoader.GuessBpm(path, data.DurationSeconds, Engine.Bpm, Engine.ChosenSignature);
-        int bars = Math.Max(1, (int)Math.Round(data.DurationSeconds * bpm / 60.0));
+        int quarters = Math.Max(1, (int)Math.Round(data.DurationSeconds * bpm / 60.0));
         var loop = new AudioLoop
         {
             Name = Path.GetFileNameWithoutExtension(path),
             FilePath = Path.GetFullPath(path),
             OriginalBpm = bpm,
-            LengthTicks = bars * 96,
+            LengthTicks = quarters * Timing.Ppq,
             Data = data,
             Color = TrackAt(trackIndex)?.Color ?? 45,
         };
@@ -499,13 +499,13 @@ public sealed partial class LiveSession
             _previewInstrument ??= new SoundFontInstrument(SoundFont.SoundFont, SampleRate);
             // Drums play on the tenth channel (index 9) with bank and program 0.
             int channel = drums ? 9 : 0;
-            int selBank = drums ? 0 : bank, selProgram = drums ? 0 : program;
+            int previewBank = drums ? 0 : bank, previewProgram = drums ? 0 : program;
             var instrument = _previewInstrument;
             // The program change is posted to the engine thread, like every change to an
             // instrument.
             Engine.Post(() =>
             {
-                foreach (var message in SoundFontInstrument.ProgramMessages(channel, selBank, selProgram))
+                foreach (var message in SoundFontInstrument.ProgramMessages(channel, previewBank, previewProgram))
                     instrument.Send(message);
             });
             Engine.PreviewMidi(midi, instrument, channel, loop);
@@ -563,7 +563,7 @@ public sealed partial class LiveSession
         lock (_modelLock)
         {
             // Past 256 tracks the track is refused with a message and no undo step.
-            if (Project.Tracks.Count >= 256)
+            if (Project.Tracks.Count >= Project.MaxTracks)
             {
                 Message?.Invoke("Un projet a au plus 256 pistes.");
                 return null;
@@ -702,7 +702,7 @@ public sealed partial class LiveSession
     private bool AddSceneUnlocked()
     {
         // Past 1024 scenes the scene is refused with a message.
-        if (Project.Scenes.Count >= 1024)
+        if (Project.Scenes.Count >= Project.MaxScenes)
         {
             Message?.Invoke("Un projet a au plus 1024 scènes.");
             return false;
@@ -752,7 +752,7 @@ public sealed partial class LiveSession
 
     private bool StepGrid(List<GridState> from, List<GridState> to)
     {
-        var restoredPrograms = new List<Track>();
+        var restoredTracks = new List<Track>();
         lock (_modelLock)
         {
             if (from.Count == 0)
@@ -775,12 +775,12 @@ public sealed partial class LiveSession
                 if (current >= 0)
                     Engine.FollowLoops(track, to[^1].Slots[current], slots);
                 else
-                    restoredPrograms.Add(track);
+                    restoredTracks.Add(track);
             }
             // Normalize is called after the state is restored.
             Project.Normalize();
         }
-        foreach (var track in restoredPrograms)
+        foreach (var track in restoredTracks)
             AssignInstrument(track);
         Engine.RefreshTracks();
         StructureChanged?.Invoke();
@@ -803,7 +803,7 @@ public sealed partial class LiveSession
         }
         else if (!runtime.Recording && Settings.ClockMode != ClockMode.External
                  && Project.Tracks.All(t =>
-                     t == track || (t.Runtime.PlayingSlot == -1 && t.Runtime.PendingSlot == -1)))
+                     t == track || (t.Runtime.PlayingSlot == TrackRuntime.None && t.Runtime.PendingSlot == TrackRuntime.None)))
         {
             // Stopping the last active loop stops the whole transport, except while recording or
             // under an external clock.
@@ -993,7 +993,7 @@ public sealed partial class LiveSession
     private void OnMidi(string port, MidiMessage message, long timestamp)
     {
         // Active Sensing : ignoré.
-        if (message.Status == 0xFE)
+        if (message.Status == MidiMessage.ActiveSensing)
             return;
         // Realtime messages never reach MidiReceived listeners.
         if (!message.IsRealtime)
@@ -1001,7 +1001,7 @@ public sealed partial class LiveSession
 
         // Realtime messages and song position (0xF2) never reach learning, surfaces or tracks,
         // even with an internal clock.
-        if (message.IsRealtime || message.Status == 0xF2)
+        if (message.IsRealtime || message.Status == MidiMessage.SongPosition)
         {
             // En horloge externe, le port d'horloge pilote le transport.
             if (Settings.ClockMode == ClockMode.External && port == Settings.ClockInput)
@@ -1040,10 +1040,10 @@ public sealed partial class LiveSession
             // The shift is stored per channel and note at note-on, so the matching note-off uses
             // the same shift even if Octave changes meanwhile. For example, with Octave 1, note 60
             // plays as 72.
-            int base_channel = message.Channel, note = message.Data1;
+            int note = message.Data1;
             if (message.IsNoteOn)
-                _liveTranspose[base_channel, note] = Octave * 12;
-            int shifted = note + _liveTranspose[base_channel, note];
+                _liveTranspose[channel, note] = Octave * 12;
+            int shifted = note + _liveTranspose[channel, note];
             // Shifted notes outside 0–127 are dropped, their note-offs included.
             if (shifted is < 0 or > 127)
                 return;
@@ -1095,7 +1095,7 @@ public sealed partial class LiveSession
     private void SendLive(Track track, MidiMessage message, long timestamp)
     {
         // Sustain goes only through the engine, never directly to the external port.
-        bool sustain = message.IsControlChange && message.Data1 == 64; // Le moteur gère la pédale.
+        bool sustain = message.IsControlChange && message.Data1 == MidiControl.Sustain; // Le moteur gère la pédale.
         if (track.Instrument == InstrumentKind.External && !sustain)
             Ports.GetOutput(track.OutputPort)?.Send(message.WithChannel(track.Channel));
         Engine.SendLive(track, message, timestamp);

@@ -20,7 +20,7 @@ public sealed partial class LiveSession : IDisposable
     private const int MaxGridHistory = 100;
 
     /// <summary>
-    /// Seen here, ReloadControllers takes _setupLock, then _hardwareLock, then _saveLock, and
+    /// Lock order: ReloadControllers takes _setupLock, then _hardwareLock, then _saveLock, and
     /// ReplaceProject takes _saveLock before _modelLock.
     /// </summary>
     private readonly object _hardwareLock = new();

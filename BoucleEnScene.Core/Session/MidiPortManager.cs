@@ -103,13 +103,13 @@ public sealed partial class MidiPortManager : IDisposable
         // Every pending predicate is drained at once, so each bounce is handled by exactly one
         // Refresh.
         var bounced = new List<Func<MidiPortInfo, bool>>();
-        while (_bounced.TryDequeue(out var port)) bounced.Add(port);
+        while (_bounced.TryDequeue(out var predicate)) bounced.Add(predicate);
 
         var now = new HashSet<MidiPortInfo>();
         foreach (var port in inputs) now.Add(port);
         foreach (var port in outputs) now.Add(port);
 
-        // Un port de rebondi est lu comme réapparu : c'est le but.
+        // Un port rebondi est lu comme réapparu : c'est le but.
         HashSet<MidiPortInfo> before;
         // Replacing _known under the lock means that two overlapping Refresh calls never both
         // compare against the same snapshot.

@@ -10,22 +10,22 @@ namespace BoucleEnScene.Core.Session;
 /// </summary>
 public sealed class ProjectAutosave
 {
-    private readonly string directory;
+    private readonly string _directory;
 
-    public ProjectAutosave(string directory) => this.directory = directory;
+    public ProjectAutosave(string directory) => _directory = directory;
 
     /// <summary>Dossier local propre à l'application.</summary>
     public static string DefaultDirectory => Path.Combine(AppInfo.DataDirectory, "autosave");
 
-    private string ProjectFile => Path.Combine(directory, "autosave.bes");
-    private string InfoFile => Path.Combine(directory, "autosave.json");
+    private string ProjectFile => Path.Combine(_directory, "autosave.bes");
+    private string InfoFile => Path.Combine(_directory, "autosave.json");
 
     /// <summary>Enregistre le projet, puis ses informations via un fichier temporaire.</summary>
     public void Write(Project project, string? projectPath)
     {
         // Creates the folder on every write, so the first autosave works even when the folder has
         // never existed.
-        Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(_directory);
         // The project is written before the info file, so an info file naming a project never
         // appears before that project has been saved.
         ProjectSerializer.Save(project, ProjectFile);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using BoucleEnScene.Core.Engine;
+using BoucleEnScene.Core.Model;
 using BoucleEnScene.Midi;
 
 namespace BoucleEnScene.Core.Sync;
@@ -32,7 +33,7 @@ public sealed class MidiClockReceiver
     {
         switch (message.Status)
         {
-            case 0xFA: // Start
+            case MidiMessage.Start:
                 _running = true;
                 _pulsesSinceStart = 0;
                 _songPosition = 0;
@@ -40,23 +41,23 @@ public sealed class MidiClockReceiver
                 _engine.Stop();
                 _engine.StartAt(0d);
                 break;
-            case 0xFB: // Continue
+            case MidiMessage.Continue:
                 _running = true;
                 // Continue resumes from the last received Song Position, so the pulse count
                 // restarts from there.
                 _pulsesSinceStart = 0;
                 _engine.StartAt(_songPosition);
                 break;
-            case 0xFC: // Stop
+            case MidiMessage.Stop:
                 _running = false;
                 _engine.Stop();
                 break;
-            case 0xF2: // Song Position Pointer
+            case MidiMessage.SongPosition:
                 // The 14-bit Song Position counts sixteenth notes; multiplying by 24 gives the
                 // position in the engine's units, taken here as 96 per quarter note.
                 _songPosition = (message.Data1 | (message.Data2 << 7)) * 24L;
                 break;
-            case 0xF8: // Clock
+            case MidiMessage.Clock:
                 OnPulse(timestamp);
                 break;
         }
@@ -84,7 +85,7 @@ public sealed class MidiClockReceiver
             // MIDI clock runs at 24 pulses per quarter note: at 120 BPM a pulse lasts 0.0208 s,
             // and 60 / (0.0208 × 24) gives 120.
             var bpm = 60d / (seconds / (_pulseCount - 1) * 24d);
-            if (bpm > 20d && bpm < 300d)
+            if (bpm > Timing.MinBpm && bpm < Timing.MaxBpm)
             {
                 MeasuredBpm = Math.Round(bpm, 1);
                 // The tempo is pushed to the engine only when the rounded value differs by a tenth
@@ -106,7 +107,7 @@ public sealed class MidiClockReceiver
         // pulse is worth 4 position units.
         if (_pulsesSinceStart % 24 == 0 && _engine.IsPlaying)
         {
-            double expected = _songPosition + _pulsesSinceStart * 4L;
+            double expected = _songPosition + _pulsesSinceStart * Timing.TicksPerClockPulse;
             // Drift under a quarter of a beat (24 units) is tolerated; beyond that the engine is
             // relocated to the expected position.
             if (Math.Abs(_engine.Position - expected) > 24d)

@@ -29,7 +29,7 @@ public sealed class BeatRuler : Control
 
     /// <summary>Aligne cette règle sur les notes : même largeur de colonne de gauche.</summary>
     public static readonly StyledProperty<double> KeyWidthProperty =
-        AvaloniaProperty.Register<BeatRuler, double>(nameof(KeyWidth), 70);
+        AvaloniaProperty.Register<BeatRuler, double>(nameof(KeyWidth), PianoRoll.NormalKeyWidth);
 
     /// <summary>Le zoom du quadrillage (en pixels par tick), partagé avec lui.</summary>
     public static readonly StyledProperty<double> ZoomProperty =
@@ -59,7 +59,7 @@ public sealed class BeatRuler : Control
     public double Playhead { get => GetValue(PlayheadProperty); set => SetValue(PlayheadProperty, value); }
     public double KeyWidth { get => GetValue(KeyWidthProperty); set => SetValue(KeyWidthProperty, value); }
     // Le bord du quadrillage (plus 8 pixels de bord) — même calcul que le rendu.
-    private double GridLeft => KeyWidth + 8;
+    private double GridLeft => KeyWidth + PianoRoll.KeyGap;
     public double Zoom { get => GetValue(ZoomProperty); set => SetValue(ZoomProperty, value); }
     public Vector ScrollOffset { get => GetValue(ScrollOffsetProperty); set => SetValue(ScrollOffsetProperty, value); }
     public TimeSignature Signature { get => GetValue(SignatureProperty); set => SetValue(SignatureProperty, value); }
@@ -75,7 +75,7 @@ public sealed class BeatRuler : Control
     /// <summary>
     /// With no loop, a default length of 384 ticks still draws a scale.
     /// </summary>
-    private int Length => MidiLoop?.LengthTicks ?? 384;
+    private int Length => MidiLoop?.LengthTicks ?? Timing.TicksPerBar;
 
     static BeatRuler()
     {

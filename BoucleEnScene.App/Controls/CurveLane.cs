@@ -35,7 +35,7 @@ namespace BoucleEnScene.App.Controls
             AvaloniaProperty.Register<CurveLane, double>(nameof(Playhead), -1);
 
         public static readonly StyledProperty<double> KeyWidthProperty =
-            AvaloniaProperty.Register<CurveLane, double>(nameof(KeyWidth), 70);
+            AvaloniaProperty.Register<CurveLane, double>(nameof(KeyWidth), PianoRoll.NormalKeyWidth);
 
         public static readonly StyledProperty<double> ZoomProperty =
             AvaloniaProperty.Register<CurveLane, double>(nameof(Zoom), 0.75);
@@ -99,7 +99,7 @@ namespace BoucleEnScene.App.Controls
         /// <summary>
         /// The grid starts 8 pixels to the right of the label column.
         /// </summary>
-        private double GridLeft => KeyWidth + 8;
+        private double GridLeft => KeyWidth + PianoRoll.KeyGap;
         public double Zoom { get => GetValue(ZoomProperty); set => SetValue(ZoomProperty, value); }
         public Vector ScrollOffset { get => GetValue(ScrollOffsetProperty); set => SetValue(ScrollOffsetProperty, value); }
         public TimeSignature Signature { get => GetValue(SignatureProperty); set => SetValue(SignatureProperty, value); }
@@ -115,9 +115,9 @@ namespace BoucleEnScene.App.Controls
         private double X(double tick) => GridLeft + tick * Zoom - ScrollOffset.X;
         private double TickAt(double x) => (x - GridLeft + ScrollOffset.X) / Zoom;
         /// <summary>
-        /// With no loop, the lane still draws a default span of 4 × 96 ticks.
+        /// With no loop, the lane still draws a default span of one 4/4 bar.
         /// </summary>
-        private int Length => MidiLoop?.LengthTicks ?? 4 * 96;
+        private int Length => MidiLoop?.LengthTicks ?? Timing.TicksPerBar;
 
         /// <summary>
         /// Value 0 sits on the bottom inset line and MaxValue on the top inset line. With a height
@@ -392,8 +392,8 @@ namespace BoucleEnScene.App.Controls
 
             // Only points inside the redrawn range are compared. If they already match, nothing is
             // replaced and Editing does not fire.
-            var unchanged = existing.Where(c => c.Tick >= first && c.Tick <= last);
-            if (unchanged.SequenceEqual(controls)) return;
+            var existingInRange = existing.Where(c => c.Tick >= first && c.Tick <= last);
+            if (existingInRange.SequenceEqual(controls)) return;
             BeginEdit();
             if (_final)
                 loop.ReplaceFinalCurve(Number, first, last, controls);
@@ -412,7 +412,7 @@ namespace BoucleEnScene.App.Controls
             {
                 var tick = TickAt(x2);
                 var final = tick >= loop.LengthTicks;
-                var controls = (final ? loop.Final?.Controls ?? [] : loop.Controls);
+                var controls = final ? loop.Final?.Controls ?? [] : loop.Controls;
                 if (final) tick -= loop.LengthTicks;
                 // Past the final's length there is no curve, so nothing is shown.
                 if (final && tick > (loop.Final?.Length ?? 0)) controls = [];

@@ -30,7 +30,7 @@ public sealed class PedalLane : Control
         AvaloniaProperty.Register<PedalLane, double>(nameof(Playhead), -1);
 
     public static readonly StyledProperty<double> KeyWidthProperty =
-        AvaloniaProperty.Register<PedalLane, double>(nameof(KeyWidth), 70.0);
+        AvaloniaProperty.Register<PedalLane, double>(nameof(KeyWidth), PianoRoll.NormalKeyWidth);
 
     public static readonly StyledProperty<double> ZoomProperty =
         AvaloniaProperty.Register<PedalLane, double>(nameof(Zoom), 0.75);
@@ -118,7 +118,7 @@ public sealed class PedalLane : Control
         set => SetValue(KeyWidthProperty, value);
     }
 
-    double GridLeft => KeyWidth + 8;
+    double GridLeft => KeyWidth + PianoRoll.KeyGap;
 
     public double Zoom
     {
@@ -158,7 +158,7 @@ public sealed class PedalLane : Control
     /// </summary>
     double TickAt(double x) => (x - GridLeft + ScrollOffset.X) / Zoom;
 
-    int Length => MidiLoop?.LengthTicks ?? 384;
+    int Length => MidiLoop?.LengthTicks ?? Timing.TicksPerBar;
     int Origin => _final ? Length : 0;
     /// Où finit la zone éditée : la boucle, ou la boucle plus le plafond de
     /// son temps F.
@@ -194,14 +194,13 @@ public sealed class PedalLane : Control
     public override void Render(DrawingContext context)
     {
         var bounds = Bounds;
-        // With no loop, a length of 384 ticks is assumed, the same default Length uses.
-        var length = MidiLoop?.LengthTicks ?? 384;
+        var length = Length;
         string Position(int tick) => _final
             ? "F " + PianoRoll.PositionText(tick - length, Signature)
             : PianoRoll.PositionText(tick, Signature);
 
         // Même espace world que les deux pistes : le fond couvre l'image entière,
-        // les colonnes débordent à l'écran (voir PianoRoll.TimeBar.Render).
+        // les colonnes débordent à l'écran.
         context.FillRectangle(Brushes.Transparent, new Rect(bounds.Size));
         // The background and the final zone extend to the end of the F zone, past the loop length.
         var extend = PianoRoll.FinalZoneTicks(MidiLoop, Signature);
@@ -219,8 +218,8 @@ public sealed class PedalLane : Control
 
         // Elle s'allume là où le maintien est enfoncé, temps de la boucle
         // comme temps F : c'est le même pied qui appuie.
-        var live = MidiLoop is { } vivant
-            ? PianoRoll.LoopBrush(vivant)
+        var live = MidiLoop is { } colored
+            ? PianoRoll.LoopBrush(colored)
             : LabelText;
         if (MidiLoop is { } loop)
             foreach (var (start, end) in Ranges(loop, false).Concat(Ranges(loop, true)))

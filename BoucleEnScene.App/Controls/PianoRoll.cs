@@ -22,7 +22,7 @@ public sealed class PianoRoll : Control
         AvaloniaProperty.Register<PianoRoll, double>(nameof(Playhead), -1);
 
     public static readonly StyledProperty<int> SnapProperty =
-        AvaloniaProperty.Register<PianoRoll, int>(nameof(Snap), PianoRoll.NewFinalTicks);
+        AvaloniaProperty.Register<PianoRoll, int>(nameof(Snap), 24);
 
     public static readonly StyledProperty<int> VersionProperty =
         AvaloniaProperty.Register<PianoRoll, int>(nameof(Version));
@@ -166,7 +166,7 @@ public sealed class PianoRoll : Control
         set => SetValue(UsedDrumsOnlyProperty, value);
     }
 
-    private double GridLeft => KeyWidth + 8;
+    private double GridLeft => KeyWidth + KeyGap;
     private bool IsDark(int pitch) => IsBlack(pitch) || DrumKeys && GeneralMidiDrums.Name(pitch) == null;
 
     public MidiLoop? MidiLoop
@@ -257,18 +257,18 @@ public sealed class PianoRoll : Control
             roll.ScrollToNotes();
         });
         RowHeightProperty.Changed.AddClassHandler<PianoRoll>((roll, _) => roll.UpdateKeyWidth());
-        MidiLoopProperty.Changed.AddClassHandler<PianoRoll>(((roll, _) =>
+        MidiLoopProperty.Changed.AddClassHandler<PianoRoll>((roll, _) =>
         {
             roll.Selection = NoSelection;
             roll._fitPending = roll.MidiLoop is not null;
             roll.UpdateRows();
             roll.ScrollToNotes();
-        }));
-        VersionProperty.Changed.AddClassHandler<PianoRoll>(((roll, _) =>
+        });
+        VersionProperty.Changed.AddClassHandler<PianoRoll>((roll, _) =>
         {
             roll.PruneSelection();
             roll.UpdateRows();
-        }));
+        });
     }
 
     private void UpdateRows()
@@ -294,7 +294,7 @@ public sealed class PianoRoll : Control
         InvalidateVisual();
     }
 
-    private int Length => MidiLoop?.LengthTicks ?? 384;
+    private int Length => MidiLoop?.LengthTicks ?? Timing.TicksPerBar;
 
     private double X(double tick) => GridLeft + tick * Zoom;
     private double Y(int pitch) => _rowOf[pitch] * RowHeight;
@@ -413,22 +413,22 @@ public sealed class PianoRoll : Control
     {
         var bounds = Bounds;
         var zone = FinalZone;
-        var finalsX = X(Length + zone);
+        var right = X(Length + zone);
         context.FillRectangle(Brushes.Transparent, new Rect(bounds.Size));
 
         var top = 0.0;
         var bottom = _rows.Length * RowHeight;
         foreach (var pitch in _rows)
         {
-            var row = new Rect(KeyWidth, Y(pitch), finalsX - KeyWidth, RowHeight);
+            var row = new Rect(KeyWidth, Y(pitch), right - KeyWidth, RowHeight);
             context.FillRectangle(IsDark(pitch) ? BlackRow : WhiteRow, row);
             if (DrumKeys && GeneralMidiDrums.Name(pitch) != null) context.DrawLine(BeatPen, row.BottomLeft, row.BottomRight);
             else if (!DrumKeys && pitch % 12 == 0) context.DrawLine(OctavePen, row.BottomLeft, row.BottomRight);
         }
-        if (DrumKeys) context.DrawLine(BeatPen, new Point(KeyWidth, top), new Point(finalsX, top));
+        if (DrumKeys) context.DrawLine(BeatPen, new Point(KeyWidth, top), new Point(right, top));
 
         // Grid lines come every 24 ticks or every beat if that is shorter.
-        var step = Math.Min(NewFinalTicks, Signature.TicksPerBeat);
+        var step = Math.Min(24, Signature.TicksPerBeat);
         for (var tick = 0; tick <= Length; tick += step)
         {
             var pen = tick % Signature.TicksPerBar == 0 ? BarPen : tick % Signature.TicksPerBeat == 0 ? BeatPen : SixteenthPen;
@@ -473,13 +473,13 @@ public sealed class PianoRoll : Control
         {
             var key = new Rect(0, Y(pitch), KeyWidth - 2, RowHeight);
             // The sounding preview wins over a live key, which wins over the hovered key.
-            IBrush? named = pitch == _previewPitch ? Brushes.Orange
+            IBrush? highlight = pitch == _previewPitch ? Brushes.Orange
                 : (keys >> pitch & UInt128.One) != 0 ? brush
                 : pitch == lit ? NamedKey : null;
-            context.FillRectangle(named ?? (IsDark(pitch) ? BlackKey : WhiteKey), key);
+            context.FillRectangle(highlight ?? (IsDark(pitch) ? BlackKey : WhiteKey), key);
             if (DrumKeys)
             {
-                var text = DrumLabel(pitch, named is null && IsBlack(pitch));
+                var text = DrumLabel(pitch, highlight is null && IsBlack(pitch));
                 if (text is not null)
                 {
                     context.DrawLine(DrumKeyLine, key.BottomLeft, key.BottomRight);
@@ -556,9 +556,9 @@ public sealed class PianoRoll : Control
 
     private string FinalPositionText(int tick)
     {
-        var index = tick - Length;
-        var bar = index / Signature.TicksPerBar;
-        var label = PositionText(index, Signature);
+        var offset = tick - Length;
+        var bar = offset / Signature.TicksPerBar;
+        var label = PositionText(offset, Signature);
         var name = bar == 0 ? "F" : $"F{bar + 1}";
         // Keeps everything from the first dot onwards and replaces the bar part with the final
         // zone's bar name, so PositionText must include a dot.
@@ -663,7 +663,7 @@ public sealed class PianoRoll : Control
     public void Paste()
     {
         if (MidiLoop is not { } loop || _clipboard.Length == 0) return;
-        var earliest = _clipboard.MinBy(n => (n.Start, n.Pitch))!;
+        var earliest = _clipboard.MinBy(n => (n.Start, n.Pitch));
         var first = earliest.Start;
         var span = _clipboard.Max(n => n.End) - first;
         // Rounded up to the grid, so that a repeated paste stays on it.
@@ -679,12 +679,7 @@ public sealed class PianoRoll : Control
             // Keeping the distances between the keys, as far as they stay on the roll.
             var transpose = Math.Clamp(PitchAt(here.Y) - earliest.Pitch,
                 -_clipboard.Min(n => n.Pitch), 127 - _clipboard.Max(n => n.Pitch));
-            pasted = _clipboard.Select(n =>
-            {
-                var note = n.WithPosition(start + n.Start - first, n.Length);
-                note = note with { Pitch = n.Pitch + transpose };
-                return note;
-            });
+            pasted = _clipboard.Select(n => n.WithPosition(start + n.Start - first, n.Length) with { Pitch = n.Pitch + transpose });
         }
         else if (ReferenceEquals(loop, _clipboardLoop))
         {
@@ -764,7 +759,7 @@ public sealed class PianoRoll : Control
             {
                 // Deselection waits for the release, so that the note can be dragged on its own.
                 if (grabbedSelection) _deselectOnRelease = grabbed;
-                else Selection = (Selection.Append(grabbed)).ToArray();
+                else Selection = Selection.Append(grabbed).ToArray();
             }
             else if (!grabbedSelection) Selection = NoSelection;
             _groupSelected = Selection.Contains(grabbed);
@@ -823,7 +818,7 @@ public sealed class PianoRoll : Control
             InvalidateVisual();
             return;
         }
-        if (_drag == DragMode.None || MidiLoop is not { } editor)
+        if (_drag == DragMode.None || MidiLoop is not { } edited)
         {
             var cursor = p.X >= KeyWidth && MidiLoop is { } loop && HitTest(p, loop.TimelineNotes(), out var part) >= 0
                 ? part == DragMode.Move ? HandCursor : ResizeCursor : Cursor.Default;
@@ -833,17 +828,17 @@ public sealed class PianoRoll : Control
         }
         // Under three pixels in each direction the press stays a click, so a note is not nudged by
         // a tremor.
-        if (!_moved && Math.Abs(p.X - _dragOrigin.X) < 3 && Math.Abs(p.Y - _dragOrigin.Y) < 3) return;  // A click, not a drag.
+        if (!_moved && Math.Abs(p.X - _dragOrigin.X) < 3 && Math.Abs(p.Y - _dragOrigin.Y) < 3) return;
         _moved = true;
         if (_drag == DragMode.Select)
         {
             var band = new Rect(_dragOrigin, p).Normalize();
             _band = band;
-            Selection = editor.TimelineNotes().Where(n => NoteRect(n).Intersects(band)).ToArray();
+            Selection = edited.TimelineNotes().Where(n => NoteRect(n).Intersects(band)).ToArray();
             InvalidateVisual();
             return;
         }
-        var handled = _groupStart[_grabbed];
+        var grabbed = _groupStart[_grabbed];
         MidiNote[] changes;
         switch (_drag)
         {
@@ -857,35 +852,31 @@ public sealed class PianoRoll : Control
                         rows.Max() - (_rows.Length - 1), rows.Min());
                 }
                 var tick = (p.X - _dragOrigin.X) / Zoom;
-                var target = handled.Start + tick;
-                var move = Math.Clamp(RoundToGrid(target, target >= Length) - handled.Start,
+                var target = grabbed.Start + tick;
+                var move = Math.Clamp(RoundToGrid(target, target >= Length) - grabbed.Start,
                     -_groupStart.Min(n => n.Start), _groupStart.Min(n => Math.Max(0, FinalEnd - n.End)));
                 var rows = RowDelta();
                 // A copy that has not moved yet adds nothing, so a control click on a note does
                 // not leave a duplicate on top of it.
                 changes = _copy && move == 0 && rows == 0 ? Array.Empty<MidiNote>()
-                    : _groupStart.Select(n =>
-                    {
-                        var moved = n.WithPosition(n.Start + move, n.Length);
-                        // Pitches move by lanes, so drums step from one drum to the next.
-                        moved = moved with { Pitch = _rowOf[n.Pitch] >= 0 ? _rows[_rowOf[n.Pitch] - rows] : n.Pitch };
-                        return moved;
-                    }).ToArray();
-                MovePreview(_rowOf[handled.Pitch] >= 0 ? _rows[_rowOf[handled.Pitch] - rows] : handled.Pitch);
+                    // Pitches move by lanes, so drums step from one drum to the next.
+                    : _groupStart.Select(n => n.WithPosition(n.Start + move, n.Length)
+                        with { Pitch = _rowOf[n.Pitch] >= 0 ? _rows[_rowOf[n.Pitch] - rows] : n.Pitch }).ToArray();
+                MovePreview(_rowOf[grabbed.Pitch] >= 0 ? _rows[_rowOf[grabbed.Pitch] - rows] : grabbed.Pitch);
                 break;
             case DragMode.Resize:
                 var until = TickAt(p.X);
-                var base_ = IsFinal(handled) ? Length : 0;
+                var origin = IsFinal(grabbed) ? Length : 0;
                 // The end is rounded up to the grid, measured from the loop start or from the
                 // final zone start, so a final note snaps to the final zone's own grid.
-                var end = Snap <= 1 ? (int)Math.Round(until) : base_ + (int)Math.Ceiling((until - base_) / Snap) * Snap;
-                var stretch = end - handled.End;
+                var end = Snap <= 1 ? (int)Math.Round(until) : origin + (int)Math.Ceiling((until - origin) / Snap) * Snap;
+                var stretch = end - grabbed.End;
                 changes = _groupStart.Select(n =>
                     n.WithPosition(n.Start, Math.Clamp(n.Length + stretch, 1, Math.Max(1, FinalEnd - n.Start)))).ToArray();
                 break;
             case DragMode.ResizeStart:
                 var from = TickAt(p.X);
-                var shift = RoundToGrid(from, from >= Length) - handled.Start;
+                var shift = RoundToGrid(from, from >= Length) - grabbed.Start;
                 changes = _groupStart.Select(n =>
                 {
                     // The start may not pass the note's end, so at least one tick is left; the end
@@ -898,12 +889,7 @@ public sealed class PianoRoll : Control
                 // Two pixels up raise the velocity by one.
                 var delta = (_dragOrigin.Y - p.Y) / 2;
                 var steps = e.KeyModifiers.HasFlag(KeyModifiers.Control);
-                changes = _groupStart.Select(n =>
-                {
-                    var adjusted = n;
-                    adjusted = adjusted with { Velocity = ClampVelocity(n.Velocity + delta, steps) };
-                    return adjusted;
-                }).ToArray();
+                changes = _groupStart.Select(n => n with { Velocity = ClampVelocity(n.Velocity + delta, steps) }).ToArray();
                 break;
         }
         // Nothing is written back while the drag lands on the same notes, which keeps one undo
@@ -914,7 +900,7 @@ public sealed class PianoRoll : Control
         // The previous drag result is taken out and the new one put in, so the loop always holds
         // the original group moved once, never stacked moves. For a copy the previous group starts
         // empty, which leaves the originals in place.
-        editor.UpdateTimeline(notes => RemoveEach(notes, previous).Concat(changes));
+        edited.UpdateTimeline(notes => RemoveEach(notes, previous).Concat(changes));
         _group = changes;
         if (_groupSelected || _copy)
             Selection = changes.Length != 0 ? changes : _groupStart;
@@ -1006,7 +992,7 @@ public sealed class PianoRoll : Control
     {
         var left = targets.GroupBy(n => n).ToDictionary(g => g.Key, g => g.Count());
         foreach (var note in notes)
-            if (left.TryGetValue(note, out var facing) && facing > 0) left[note] = facing - 1;
+            if (left.TryGetValue(note, out var remaining) && remaining > 0) left[note] = remaining - 1;
             else yield return note;
     }
 
@@ -1024,7 +1010,7 @@ public sealed class PianoRoll : Control
         var notes = MidiLoop?.TimelineNotes();
         var center = notes is { Length: > 0 } ? (int)notes.Average(n => n.Pitch) : 60;
         Avalonia.Threading.Dispatcher.UIThread.Post(() => this.BringIntoView(new Rect(0,
-            RowNear(Math.Min(127, center + 12)) * RowHeight, 10, RowHeight * RightMargin)), Avalonia.Threading.DispatcherPriority.Loaded);
+            RowNear(Math.Min(127, center + 12)) * RowHeight, 10, RowHeight * 24)), Avalonia.Threading.DispatcherPriority.Loaded);
     }
 
     private int RowNear(int pitch)

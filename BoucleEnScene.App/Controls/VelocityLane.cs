@@ -37,7 +37,7 @@ public sealed class VelocityLane : Control
         AvaloniaProperty.Register<VelocityLane, double>(nameof(Playhead), -1);
 
     public static readonly StyledProperty<double> KeyWidthProperty =
-        AvaloniaProperty.Register<VelocityLane, double>(nameof(KeyWidth), 70);
+        AvaloniaProperty.Register<VelocityLane, double>(nameof(KeyWidth), PianoRoll.NormalKeyWidth);
 
     public static readonly StyledProperty<double> ZoomProperty =
         AvaloniaProperty.Register<VelocityLane, double>(nameof(Zoom), 0.75);
@@ -191,7 +191,7 @@ public sealed class VelocityLane : Control
     /// <summary>
     /// Columns start 8 px right of the header.
     /// </summary>
-    double GridLeft => KeyWidth + 8;
+    double GridLeft => KeyWidth + PianoRoll.KeyGap;
 
     public double Zoom
     {
@@ -254,7 +254,7 @@ public sealed class VelocityLane : Control
     {
         var rect = Bounds;
         // Without a loop, 384 ticks of grid are still drawn.
-        int total = MidiLoop?.LengthTicks ?? 384;
+        int total = MidiLoop?.LengthTicks ?? Timing.TicksPerBar;
         int final = PianoRoll.FinalZoneTicks(MidiLoop, Signature);
         double right = X(total + final);
         // A transparent fill over the whole bounds makes empty space hit-testable, so presses land
@@ -278,15 +278,15 @@ public sealed class VelocityLane : Control
         PianoRoll.DrawFinalZone(context, X(total), Zoom, final, Signature, rect.Height);
 
         // Une colonne par note, pâle hors de la sélection.
-        if (MidiLoop is { } sounding)
+        if (MidiLoop is { } loop)
         {
-            var loop = PianoRoll.LoopBrush(sounding);
-            var body = new SolidColorBrush(loop.Color, 0.3);
+            var brush = PianoRoll.LoopBrush(loop);
+            var body = new SolidColorBrush(brush.Color, 0.3);
             foreach (var (note, x, editable) in Columns())
             {
                 // Columns run from the velocity tip down to the bottom inset.
                 double y = Y(note.Velocity);
-                context.FillRectangle(editable ? loop : body,
+                context.FillRectangle(editable ? brush : body,
                     new Rect(x - ColumnWidth / 2, y, ColumnWidth, rect.Height - Inset - y));
             }
         }
@@ -331,12 +331,12 @@ public sealed class VelocityLane : Control
     {
         var text = new FormattedText(velocity.ToString(), System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
             Typeface.Default, 11, ValueText);
-        double pointe = Y(velocity);
+        double tipY = Y(velocity);
         double w = text.Width + 6;
         double h = text.Height + 2;
         // Au-dessus de la pointe s'il y a la place, en haut à droite de la colonne sinon.
-        Point origin = pointe - h - 1 >= 0
-            ? new Point(x - w / 2, pointe - h - 1)
+        Point origin = tipY - h - 1 >= 0
+            ? new Point(x - w / 2, tipY - h - 1)
             : new Point(x + ColumnWidth / 2 + 2, 1);
         // Kept right of the header and inside the lane; Math.Max stops Clamp throwing when the
         // lane is narrower than the label.
@@ -382,7 +382,7 @@ public sealed class VelocityLane : Control
     /// </summary>
     (MidiNote Note, double X, bool Editable)? ColumnAt(double x, bool editableOnly = false)
     {
-        (MidiNote, double, bool)? found = null;
+        (MidiNote Note, double X, bool Editable)? found = null;
         foreach (var column in Columns())
         {
             if (editableOnly && !column.Editable)
@@ -390,8 +390,8 @@ public sealed class VelocityLane : Control
                 continue;
             }
             // The closest centre wins when spread columns overlap the tolerance.
-            if (Math.Abs(column.Item2 - x) <= ColumnWidth / 2 + 1
-                && (found == null || Math.Abs(column.Item2 - x) < Math.Abs(found.Value.Item2 - x)))
+            if (Math.Abs(column.X - x) <= ColumnWidth / 2 + 1
+                && (found == null || Math.Abs(column.X - x) < Math.Abs(found.Value.X - x)))
             {
                 found = column;
             }
@@ -573,7 +573,7 @@ public sealed class VelocityLane : Control
             // La note saisie se règle seule tant que le pointeur reste
             // près d'elle ; au-delà, elle est lâchée et le trait règle
             // les notes survolées.
-            if (_grabbed is MidiNote grabbed && Math.Abs(position.X - _grabX) <= BrushAfter)
+            if (_grabbed is not null && Math.Abs(position.X - _grabX) <= BrushAfter)
             {
                 SetGrabbed(position.Y);
             }

@@ -7,8 +7,8 @@ namespace BoucleEnScene.App.Controls;
 /// <summary>Waveform of an audio loop.</summary>
 public sealed class Waveform : Avalonia.Controls.Control
 {
-    public static readonly StyledProperty<BoucleEnScene.Core.Model.AudioLoop?> AudioLoopProperty =
-        AvaloniaProperty.Register<Waveform, BoucleEnScene.Core.Model.AudioLoop?>(nameof(AudioLoop));
+    public static readonly StyledProperty<AudioLoop?> AudioLoopProperty =
+        AvaloniaProperty.Register<Waveform, AudioLoop?>(nameof(AudioLoop));
     public static readonly StyledProperty<double> PlayheadProperty =
         AvaloniaProperty.Register<Waveform, double>(nameof(Playhead), -1);
     private float[]? _peaks;
@@ -25,7 +25,7 @@ public sealed class Waveform : Avalonia.Controls.Control
 
     public TimeSignature Signature { get => GetValue(SignatureProperty); set => SetValue(SignatureProperty, value); }
 
-    public BoucleEnScene.Core.Model.AudioLoop? AudioLoop { get => GetValue(AudioLoopProperty); set => SetValue(AudioLoopProperty, value); }
+    public AudioLoop? AudioLoop { get => GetValue(AudioLoopProperty); set => SetValue(AudioLoopProperty, value); }
     public double Playhead { get => GetValue(PlayheadProperty); set => SetValue(PlayheadProperty, value); }
 
     public override void Render(DrawingContext context)
@@ -48,28 +48,28 @@ public sealed class Waveform : Avalonia.Controls.Control
         }
 
         // 384 ticks at 120 BPM gives 384 / 96 × 60 / 120 = 2 s of loop.
-        double loopSeconds = ticks / 96.0 * 60.0 / loop.OriginalBpm;
+        double loopSeconds = (double)ticks / Timing.Ppq * 60.0 / loop.OriginalBpm;
         // Capped at 1 so longer audio just fills the width; 1.5 s of audio in a 2 s loop draws
         // across 75% of it.
-        double coverage = System.Math.Min(1.0, audio.DurationSeconds / loopSeconds);
+        double coverage = Math.Min(1.0, audio.DurationSeconds / loopSeconds);
         int columns = (int)(bounds.Width * coverage);
         // Peaks are recomputed only when the audio instance or the column count changes, such as
         // on resize.
         if (!ReferenceEquals(_peaksSource, audio) || _peaks?.Length != columns)
         {
             // Asks for at least one peak even when coverage rounds down to zero columns.
-            _peaks = audio.GetPeaks(System.Math.Max(1, columns));
+            _peaks = audio.GetPeaks(Math.Max(1, columns));
             _peaksSource = audio;
         }
 
-        var brush = new SolidColorBrush(Color.FromRgb((byte)(LoopColors.ToRgb(loop.Color) >> 16),
-            (byte)(LoopColors.ToRgb(loop.Color) >> 8), (byte)LoopColors.ToRgb(loop.Color)));
+        var rgb = LoopColors.ToRgb(loop.Color);
+        var brush = new SolidColorBrush(Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb));
         var pen = new Pen(brush);
         double mid = bounds.Height / 2;
         for (int column = 0; column < _peaks.Length; column++)
         {
             // Gain is applied before the clamp, so loud peaks stop at the control's edge.
-            double amplitude = System.Math.Min(1f, _peaks[column] * loop.Gain) * mid;
+            double amplitude = Math.Min(1f, _peaks[column] * loop.Gain) * mid;
             // The half-pixel offset centres each 1 px line on its column.
             context.DrawLine(pen, new Point(column + 0.5, mid - amplitude), new Point(column + 0.5, mid + amplitude));
         }
@@ -77,7 +77,7 @@ public sealed class Waveform : Avalonia.Controls.Control
         if (Playhead >= 0)
         {
             double playheadX = Playhead / ticks * bounds.Width;
-            context.DrawLine(new Pen(Avalonia.Media.Brushes.White, 1.5), new Point(playheadX, 0), new Point(playheadX, bounds.Height));
+            context.DrawLine(new Pen(Brushes.White, 1.5), new Point(playheadX, 0), new Point(playheadX, bounds.Height));
         }
     }
 }

@@ -18,7 +18,7 @@ public interface IUiServices
     /// <summary>Ouvre la fenêtre des paramètres.</summary>
     Task ShowSettings(SettingsViewModel settings);
 
-    /// <summary>Ouvre la fenêtre des associations de fichiers.</summary>
+    /// <summary>Ouvre la fenêtre des associations du projet.</summary>
     Task ShowAssociations(AssociationsViewModel associations);
 
     /// <summary>Ouvre un dossier dans l'explorateur de fichiers.</summary>

@@ -27,11 +27,11 @@ public sealed partial class LoopEditorViewModel : ObservableObject
         new(1, "Libre"),
     ];
 
-    private readonly MainWindowViewModel nv;
+    private readonly MainWindowViewModel _main;
 
     public LoopEditorViewModel(MainWindowViewModel main)
     {
-        nv = main;
+        _main = main;
         Snap = SnapChoices[2];
     }
 
@@ -60,7 +60,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
     public bool IsMidi => Loop is MidiLoop;
     public bool IsAudio => Loop is AudioLoop;
     public bool HasLoop => Loop is not null;
-    public IReadOnlyList<ColorChoice> Colors => nv.ColorChoices;
+    public IReadOnlyList<ColorChoice> Colors => _main.ColorChoices;
 
     [ObservableProperty] private string cloneInfo = "";
     [ObservableProperty] private double playhead = -1;   // beats, relative to the loop in progress
@@ -70,7 +70,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
     [ObservableProperty] private Option<int> snap;
 
     public string Title => Loop is null ? "Sélectionnez une boucle (double-clic sur un slot vide d'une piste MIDI pour en créer une)"
-        : $"{NameOr(nv.Session.Project.Scenes.ElementAtOrDefault(Scene)?.Name, $"Scène {Scene + 1}")} - {NameOr(nv.Session.TrackAt(TrackIndex)?.Name, $"Piste {TrackIndex + 1}")}";
+        : $"{NameOr(_main.Session.Project.Scenes.ElementAtOrDefault(Scene)?.Name, $"Scène {Scene + 1}")} - {NameOr(_main.Session.TrackAt(TrackIndex)?.Name, $"Piste {TrackIndex + 1}")}";
     private static string NameOr(string? name, string fallback) => string.IsNullOrWhiteSpace(name) ? fallback : name;
     public void RefreshTitle() => OnPropertyChanged(nameof(Title));
 
@@ -93,7 +93,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
 
     // —— Signature ——
 
-    public TimeSignature Signature => nv.TimeSignature;
+    public TimeSignature Signature => _main.TimeSignature;
 
     // —— Length ——
 
@@ -125,12 +125,12 @@ public sealed partial class LoopEditorViewModel : ObservableObject
 
     public double LengthBeats
     {
-        get => Loop is null ? 0 : Loop.LengthTicks / 96d;
+        get => Loop is null ? 0 : (double)Loop.LengthTicks / Timing.Ppq;
         set
         {
             if (Loop is null || value <= 0) return;
             // 96 ticks make one beat, so 1.5 beats gives 144 ticks.
-            var ticks = (int)Math.Round(value * 96d);
+            var ticks = (int)Math.Round(value * Timing.Ppq);
             if (ticks == Loop.LengthTicks) return;
             RecordUndo("length");
             Loop.LengthTicks = ticks;
@@ -233,14 +233,13 @@ public sealed partial class LoopEditorViewModel : ObservableObject
         get => AudioLoop?.OriginalBpm ?? 0;
         set
         {
-            if (AudioLoop is not { } a || value < 20 || value > 300 || value == a.OriginalBpm) return;
+            if (AudioLoop is not { } a || value < Timing.MinBpm || value > Timing.MaxBpm || value == a.OriginalBpm) return;
             RecordUndo("bpm");
             // Same musical length: the sample is one loop long, that is the rule of an audio loop.
-            var beats = (double)a.LengthTicks / 96 * value / a.OriginalBpm;
+            var beats = (double)a.LengthTicks / Timing.Ppq * value / a.OriginalBpm;
             a.OriginalBpm = value;
             if (a.Data is { } data) data.Stretched = null;    // the stretch depends on the rate and the original tempo
-            // The stretched data is dropped because it depends on the original tempo.
-            a.LengthTicks = Math.Max(96, (int)Math.Round(beats) * 96);
+            a.LengthTicks = Math.Max(Timing.Ppq, (int)Math.Round(beats) * Timing.Ppq);
             OnPropertyChanged();
             OnPropertyChanged(nameof(LengthBeats));
             OnPropertyChanged(nameof(LengthBars));
@@ -280,7 +279,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
         Scene = scene;
         // The drum state is set before the loop so that CanTranspose is correct when the loop is
         // raised.
-        DrumKeys = nv.Session.TrackAt(track)?.PlaysDrums ?? false;
+        DrumKeys = _main.Session.TrackAt(track)?.PlaysDrums ?? false;
         Loop = loop;
         OnPropertyChanged(nameof(Title));
     }
@@ -291,7 +290,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
     {
         if (MidiLoop is not { } loop) return;
         RecordUndo(null);
-        var settings = nv.Session.Project.RecordQuantize;
+        var settings = _main.Session.Project.RecordQuantize;
         // The loop length is passed so notes quantized near the end can wrap within the loop.
         loop.Update(notes => notes.Select(n => Quantizer.Apply(n, settings, loop.LengthTicks)));
     }
@@ -452,7 +451,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
 
     public void Preview(int pitch, bool on)
     {
-        var track = nv.Session.TrackAt(TrackIndex);
+        var track = _main.Session.TrackAt(TrackIndex);
         if (track is null) return;
         // The preview sounds at the same shifted pitch as playback, so it lands on instruments
         // mapped to the shifted keys.
@@ -460,16 +459,16 @@ public sealed partial class LoopEditorViewModel : ObservableObject
         // The unsigned cast rejects negative pitches and pitches above 127 in a single test.
         if ((uint)pitch > 127) return;
         var message = on ? MidiMessage.NoteOn(0, pitch, 100) : MidiMessage.NoteOff(0, pitch, 0);
-        nv.Session.Engine.SendLive(track, message, Stopwatch.GetTimestamp());
+        _main.Session.Engine.SendLive(track, message, Stopwatch.GetTimestamp());
     }
 
     /// <summary>Playhead of the loop and state of the pedal / keys, when the engine is playing.</summary>
     internal void Refresh(double position)
     {
-        if (Loop is null || nv.Session.TrackAt(TrackIndex) is not { } t) return;
+        if (Loop is null || _main.Session.TrackAt(TrackIndex) is not { } t) return;
         var runtime = t.Runtime;
         DrumKeys = t.PlaysDrums;
-        var playing = nv.Session.Engine.IsPlaying;
+        var playing = _main.Session.Engine.IsPlaying;
         Playhead = playing && runtime.PlayingSlot == Scene
             ? Quantizer.Mod((long)(position - runtime.LoopStartTick), Loop.LengthTicks) + (position - Math.Floor(position))
             : playing && runtime.FinalLoop == Loop
@@ -485,7 +484,7 @@ public sealed partial class LoopEditorViewModel : ObservableObject
         LiveKeys = SoundingShift >= 0 ? runtime.LiveKeys >> SoundingShift : runtime.LiveKeys << -SoundingShift;
 
         // The clone label appears only when more than one cell shares this content.
-        var clones = nv.CellsSharing(Loop);
+        var clones = _main.CellsSharing(Loop);
         CloneInfo = clones > 1 ? $"Clone ({clones} cases)" : "";
     }
 }

@@ -25,7 +25,6 @@ internal static class MeterScale
 internal sealed class MeterBallistics
 {
     /** Le porteur doit retomber en ~1,7 s, soit 2 % par image à 30 fps. */
-    const double RefreshesPerSecond = 30;
     const double LevelFall = 0.02;
     /// <summary>
     /// The peak marker falls 1/150 of the scale per frame, so a full-scale fall takes 150 frames, 5

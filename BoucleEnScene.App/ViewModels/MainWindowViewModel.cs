@@ -85,10 +85,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	[ObservableProperty] private string _title = AppInfo.Name;
 
 	private readonly DispatcherTimer _timer;
-	private readonly MeterBallistics _masterBallistics = new(-6);
+	private readonly MeterBallistics _masterBallistics = new(MeterScale.MasterTopDb);
 	private int _frame;
-	private BoucleEnScene.Core.Model.TimeSignature _signature;
-	private BoucleEnScene.Core.Model.TimeSignature _engineSignature;
+	private TimeSignature _signature;
+	private TimeSignature _engineSignature;
 	private string? _pendingMonitor;
 	private string? _pendingMessage;
 	private volatile bool _started;
@@ -107,7 +107,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	private long _shownInvalidSamples;
 	private int _shownUnderruns;
 	private double _shownStrength, _shownSwing, _shownMaster, _shownMasterPan;
-	private BoucleEnScene.Core.Model.Project? _shownProject;
+	private Project? _shownProject;
 	private string? _lastRefreshError;
 
 	private double _gridZoom = 1;
@@ -139,7 +139,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	{
 		Session = session;
 		Audio = audio;
-		ColorChoices = BoucleEnScene.Core.Model.LoopColors.Choices
+		ColorChoices = LoopColors.Choices
 			.Select(c => new ColorChoice(c.Index, c.Name)).ToList();
 		Editor = new LoopEditorViewModel(this);
 		Library = new LibraryViewModel(this);
@@ -166,7 +166,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
 	public IReadOnlyList<ColorChoice> ColorChoices { get; }
 
-	private BoucleEnScene.Core.Model.Project Project => Session.Project;
+	private Project Project => Session.Project;
 
 	// --- Transport choices ----------------------------------------------------
 
@@ -309,14 +309,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
 	/// <summary>The signatures to pick from: the usual ones, plus the song's own if it has
 	/// another — so a 7/8 (or 5/8, …) song still finds its signature in the list.</summary>
-	public IReadOnlyList<BoucleEnScene.Core.Model.TimeSignature> TimeSignatures =>
+	public IReadOnlyList<TimeSignature> TimeSignatures =>
 		TimeSignature.Usual.Contains(_signature)
 			? TimeSignature.Usual
 			: [.. TimeSignature.Usual, _signature];
 
 	/// <summary>Picks a time signature for the bar — by choosing from the list or by
 	/// writing, so a signature the list doesn't offer (7/8, 5/8…) still gets in.</summary>
-	public BoucleEnScene.Core.Model.TimeSignature TimeSignature
+	public TimeSignature TimeSignature
 	{
 		get => _signature;
 		set
@@ -336,7 +336,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		get => _handedText ?? _signature.ToString();
 		set
 		{
-			if (BoucleEnScene.Core.Model.TimeSignature.TryParse(value, out var signature))
+			if (TimeSignature.TryParse(value, out var signature))
 			{
 				TimeSignature = signature;
 				// If it wasn't in the list, TimeSignatures has just grown.
@@ -767,14 +767,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	}
 
 	public void MoveTrack(int from, int to) => Session.MoveTrack(from, to);
-	public void MoveTrack(BoucleEnScene.Core.Model.Track track, TrackViewModel target) => Session.MoveTrack(track, target.Model);
+	public void MoveTrack(Track track, TrackViewModel target) => Session.MoveTrack(track, target.Model);
 	public void MoveScene(int from, int to) => Session.MoveScene(from, to);
 
 	public void RemoveScene(SceneViewModel scene) => Status = Session.RemoveScene(scene.Index)
 		? $"Scène « {scene.Name} » supprimée, avec sa ligne de boucles (Ctrl+Z pour annuler)."
 		: "Un projet garde au moins une scène.";
 
-	public void MoveScene(BoucleEnScene.Core.Model.Scene scene, SceneViewModel target)
+	public void MoveScene(Scene scene, SceneViewModel target)
 		=> Session.MoveScene(scene, target.Model);
 
 	/// <summary>Renames a track through the shell's dialog.</summary>
@@ -876,7 +876,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			Status = "Chargement de " + Path.GetFileName(path) + "…";
 			var loop = await Session.ImportAudioAsync(slot.Track.Index, slot.Scene, path);
 			// Assumes 96 ticks per beat: 384 ticks is reported as 4 beats.
-			Status = $"{loop.Name} : {loop.Data.DurationSeconds:0.00} s, tempo d'origine estimé {loop.OriginalBpm:0.##} BPM ({loop.LengthTicks / 96} temps)";
+			Status = $"{loop.Name} : {loop.Data.DurationSeconds:0.00} s, tempo d'origine estimé {loop.OriginalBpm:0.##} BPM ({loop.LengthTicks / Timing.Ppq} temps)";
 			SelectSlot(slot);
 		}
 		catch (Exception ex) { Status = "Import impossible : " + ex.Message; }
@@ -1245,8 +1245,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			Dispatcher.UIThread.Post(() => ProjectShown?.Invoke());
 		}
 		Tracks.Clear();
-		var project = Project.Tracks;
-		for (var t = 0; t < project.Count; t++) Tracks.Add(new TrackViewModel(this, project[t], t));
+		var tracks = Project.Tracks;
+		for (var t = 0; t < tracks.Count; t++) Tracks.Add(new TrackViewModel(this, tracks[t], t));
 		Scenes.Clear();
 		var scenes = Project.Scenes;
 		for (var s = 0; s < scenes.Count; s++) Scenes.Add(new SceneViewModel(this, scenes[s], s));
@@ -1259,14 +1259,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		_signature = running ? _engineSignature : Project.TimeSignature;
 		// Start the sliders where each value is: they would otherwise draw themselves at zero
 		// while reporting a value that was never chosen, which a following change compounds.
-		var strength = Project.RecordQuantize.Strength;
-		var swing = Project.RecordQuantize.Swing;
-		var master = Project.MasterVolume;
-		var masterPan = Project.MasterPan;
-		_shownStrength = strength;
-		_shownSwing = swing;
-		_shownMaster = master;
-		_shownMasterPan = masterPan;
+		_shownStrength = Project.RecordQuantize.Strength;
+		_shownSwing = Project.RecordQuantize.Swing;
+		_shownMaster = Project.MasterVolume;
+		_shownMasterPan = Project.MasterPan;
 		// Every control bound to the project follows the new state.
 		foreach (var property in new[]
 		{
@@ -1284,8 +1280,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			Editor.Show(-1, -1, null);
 		UpdateTitle();
 		AssociationsChanged?.Invoke();
-		// Also re-reads the shown slider values set just above, so the view matches at once.
-		SafeRefresh(); // so the slider reflects a change done by ctrl+z/ctrl+y
+		// Also re-reads the shown slider values set just above, so the view matches at once (after
+		// Ctrl+Z or Ctrl+Y too).
+		SafeRefresh();
 	}
 
 	private void UpdateTitle()

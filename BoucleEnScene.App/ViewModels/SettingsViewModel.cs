@@ -25,7 +25,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ControllerState), nameof(ControllerDescription),
         nameof(CanEditFile), nameof(CanRestorePreset))]
     private Option<string>? _controller;
-    /// <summary>Texte affiché si la remise aux normes a échoué : on ne ferme pas la fenêtre pour l'annoncer.</summary>
+    /// <summary>Texte affiché si le retour au preset livré a échoué : on ne ferme pas la fenêtre pour l'annoncer.</summary>
     [ObservableProperty] private string _restoreError = "";
     [ObservableProperty] private bool _oscEnabled;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(OscTarget))]
@@ -41,21 +41,21 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     public SettingsViewModel(MainWindowViewModel main)
     {
         _main = main;
-        var s = main.Session.Settings;
-        SoundFontPath = s.SoundFontPath ?? "";
-        MidiOffset = s.MidiOutputOffsetMs;
+        var settings = main.Session.Settings;
+        SoundFontPath = settings.SoundFontPath ?? "";
+        MidiOffset = settings.MidiOutputOffsetMs;
         // Rounds a saved size up to the next offered choice so the picker always shows an entry;
         // anything above 2048 falls back to the largest, e.g. 600 becomes 768 and 4096 becomes
         // 2048.
-        BufferFrames = BufferChoices.FirstOrDefault(c => c >= s.AudioBufferFrames,
+        BufferFrames = BufferChoices.FirstOrDefault(c => c >= settings.AudioBufferFrames,
             BufferChoices[^1]);
-        OscEnabled = s.OscEnabled;
-        OscPort = s.Osc.Port;
+        OscEnabled = settings.OscEnabled;
+        OscPort = settings.Osc.Port;
         // Index 1 ("network") only when the saved bind address parses and is not loopback; an
         // empty, unparsable or loopback bind reads as "this computer only".
         OscListen = OscListenChoices[
-            IPAddress.TryParse(s.Osc.Bind, out var bind) && !IPAddress.IsLoopback(bind) ? 1 : 0];
-        OscAllowed = new ObservableCollection<string>(s.Osc.Allow ?? new());
+            IPAddress.TryParse(settings.Osc.Bind, out var bind) && !IPAddress.IsLoopback(bind) ? 1 : 0];
+        OscAllowed = new ObservableCollection<string>(settings.Osc.Allow ?? new());
         RefreshOscRefused();
         // Subscribed here and removed in Dispose; without Dispose the session keeps this view
         // model alive and keeps posting to it.
@@ -191,15 +191,15 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
             .Concat(outputs.Select(n => new Option<string>(n, n))).ToList();
         OnPropertyChanged(nameof(ClockSources));
         OnPropertyChanged(nameof(ClockTargets));
-        var a = Session.Settings;
+        var settings = Session.Settings;
         // The saved input is used only in external mode; a device that is no longer connected
         // falls back to the internal clock.
-        ClockSource = a.ClockMode == ClockMode.External
-            ? ClockSources.FirstOrDefault(o => o.Value == a.ClockInput) ?? ClockSources[0] : ClockSources[0];
+        ClockSource = settings.ClockMode == ClockMode.External
+            ? ClockSources.FirstOrDefault(o => o.Value == settings.ClockInput) ?? ClockSources[0] : ClockSources[0];
         // Only one output can be shown, so the first saved output still present is selected; the
         // others are dropped on the next Apply.
         ClockTarget = ClockTargets.FirstOrDefault(
-            o => o.Value is { } p && a.ClockOutputs.Contains(p)) ?? ClockTargets[0];
+            o => o.Value is { } p && settings.ClockOutputs.Contains(p)) ?? ClockTargets[0];
 
         OnPropertyChanged(nameof(Problems));
         OnPropertyChanged(nameof(HasProblems));
@@ -301,16 +301,16 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
 
     public async Task Apply()
     {
-        var a = Session.Settings;
-        a.Controller = Controller?.Value;
+        var settings = Session.Settings;
+        settings.Controller = Controller?.Value;
         // Explicit per-controller port choices are discarded on Apply, so port assignment comes
         // from the chosen controller again.
-        a.ControllerPorts.Clear();
-        a.ClockMode = ClockSource?.Value is not null ? ClockMode.External : ClockMode.Internal;
-        a.ClockInput = ClockSource?.Value;
-        a.ClockOutputs = ClockTarget?.Value is { } target ? new() { target } : new();
-        a.MidiOutputOffsetMs = MidiOffset;
-        a.AudioBufferFrames = BufferFrames;
+        settings.ControllerPorts.Clear();
+        settings.ClockMode = ClockSource?.Value is not null ? ClockMode.External : ClockMode.Internal;
+        settings.ClockInput = ClockSource?.Value;
+        settings.ClockOutputs = ClockTarget?.Value is { } target ? new() { target } : new();
+        settings.MidiOutputOffsetMs = MidiOffset;
+        settings.AudioBufferFrames = BufferFrames;
         var osc = new OscSettings
         {
             Port = (int)Math.Clamp(OscPort, 1, 65535),
@@ -319,11 +319,11 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         };
         // Compared before overwriting the settings, because afterwards both sides would be equal;
         // the order of allowed senders counts as a change.
-        var oscChanged = OscEnabled != a.OscEnabled || osc.Port != a.Osc.Port
-                         || osc.Bind != a.Osc.Bind
-                         || !osc.Allow.SequenceEqual(a.Osc.Allow ?? new());
-        a.OscEnabled = OscEnabled;
-        a.Osc = osc;
+        var oscChanged = OscEnabled != settings.OscEnabled || osc.Port != settings.Osc.Port
+                         || osc.Bind != settings.Osc.Bind
+                         || !osc.Allow.SequenceEqual(settings.Osc.Allow ?? new());
+        settings.OscEnabled = OscEnabled;
+        settings.Osc = osc;
         Session.ApplySettings();
         _main.SetupSurfaces(reload: true);
         // The OSC status is announced only when something about OSC actually changed and it is on,

@@ -95,8 +95,8 @@ public sealed partial class SlotViewModel : ObservableObject
             SlotState.Recording => Palette.Recording,
             SlotState.OverdubRecording => blink ? Palette.Recording : Palette.EmptySlot,
             SlotState.Playing => Palette.Brush(loop!.Color, 255),
-            SlotState.Queued or SlotState.QueuedStop => Palette.Brush(loop?.Color ?? 1, (byte)(blink ? 255 : 110)),
-            _ => loop == null ? Palette.EmptySlot : Palette.Brush(loop.Color, 140),
+            SlotState.Queued or SlotState.QueuedStop => Palette.Brush(loop?.Color ?? 1, blink ? (byte)255 : Palette.Waiting),
+            _ => loop == null ? Palette.EmptySlot : Palette.Brush(loop.Color, Palette.Rest),
         };
         // Progress is the fraction of the current pass, from 0 up to just under 1. Mod keeps it in
         // range when the position has passed the loop start several times. For example, with a
@@ -109,7 +109,7 @@ public sealed partial class SlotViewModel : ObservableObject
         // "3/3". When the slot is not playing, it shows the total as "×3".
         var passes = loop?.Passes is { } p
             ? runtime.PlayingSlot == Scene
-                ? $"{System.Math.Clamp((long)(position - runtime.LoopStartTick) / loop.LengthTicks + 1, 1, p)}/{p}"
+                ? $"{Math.Clamp((long)(position - runtime.LoopStartTick) / loop.LengthTicks + 1, 1, p)}/{p}"
                 : $"×{p}"
             : "";
         // The transposition badge is left out on drum tracks. Positive values get an explicit plus

@@ -13,11 +13,9 @@ namespace BoucleEnScene.App.ViewModels;
 
 public sealed partial class TrackViewModel : ObservableObject
 {
-    /// <summary>
-    /// The _mute, _solo, _armed, _volume and _pan fields hold the last values shown to the view;
-    /// Refresh compares them with the model to detect changes made elsewhere.
-    /// </summary>
     private readonly MainWindowViewModel _main;
+    // The _mute, _solo, _armed, _volume and _pan fields hold the last values shown to the view;
+    // Refresh compares them with the model to detect changes made elsewhere.
     private bool _mute, _solo, _armed;
     private float _volume, _pan;
 
@@ -130,8 +128,8 @@ public sealed partial class TrackViewModel : ObservableObject
     {
         // Bank 128 is the drum bank: drum tracks match on program alone in bank 128, other tracks
         // on bank and program. The fallback matches program with the same drum/non-drum kind,
-        // ignoring the bank.
-        get => // Compatibilité : un ancien projet avec batterie en banque 0 est repris.
+        // ignoring the bank. Compatibilité : un ancien projet avec batterie en banque 0 est repris.
+        get =>
             Presets.FirstOrDefault(p => Model.Drums ? p.Bank == 128 && p.Program == Model.Program : p.Bank == Model.Bank && p.Program == Model.Program)
             ?? Presets.FirstOrDefault(p => p.Program == Model.Program && p.Bank == 128 == Model.Drums);
         set
@@ -186,7 +184,6 @@ public sealed partial class TrackViewModel : ObservableObject
             foreach (var p in ports)
                 all[i++] = p;
             missing.CopyTo(all.AsSpan(i));
-            i += missing.Length;
             return all;
         }
     }
@@ -344,7 +341,7 @@ public sealed partial class TrackViewModel : ObservableObject
     [ObservableProperty]
     private double _meterPeak;
 
-    private readonly MeterBallistics _meterBallistics = new(-12.0);
+    private readonly MeterBallistics _meterBallistics = new(MeterScale.TrackTopDb);
 
     [ObservableProperty]
     private bool _isSelected;

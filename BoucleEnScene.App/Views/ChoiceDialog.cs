@@ -54,7 +54,7 @@ public static class ChoiceDialog
             MaxWidth = 480,
             Children =
             {
-                new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
                 buttons,
             },
         };
@@ -67,7 +67,7 @@ public static class ChoiceDialog
     public static Task<int> Show(Window owner, string title, string message, params string[] choices)
         => Show(owner, title, message, (IReadOnlyList<string>)choices);
 
-    // Un Window.Show ne travaille quu une fois montré : on attend `Opened`.
+    // Un Window.Show ne travaille qu'une fois montré : on attend `Opened`.
     private static Task Opened(Window window)
     {
         // Completed once; the handler unsubscribes itself so a later reopening does not fire it

@@ -65,7 +65,7 @@ internal sealed class FileDrag : IGridDrag
         Canvas.SetTop(_name, pointer.Y + 12);
 
         _target = LayerPlace.SpotAt(_spots, _layer, _grid, pointer);
-        // Une piste audio ne prend pas de MIDI (ni loppos) : le cadre le dit.
+        // Une piste audio ne prend pas de MIDI (ni l'inverse) : le cadre le dit.
         var refused = _target is { Slot: { } slot } && slot.Track.IsMidi != _midi;
         _frame.BorderBrush = refused ? RefusedFrame : Brushes.White;
         // With no slot under the pointer, the frame gets an empty rect and is hidden.

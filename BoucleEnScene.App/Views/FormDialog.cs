@@ -74,7 +74,7 @@ public static class FormDialog
                     Text = hintText,
                     FontSize = 11,
                     Foreground = new SolidColorBrush(Color.Parse("#8A909C")),
-                    TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                    TextWrapping = TextWrapping.Wrap,
                     Margin = new Avalonia.Thickness(0, 0, 0, 6),
                 };
                 Grid.SetRow(hint, row + 1);

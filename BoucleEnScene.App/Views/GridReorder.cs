@@ -18,7 +18,7 @@ internal static class LayerPlace
     /// put another transform between them, and <c>RenderTransform</c> is overwritten later rather
     /// than inverted. Everything positions itself in that space — dots, reorder ghosts, keyboard arrows.</summary>
     public static double Zoom(Visual grid, Visual layer) =>
-        grid.TransformToVisual(layer)?.M11 is > 0 and var area ? area : 1;
+        grid.TransformToVisual(layer)?.M11 is > 0 and var scale ? scale : 1;
 
     /// <summary>Where each slot sits, in the one space slots and reorder ghosts both live in.</summary>
     public static (Rect, SlotViewModel)[] Spots(Border[] slots, Visual grid) => slots
@@ -37,8 +37,7 @@ internal static class LayerPlace
             var (box, _) = spot;
             // Cells are widened by 4 on the sides and 1 on top and bottom, so the first match wins
             // where neighbours' margins overlap.
-            canvas = box.Inflate(new Thickness(4, 1));      // About people's clicks, not cell edges.
-            if (canvas.Contains(point)) return spot;
+            if (box.Inflate(new Thickness(4, 1)).Contains(point)) return spot;      // About people's clicks, not cell edges.
         }
         return null;
     }

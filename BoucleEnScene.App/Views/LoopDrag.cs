@@ -44,7 +44,7 @@ internal sealed class LoopDrag : IGridDrag
     private readonly SlotViewModel _origin;
     private readonly Rect _originRect;
     private readonly Loop _loop;
-    // Le point saisi dans le clip, mesur depuis son coin suprieur gauche.
+    // Le point saisi dans le clip, mesuré depuis son coin supérieur gauche.
     private readonly Point _grab;
     private readonly Control _held;
     private Control? _displaced;
@@ -110,8 +110,8 @@ internal sealed class LoopDrag : IGridDrag
         // Refusal is asked of the session for the current target and mode, so the preview matches
         // what a drop would do.
         var refused = _target is not null && _window.Session.MoveLoopRefusal(_loop, _target.Track.Model, _target.Scene, _copy, _clone) is not null;
-        // Le contenu de la cible est dplac plutt qupoint ; en copie la
-        // cible reste ce quelle tait et lorigine nest pas occupe.
+        // Le contenu de la cible est déplacé ; en copie la cible reste ce qu'elle
+        // était et l'origine n'est pas occupée.
         var displace = _displaced is not null && !_copy && !refused;
 
         // A copy leaves the origin filled, so the hole is only shown for a move.
@@ -121,7 +121,7 @@ internal sealed class LoopDrag : IGridDrag
         Place(_frame, _targetRect, visible: _target is not null);
         // Red takes precedence over blue: a refused clone shows red.
         _frame.BorderBrush = refused ? RefusedFrame : _clone ? CloneFrame : Brushes.White;
-        // Un refus laisse voir la partition quon allait craser.
+        // Un refus laisse voir la partition qu'on allait écraser.
         _held.Opacity = refused ? 0.5 : 0.9;
         var cursor = refused ? Forbidden : Moving;
         // The cursor is only assigned when it changes, avoiding a reset on every pointer event.
@@ -136,7 +136,7 @@ internal sealed class LoopDrag : IGridDrag
         var refused = target is not null && window.Session.MoveLoopRefusal(_loop, target.Track.Model, target.Scene, _copy, _clone) is not null;
         if (target is null || refused)
         {
-            // Loin de la grille ou sur un refus : laclat revient l o il est parti.
+            // Loin de la grille ou sur un refus : le clip revient là où il est parti.
             Cancel();
         }
         else

@@ -28,7 +28,7 @@ public partial class MainWindow : Window, IUiServices
     // Les deux panneaux détachables, décrits une fois pour toutes — ce que font
     // Détacher, plein écran, la croix et le rappel au démarrage.
     IEnumerable<Detachable> Panels => [_editorPanel, _browserPanel];
-    IEnumerable<Avalonia.Controls.Window> PanelWindows => Panels.Select(p => p.Window).OfType<Avalonia.Controls.Window>();
+    IEnumerable<Window> PanelWindows => Panels.Select(p => p.Window).OfType<Window>();
 
     void SetupPanels()
     {
@@ -76,10 +76,10 @@ public partial class MainWindow : Window, IUiServices
         {
             if (_browserGrip is null) return;
             _browserGrip = null;
-            _workspace!.Browser.DockedSize = BrowserPanel.Width;
+            _workspace.Browser.DockedSize = BrowserPanel.Width;
         };
         EditorSplitter.DragCompleted += (_, _) =>
-            _workspace!.Editor.DockedSize = MainArea.RowDefinitions[2].Height.Value;
+            _workspace.Editor.DockedSize = MainArea.RowDefinitions[2].Height.Value;
     }
 
     void SetDetached(Detachable panel, bool detach)
@@ -87,7 +87,7 @@ public partial class MainWindow : Window, IUiServices
         // Requesting the state the panel is already in does nothing, so repeated clicks cannot
         // detach a panel twice.
         if (detach == (panel.Window is not null)) return;
-        var place = panel.PlaceIn(_workspace!);
+        var place = panel.PlaceIn(_workspace);
 
         if (detach)
         {
@@ -103,9 +103,9 @@ public partial class MainWindow : Window, IUiServices
             panel.Index = panel.Home.Children.IndexOf(panel.Content);
             panel.Home.Children.Remove(panel.Content);
             LetGo(this);
-            // A measured size of MinStageColumn or less on either side, such as a collapsed panel,
+            // A measured size of 100 or less on either side, such as a collapsed panel,
             // falls back to the panel's default size.
-            panel.Window = CreatePanelWindow(panel, place.Window, size.Width > MinStageColumn && size.Height > MinStageColumn
+            panel.Window = CreatePanelWindow(panel, place.Window, size.Width > 100 && size.Height > 100
                 ? size : panel.DefaultSize, at);
         }
         else
@@ -137,8 +137,8 @@ public partial class MainWindow : Window, IUiServices
         if (panel != _browserPanel) return;
         BrowserGrip.IsVisible = !detached;
         // NaN lets a detached browser fill its own window. When docked, it returns to its saved
-        // width, or 300 if none was saved.
-        BrowserPanel.Width = detached ? double.NaN : _workspace!.Browser.DockedSize ?? 300;
+        // width, or the default one if none was saved.
+        BrowserPanel.Width = detached ? double.NaN : _workspace.Browser.DockedSize ?? DefaultBrowserWidth;
     }
 
     // --- Glisser-déplacer ----------------------------------------------------------------
@@ -179,9 +179,9 @@ public partial class MainWindow : Window, IUiServices
         // Le point où l'on a saisi, dans le calque des glissements.
         var grip = this.TranslatePoint(_dragStart, DragLayer) ?? default;
         if (source is SlotViewModel slot && slot.Track.Model.GetLoop(slot.Scene) is { } loop
-            && ViewModel is { } window1)
+            && ViewModel is { } vm)
         {
-            StartGridDrag(new LoopDrag(window1, GridContent, DragLayer, SlotControls(), slot, loop, grip), e);
+            StartGridDrag(new LoopDrag(vm, GridContent, DragLayer, SlotControls(), slot, loop, grip), e);
         }
         else if (source is SceneViewModel scene)
         {

@@ -60,9 +60,7 @@ public partial class MainWindow : Window, IUiServices
         label.Classes.Add("slotname");
         var name = new TextBlock();
         name[!TextBlock.TextProperty] = new Binding("Name");
-        // The name font size reuses the pedal lane minimum height, so changing that constant also
-        // resizes scene names.
-        name.FontSize = MinPedalLaneHeight;
+        name.FontSize = 12;
         label.Children.Add(name);
         var info = new TextBlock();
         info[!TextBlock.TextProperty] = new Binding("Details");

@@ -32,8 +32,8 @@ public partial class MainWindow : Window, IUiServices
             Content = panel.Content,
             Focusable = true,
         };
-        var viewModel = panel == _editorPanel;
-        if (viewModel)
+        var editor = panel == _editorPanel;
+        if (editor)
             window.Bind(Window.TitleProperty,
                 new Avalonia.Data.Binding("Editor.Title") { StringFormat = "Éditeur — {0}" });
         else
@@ -225,7 +225,7 @@ public partial class MainWindow : Window, IUiServices
             {
                 // Show comes first because a hidden window does not take a maximized state; the
                 // saved place then maximizes it again.
-                window.Show();  // before the maximized place: a hidden window refuses it
+                window.Show();
                 var place = panel.PlaceIn(_workspace).Window;
                 if (place is { Maximized: true })
                     window.WindowState = WindowState.Maximized;

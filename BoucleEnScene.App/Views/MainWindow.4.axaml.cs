@@ -1,15 +1,11 @@
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using BoucleEnScene.App.ViewModels;
 using BoucleEnScene.Core.Model;
 
@@ -84,10 +80,8 @@ public partial class MainWindow : Window, IUiServices
             {
                 new Border
                 {
-                    // The swatch reuses the pedal lane minimum height as its edge, so the square
-                    // is 12 by 12 and changes size if that constant changes.
-                    Width = MinPedalLaneHeight,
-                    Height = MinPedalLaneHeight,
+                    Width = 12d,
+                    Height = 12d,
                     CornerRadius = new CornerRadius(2d),
                     [!Border.BackgroundProperty] = new Binding("Brush"),
                 },

@@ -64,9 +64,9 @@ public partial class MainWindow : Window, IUiServices
         delete.Bind(MenuItem.CommandProperty, new Binding("DeleteCommand"));
         ctx.Items.Add(delete);
         ctx.Items.Add(new Separator());
-        var clear = new MenuItem { Header = "Retirer l'association" };
-        clear.Bind(MenuItem.CommandProperty, new Binding("UnbindCommand"));
-        ctx.Items.Add(clear);
+        var unbind = new MenuItem { Header = "Retirer l'association" };
+        unbind.Bind(MenuItem.CommandProperty, new Binding("UnbindCommand"));
+        ctx.Items.Add(unbind);
         border.ContextMenu = ctx;
 
         // Column 0 is fixed at 26 pixels for the launch button; column 1 holds both the body and
@@ -82,7 +82,7 @@ public partial class MainWindow : Window, IUiServices
         // Bouton de lancement (colonne étroite à gauche).
         var launch = new Button();
         launch.Classes.Add("launch");
-        // The "blank" class is applied when LaunchGlyph is null or empty, letting styles render an
+        // The "blank" class is applied when Icon is null or empty, letting styles render an
         // empty slot's button differently while the content binding stays the same.
         launch.BindClass("blank", new Binding("Icon") { Converter = StringConverters.IsNullOrEmpty }, null!);
         launch.Bind(ContentControl.ContentProperty, new Binding("Icon"));
@@ -102,21 +102,21 @@ public partial class MainWindow : Window, IUiServices
 
         var nameLine = new DockPanel();
         nameLine.Classes.Add("slotname");
-        var durText = new TextBlock
+        var badgesText = new TextBlock
         {
             FontSize = 10,
             Foreground = new SolidColorBrush(Color.FromRgb(240, 240, 240)),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(4, 0, 0, 0),
         };
-        // Right-docked children must be added before barsLine, the last child, which fills the
+        // Right-docked children must be added before nameText, the last child, which fills the
         // remaining space; reordering would make the label stop short of the badges.
-        DockPanel.SetDock(durText, Dock.Right);
-        durText.Bind(TextBlock.TextProperty, new Binding("Badges"));
+        DockPanel.SetDock(badgesText, Dock.Right);
+        badgesText.Bind(TextBlock.TextProperty, new Binding("Badges"));
         // Hidden when the text is empty so the dock margin does not leave a gap before the clone
         // badge.
-        durText.Bind(IsVisibleProperty, new Binding("Badges") { Converter = StringConverters.IsNotNullOrEmpty });
-        nameLine.Children.Add(durText);
+        badgesText.Bind(IsVisibleProperty, new Binding("Badges") { Converter = StringConverters.IsNotNullOrEmpty });
+        nameLine.Children.Add(badgesText);
         // Two overlapping 6-by-6 squares offset by 3 pixels draw the clone badge; the half-pixel
         // coordinates keep the 1-pixel stroke aligned to the pixel grid.
         var cloneGlyph = new Avalonia.Controls.Shapes.Path
@@ -130,14 +130,14 @@ public partial class MainWindow : Window, IUiServices
         DockPanel.SetDock(cloneGlyph, Dock.Right);
         cloneGlyph.Bind(IsVisibleProperty, new Binding("IsClone"));
         nameLine.Children.Add(cloneGlyph);
-        var barsLine = new TextBlock
+        var nameText = new TextBlock
         {
             FontSize = 11,
             Foreground = new SolidColorBrush(Color.FromRgb(240, 240, 240)),
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        barsLine.Bind(TextBlock.TextProperty, new Binding("Name"));
-        nameLine.Children.Add(barsLine);
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameLine.Children.Add(nameText);
         body.Content = nameLine;
         grid.Children.Add(body);
 

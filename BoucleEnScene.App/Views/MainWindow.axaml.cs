@@ -55,7 +55,7 @@ public partial class MainWindow : Window, IUiServices
         vm.GridZoom = next;
         // The offset must be set only after the extent grows, or the scroll viewer clamps it to
         // the old, smaller extent.
-        GridScroll.UpdateLayout();                   // so the new extent is already measured
+        GridScroll.UpdateLayout();
         double r = next / old;
         // Zoom is about the cursor: a content point at offset+cursor moves to (offset+cursor)·r,
         // so subtracting the cursor keeps it under the pointer. Zooming 1.0→1.25 with offset 100
@@ -68,7 +68,7 @@ public partial class MainWindow : Window, IUiServices
     /// <summary>Scales the controller lane heights with the piano roll's row height, each with its minimum.</summary>
     private void FitLanes()
     {
-        double density = PianoRoll.RowHeight / 15d;
+        double density = PianoRoll.RowHeight / PianoRoll.NormalRowHeight;
         double h = Math.Round(Math.Max(MinLaneHeight, LaneHeight * density));
         BendLane.Height = ModLane.Height = VelocityLane.Height = h;
         PedalLane.Height = Math.Round(Math.Max(MinPedalLaneHeight, PedalLaneHeight * density));
@@ -161,7 +161,7 @@ public partial class MainWindow : Window, IUiServices
         scale = Math.Min(scale, Math.Min(viewport.Width / (natural + tracks * 104),
                                          viewport.Height / (fixedRows + scenes * MinLaneHeight)));
         double colFit = Math.Clamp((viewport.Width / scale - natural) / tracks - 4, MinStageColumn, MaxStageColumn);
-        double rowFit = Math.Clamp((viewport.Height / scale - fixedRows) / scenes - 2, MinStageRow, 300);
+        double rowFit = Math.Clamp((viewport.Height / scale - fixedRows) / scenes - 2, MinStageRow, MaxStageRow);
 
         // The 0.5 px tolerance stops the resource writes from starting another layout pass that
         // would call this again with the same sizes.
@@ -515,7 +515,7 @@ public partial class MainWindow : Window, IUiServices
 
     private static Border AssociationLabel(string text)
     {
-        var adorner = new Border
+        return new Border
         {
             Tag = text,
             Background = AssociationLabelBack,
@@ -526,7 +526,6 @@ public partial class MainWindow : Window, IUiServices
             IsHitTestVisible = false,
             Child = new TextBlock { Text = text, FontSize = 9, LineHeight = 10, Foreground = Brushes.Black },
         };
-        return adorner;
     }
 
     private void MarkAssociationTarget(Control? control)

@@ -1,10 +1,7 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using BoucleEnScene.App.ViewModels;
 
 namespace BoucleEnScene.App.Views;

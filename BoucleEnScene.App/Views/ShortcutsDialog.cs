@@ -88,10 +88,10 @@ public static class ShortcutsDialog
             // A fixed 165-pixel key column keeps the actions aligned across all sections of a
             // column; a longer key label than that width gets cut rather than widening the row.
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("165,Auto") };
-            var action_text = new TextBlock { Text = action };
-            Grid.SetColumn(action_text, 1);
+            var actionText = new TextBlock { Text = action };
+            Grid.SetColumn(actionText, 1);
             row.Children.Add(new TextBlock { Text = keys, FontWeight = FontWeight.SemiBold });
-            row.Children.Add(action_text);
+            row.Children.Add(actionText);
             panel.Children.Add(row);
         }
         return panel;

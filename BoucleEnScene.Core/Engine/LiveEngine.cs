@@ -252,12 +252,12 @@ public sealed class LiveEngine
 
     public void StopAllLoops() => Post(() =>
     {
-        foreach (Track other in _tracks)
+        foreach (Track track in _tracks)
         {
-            TrackRuntime o = other.Runtime;
-            o.PendingSlot = -1;
-            o.PendingRecord = false;
-            o.PendingStop = IsSounding(o);
+            TrackRuntime rt = track.Runtime;
+            rt.PendingSlot = -1;
+            rt.PendingRecord = false;
+            rt.PendingStop = IsSounding(rt);
         }
     });
 
@@ -372,9 +372,9 @@ public sealed class LiveEngine
         int position = 0;
         while (position < frames)
         {
-            int frames2 = Math.Min(MaxBlock, frames - position);
-            ProcessBlock(output.Slice(position * 2, frames2 * 2), position);
-            position += frames2;
+            int blockFrames = Math.Min(MaxBlock, frames - position);
+            ProcessBlock(output.Slice(position * 2, blockFrames * 2), position);
+            position += blockFrames;
         }
     }
 
@@ -404,13 +404,13 @@ public sealed class LiveEngine
             int panValue = Math.Clamp((int)Math.Round(64 + track.Pan * 64), 0, 127);
             if (volume != rt.MixerVolumeSent)
             {
-                _output.SendMidi(track, MidiMessage.ControlChange(channel, 7, volume),
+                _output.SendMidi(track, MidiMessage.ControlChange(channel, MidiControl.Volume, volume),
                     TimestampAt(0));
                 rt.MixerVolumeSent = volume;
             }
             if (panValue != rt.MixerPanSent)
             {
-                _output.SendMidi(track, MidiMessage.ControlChange(channel, 10, panValue), TimestampAt(0));
+                _output.SendMidi(track, MidiMessage.ControlChange(channel, MidiControl.Pan, panValue), TimestampAt(0));
                 rt.MixerPanSent = panValue;
             }
         }
@@ -443,10 +443,8 @@ public sealed class LiveEngine
         Track[] tracks = _tracks;
         foreach (Track track in tracks)
         {
-            float[] left = track.Runtime.Left;
-            float[] right = track.Runtime.Right;
-            Array.Clear(left, 0, frames);
-            Array.Clear(right, 0, frames);
+            Array.Clear(track.Runtime.Left, 0, frames);
+            Array.Clear(track.Runtime.Right, 0, frames);
         }
         Array.Clear(_clickL, 0, frames);
         Array.Clear(_clickR, 0, frames);
@@ -502,7 +500,7 @@ public sealed class LiveEngine
         Mix(tracks, output, frames);
     }
 
-    private double EffectiveBpm => Math.Clamp(_bpm, 20, 300);
+    private double EffectiveBpm => Math.Clamp(_bpm, Timing.MinBpm, Timing.MaxBpm);
 
     private void RenderSources(Track[] tracks, int offset, int frames, double samplesPerTick)
     {
@@ -552,7 +550,7 @@ public sealed class LiveEngine
         double sourceBpm = stretched?.Bpm ?? loop.OriginalBpm;
         int sampleRate = stretched?.SampleRate ?? data.SampleRate;
         // Source frames per tick at 96 ticks per beat.
-        double sourceFramesPerTick = sampleRate * 60 / (sourceBpm * 96);
+        double sourceFramesPerTick = sampleRate * 60 / (sourceBpm * Timing.Ppq);
         int loopTicks = loop.LengthTicks;
         float gain = loop.Gain;
         for (int i = 0; i < left.Length; i++)
@@ -809,7 +807,7 @@ public sealed class LiveEngine
         if (HasPendingRecord()) StartCountIn(0);
         _playing = true;
         // MIDI Start ahead of the first tick's clock.
-        _output.SendClock(new MidiMessage(0xFA, 0, 0), TimestampAt(0));
+        _output.SendClock(new MidiMessage(MidiMessage.Start, 0, 0), TimestampAt(0));
         // Tick 0 is processed here, because ProcessBlock only processes ticks it crosses after the
         // current position.
         ProcessTick(0, 0);
@@ -828,7 +826,7 @@ public sealed class LiveEngine
             rt.PendingRecord = false;
         }
         // MIDI Stop only for a transport that was running.
-        if (_playing) _output.SendClock(new MidiMessage(0xFC, 0, 0), TimestampAt(0));
+        if (_playing) _output.SendClock(new MidiMessage(MidiMessage.Stop, 0, 0), TimestampAt(0));
         _playing = false;
         _pendingScene = null;
         // Only a scene tempo is dropped; a project tempo already in force is left alone.
@@ -925,8 +923,8 @@ public sealed class LiveEngine
             }
             Beat?.Invoke(beat);
         }
-        if (tick % 4 == 0)
-            _output.SendClock(new MidiMessage(0xF8, 0, 0), TimestampAt(frameOffset));
+        if (tick % Timing.TicksPerClockPulse == 0)
+            _output.SendClock(new MidiMessage(MidiMessage.Clock, 0, 0), TimestampAt(frameOffset));
     }
 
     /// <summary>Applies a track's pending stop or launch at a boundary.</summary>
@@ -937,11 +935,11 @@ public sealed class LiveEngine
         {
             rt.PendingStop = false;
             // A pass that ends on this tick hands over to its final beat.
-            MidiLoop? passEnd = LoopWithFinalAt(track, tick);
+            MidiLoop? ending = LoopWithFinalAt(track, tick);
             // The final beat is set after the stop, since StopLoopNow clears it through
             // ReleaseAll.
-            StopLoopNow(track, frameOffset, false, null, passEnd is not null);
-            rt.FinalDue = passEnd;
+            StopLoopNow(track, frameOffset, false, null, ending is not null);
+            rt.FinalDue = ending;
             return;
         }
         if (rt.PendingSlot == -1) return;
@@ -1061,15 +1059,15 @@ public sealed class LiveEngine
                 rt.FinalTranspose = TransposeOf(track, after);
                 // 8192 is the pitch wheel's centre; a final beat without wheel or CC1 points
                 // leaves the loop's values in force.
-                rt.FinalBend = MidiControl.Has(chosen.Controls, 128) ? 8192 : null;
-                rt.FinalMod = MidiControl.Has(chosen.Controls, 1) ? 0 : null;
+                rt.FinalBend = MidiControl.Has(chosen.Controls, MidiControl.PitchBend) ? MidiControl.BendCenter : null;
+                rt.FinalMod = MidiControl.Has(chosen.Controls, MidiControl.Modulation) ? 0 : null;
             }
         }
         if (rt.Final is not { } final || rt.FinalLoop is not { } master) return;
-        long absolute = tick - rt.FinalStartTick;
+        long elapsed = tick - rt.FinalStartTick;
         // The final beat is cut at the shorter of its own length and the loop's MaxFinalTicks.
         int limit = Math.Min(final.Length, master.MaxFinalTicks);
-        if (absolute >= limit)
+        if (elapsed >= limit)
         {
             // The final beat is over: its pedal and curves go with it.
             rt.Final = null;
@@ -1080,7 +1078,7 @@ public sealed class LiveEngine
             UpdateCurves(track, frameOffset);
             return;
         }
-        int pos = (int)absolute;
+        int pos = (int)elapsed;
         bool? pedal = null;
         MidiControl[] controls = final.Controls;
         for (int i = MidiLoop.LowerBound(controls, pos); i < controls.Length && controls[i].Tick == pos; i++)
@@ -1088,9 +1086,9 @@ public sealed class LiveEngine
             MidiControl control = controls[i];
             switch (control.Number)
             {
-                case 64: pedal = control.IsDown; break;
-                case 128: rt.FinalBend = control.Value; break;
-                case 1: rt.FinalMod = control.Value; break;
+                case MidiControl.Sustain: pedal = control.IsDown; break;
+                case MidiControl.PitchBend: rt.FinalBend = control.Value; break;
+                case MidiControl.Modulation: rt.FinalMod = control.Value; break;
             }
         }
         if (pedal is { } down)
@@ -1114,10 +1112,10 @@ public sealed class LiveEngine
         int channel = track.EffectiveChannel;
         MidiLoop? from = rt is { PlayingSlot: not -1 } && tick >= rt.LoopStartTick
             ? track.GetLoop(rt.PlayingSlot) as MidiLoop : null;
-        MidiNote[] alike = from?.Notes ?? [];
+        MidiNote[] loopNotes = from?.Notes ?? [];
         // The playing loop's position on this tick, used to find its notes that start together
         // with the final's.
-        int apart = from is null ? 0 : (int)((tick - rt.LoopStartTick) % from.LengthTicks);
+        int loopPosition = from is null ? 0 : (int)((tick - rt.LoopStartTick) % from.LengthTicks);
         int transpose = from is null ? 0 : TransposeOf(track, from);
         // Notes at one pitch and start merge into one, as loud and as long as the longest,
         // and no longer than the final beat may last.
@@ -1137,12 +1135,12 @@ public sealed class LiveEngine
             if ((uint)pitch > 127) continue;
             // A note of the playing loop starting here at the same pitch merges into this one
             // and is skipped by the loop.
-            for (int i = MidiLoop.LowerBound(alike, apart); i < alike.Length && alike[i].Start == apart; i++)
+            for (int i = MidiLoop.LowerBound(loopNotes, loopPosition); i < loopNotes.Length && loopNotes[i].Start == loopPosition; i++)
             {
-                if (alike[i].Pitch + transpose != pitch) continue;
-                velocity = Math.Max(velocity, alike[i].Velocity);
-                played = Math.Max(played, Math.Min(alike[i].Length, from!.LengthTicks - apart));
-                rt.AddSkip(alike[i].Pitch, apart);
+                if (loopNotes[i].Pitch + transpose != pitch) continue;
+                velocity = Math.Max(velocity, loopNotes[i].Velocity);
+                played = Math.Max(played, Math.Min(loopNotes[i].Length, from!.LengthTicks - loopPosition));
+                rt.AddSkip(loopNotes[i].Pitch, loopPosition);
             }
             // A note already sounding at this pitch is released first, so a retrigger never stacks
             // two of the same key on one channel.
@@ -1159,10 +1157,10 @@ public sealed class LiveEngine
     {
         TrackRuntime rt = track.Runtime;
         if (rt.PlayingSlot == -1 || track.GetLoop(rt.PlayingSlot) is not MidiLoop loop) return;
-        long absolute = tick - rt.LoopStartTick;
-        if (absolute < 0) return;
+        long elapsed = tick - rt.LoopStartTick;
+        if (elapsed < 0) return;
         int length = loop.LengthTicks;
-        int position = (int)(absolute % length);
+        int position = (int)(elapsed % length);
         // Controls at position 0 are the loop's opening settings, including a lack of them.
         PlayControls(track, loop, position, frameOffset);
         MidiNote[] notes = loop.Notes;
@@ -1208,17 +1206,17 @@ public sealed class LiveEngine
         {
             // A fresh pass starts from the centre, rather than wherever a longer loop's last
             // pass happened to leave the wheel.
-            rt.LoopBend = MidiControl.Has(controls, 128) ? 8192 : null;
-            rt.LoopMod = MidiControl.Has(controls, 1) ? 0 : null;
+            rt.LoopBend = MidiControl.Has(controls, MidiControl.PitchBend) ? MidiControl.BendCenter : null;
+            rt.LoopMod = MidiControl.Has(controls, MidiControl.Modulation) ? 0 : null;
         }
         for (int i = MidiLoop.LowerBound(controls, pos); i < controls.Length && controls[i].Tick == pos; i++)
         {
             MidiControl control = controls[i];
             switch (control.Number)
             {
-                case 64: pedal = control.IsDown; break;
-                case 128: rt.LoopBend = control.Value; break;
-                case 1: rt.LoopMod = control.Value; break;
+                case MidiControl.Sustain: pedal = control.IsDown; break;
+                case MidiControl.PitchBend: rt.LoopBend = control.Value; break;
+                case MidiControl.Modulation: rt.LoopMod = control.Value; break;
             }
         }
         // Only what the loop's controls ask for moves the pedal.
@@ -1232,7 +1230,7 @@ public sealed class LiveEngine
     {
         TrackRuntime rt = track.Runtime;
         int channel = track.EffectiveChannel;
-        int bend = rt.FinalBend ?? rt.LoopBend ?? 8192;
+        int bend = rt.FinalBend ?? rt.LoopBend ?? MidiControl.BendCenter;
         // While a take is open the live wheel or CC1 is already reaching the instrument, so the
         // loop's value must not override it.
         if (rt.BendTake.Count == 0 && bend != rt.BendSent)
@@ -1244,7 +1242,7 @@ public sealed class LiveEngine
         if (rt.ModTake.Count == 0 && mod != rt.ModSent)
         {
             rt.ModSent = mod;
-            SendToInstrument(track, MidiMessage.ControlChange(channel, 1, mod), frameOffset);
+            SendToInstrument(track, MidiMessage.ControlChange(channel, MidiControl.Modulation, mod), frameOffset);
         }
     }
 
@@ -1263,7 +1261,7 @@ public sealed class LiveEngine
         bool down = rt.PedalHeld || rt.PedalDown || rt.FinalPedalDown;
         if (down == rt.PedalSent) return;
         rt.PedalSent = down;
-        SendToInstrument(track, MidiMessage.ControlChange(track.EffectiveChannel, 64, down ? 127 : 0),
+        SendToInstrument(track, MidiMessage.ControlChange(track.EffectiveChannel, MidiControl.Sustain, down ? 127 : 0),
             frameOffset);
     }
 
@@ -1313,7 +1311,7 @@ public sealed class LiveEngine
             {
                 // A PassEnd of -1 marks a note already kept as a tail, so a later stop with
                 // keepTails releases it.
-                note.PassEnd = -1;
+                note.PassEnd = TrackRuntime.HeldTail;
                 rt.Active[kept++] = note;
             }
             else
@@ -1364,7 +1362,7 @@ public sealed class LiveEngine
 
         // Kept whether or not anything else hears it: a loop started mid-hold has to find the
         // pedal already down, rather than wait for the player to lift it and put it down again.
-        if (message.IsControlChange && message.Data1 == 64)
+        if (message.IsControlChange && message.Data1 == MidiControl.Sustain)
         {
             // Values of 64 and above count as down, as on a sustain pedal.
             PlayLivePedal(track, message.Data2 >= 64, frameOffset);
@@ -1377,7 +1375,7 @@ public sealed class LiveEngine
 
         // Wheel and CC1 are recorded while the transport runs.
         if (_playing && message.IsPitchBend) RecordCurve(track, rt.BendTake, message.PitchBendValue);
-        else if (_playing && message.IsControlChange && message.Data1 == 1)
+        else if (_playing && message.IsControlChange && message.Data1 == MidiControl.Modulation)
             RecordCurve(track, rt.ModTake, message.Data2);
 
         if (!_playing || !message.IsNote) return;
@@ -1434,9 +1432,8 @@ public sealed class LiveEngine
     {
         TrackRuntime rt = track.Runtime;
         if (!IsRecording(track) || track.GetLoop(rt.PlayingSlot) is not MidiLoop loop) return;
-        // 4096 is the capacity of a take; a full take is committed and a new one starts at the
-        // current point.
-        if (take.Count > 0 && (!ReferenceEquals(take.Loop, loop) || take.LoopStart != rt.LoopStartTick || take.Count == 4096))
+        // A full take is committed and a new one starts at the current point.
+        if (take.Count > 0 && (!ReferenceEquals(take.Loop, loop) || take.LoopStart != rt.LoopStartTick || take.Count == CurveTake.Capacity))
         {
             CommitCurve(track, take);
         }
@@ -1450,7 +1447,7 @@ public sealed class LiveEngine
     private static void EndRestingTake(Track track, CurveTake take, long tick)
     {
         // 96 ticks without a new point, one beat at 96 ticks per beat, closes the take.
-        if (take.Count > 0 && tick - take.Ticks[take.Count - 1] > 96)
+        if (take.Count > 0 && tick - take.Ticks[take.Count - 1] > Timing.Ppq)
             CommitCurve(track, take);
     }
 
@@ -1492,17 +1489,17 @@ public sealed class LiveEngine
             .Where(c => c.Number != number || !Covered(c.Tick)).Concat(points));
         // The last value is what was sent; a loop still playing keeps it as its own.
         TrackRuntime rt = track.Runtime;
-        int last2 = take.Values[count - 1];
+        int lastValue = take.Values[count - 1];
         bool playing = ReferenceEquals(track.GetLoop(rt.PlayingSlot), loop);
-        if (number == 128)
+        if (number == MidiControl.PitchBend)
         {
-            rt.BendSent = last2;
-            if (playing) rt.LoopBend = last2;
+            rt.BendSent = lastValue;
+            if (playing) rt.LoopBend = lastValue;
         }
         else
         {
-            rt.ModSent = last2;
-            if (playing) rt.LoopMod = last2;
+            rt.ModSent = lastValue;
+            if (playing) rt.LoopMod = lastValue;
         }
     }
 

@@ -23,10 +23,10 @@ public static class Quantizer
     /// <summary>Point ramené vers sa valeur idéale, avec la force choisie.</summary>
     public static int QuantizeTick(double tick, QuantizeSettings settings)
     {
-        double grid = GridPoint(tick, settings);
+        double point = GridPoint(tick, settings);
         // A strength of 0 keeps the tick and 1 snaps it onto the grid; values outside that range
         // are clamped. With tick 130, grid point 120 and strength 0.5, the result is 125.
-        return (int)Math.Round(tick + (grid - tick) * Math.Clamp(settings.Strength, 0.0, 1.0));
+        return (int)Math.Round(tick + (point - tick) * Math.Clamp(settings.Strength, 0.0, 1.0));
     }
 
     /// <summary>Une note quantifiée, la même pour la lecture, le moniteur et l'affichage.</summary>

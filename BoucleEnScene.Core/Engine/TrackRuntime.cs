@@ -12,11 +12,8 @@ public sealed class TrackRuntime
     // Capacité du tableau des notes en cours.
     internal const int MaxActiveNotes = 256;
 
-    /// <summary>
-    /// -1 means no slot, the same value as None.
-    /// </summary>
-    private volatile int _playingSlot = -1;
-    private volatile int _pendingSlot = -1;
+    private volatile int _playingSlot = None;
+    private volatile int _pendingSlot = None;
     private volatile bool _pendingStop;
     private volatile bool _recording;
     private long _loopStartTick;
@@ -25,11 +22,11 @@ public sealed class TrackRuntime
     /// <summary>
     /// 8192 is the centre of the 14-bit pitch bend range, meaning no bend.
     /// </summary>
-    internal int BendSent = 8192;
+    internal int BendSent = MidiControl.BendCenter;
     /// <summary>Prise de pitch bend en cours.</summary>
-    internal readonly CurveTake BendTake = new(128);
+    internal readonly CurveTake BendTake = new(MidiControl.PitchBend);
     /// <summary>Pareil, pour la modulation.</summary>
-    internal readonly CurveTake ModTake = new(1);
+    internal readonly CurveTake ModTake = new(MidiControl.Modulation);
     internal MidiLoop? FinalDue;
     internal FinalBeat? Final;
     internal bool FinalPedalDown;
@@ -52,8 +49,8 @@ public sealed class TrackRuntime
     /// Per-track stereo render buffers of 1024 samples; a render block must not be longer than
     /// this.
     /// </summary>
-    internal readonly float[] Left = new float[1024];
-    internal readonly float[] Right = new float[1024];
+    internal readonly float[] Left = new float[LiveEngine.MaxBlock];
+    internal readonly float[] Right = new float[LiveEngine.MaxBlock];
 
     internal struct ActiveNote
     {

@@ -28,16 +28,16 @@ public static class MidiFileIO
         drums = channels.Count > 0 && channels.All(c => c == 9);
         var time = file.GetTrackChunks().SelectMany(c => c.Events)
             .OfType<TimeSignatureEvent>().FirstOrDefault();
-        var time_ = time is null
+        var timeSignature = time is null
             ? signature ?? TimeSignature.Common
             : new TimeSignature(time.Numerator, time.Denominator);
-        int barTicks = time_.TicksPerBar;
+        int barTicks = timeSignature.TicksPerBar;
         // Every tick in the model is at 96 per quarter note; SMPTE time division has no quarter
         // length, so 96 is assumed and the ratio becomes 1.
-        int tpqn = file.TimeDivision is TicksPerQuarterNoteTimeDivision t ? t.TicksPerQuarterNote : 96;
+        int tpqn = file.TimeDivision is TicksPerQuarterNoteTimeDivision t ? t.TicksPerQuarterNote : Timing.Ppq;
         // Rescales file ticks to 96 per quarter, for example tick 960 at 480 per quarter becomes
         // 192.
-        int ToTicks(long ticks) => (int)Math.Round(ticks * 96.0 / tpqn);
+        int ToTicks(long ticks) => (int)Math.Round(ticks * (double)Timing.Ppq / tpqn);
 
         // Zero-length notes are stretched to one tick and velocity 0 is raised to 1, so that no
         // note is dropped or read as a note-off.
@@ -48,9 +48,9 @@ public static class MidiFileIO
         // modulation (CC 1) et sustain (CC 64) uniquement, plus la pitch bend
         var controls = file.GetTimedEvents().Select(e => e.Event switch
         {
-            ControlChangeEvent cc when (byte)cc.ControlNumber is 1 or 64
+            ControlChangeEvent cc when (byte)cc.ControlNumber is MidiControl.Modulation or MidiControl.Sustain
                 => new MidiControl(ToTicks(e.Time), (byte)cc.ControlNumber, (byte)cc.ControlValue),
-            PitchBendEvent pb => new MidiControl(ToTicks(e.Time), 128, pb.PitchValue),
+            PitchBendEvent pb => new MidiControl(ToTicks(e.Time), MidiControl.PitchBend, pb.PitchValue),
             _ => (MidiControl?)null,
         }).OfType<MidiControl>().ToList();
         int noteEnd = notes.Count == 0 ? barTicks : notes.Max(n => n.End);
@@ -72,20 +72,19 @@ public static class MidiFileIO
         IEnumerable<(string Name, MidiLoop Loop, int Channel)> loops, TimeSignature? signature = null)
     {
         var time = signature ?? TimeSignature.Common;
-        var file = new MidiFile { TimeDivision = new TicksPerQuarterNoteTimeDivision(96) };
+        var file = new MidiFile { TimeDivision = new TicksPerQuarterNoteTimeDivision(Timing.Ppq) };
         // The tempo is stored in microseconds per quarter note, for example 120 BPM gives 500000.
         var conductor = new TrackChunk(
             new SetTempoEvent((long)Math.Round(60_000_000.0 / bpm)),
             new TimeSignatureEvent((byte)time.Numerator, (byte)time.Denominator));
         file.Chunks.Add(conductor);
-        foreach (var (name, loop, drums) in loops)
+        foreach (var (name, loop, channel) in loops)
         {
             // (tick, ordre à tick égal, événement) : le transpose est figé dans les
             // hauteurs, sauf sur le canal de percussions
             var events = new List<(long Tick, int Order, MidiEvent Event)>();
-            // The Channel element of the tuple is the MIDI channel, not a drums flag; only channel
-            // 9 keeps its written pitches.
-            int shift = drums == 9 ? 0 : loop.Transpose;
+            // Only channel 9 keeps its written pitches.
+            int shift = channel == 9 ? 0 : loop.Transpose;
             foreach (var n in loop.Notes)
             {
                 int len = Math.Min(n.Length, loop.LengthTicks - n.Start);
@@ -96,20 +95,20 @@ public static class MidiFileIO
                     continue;
                 events.Add((n.Start, 2, new NoteOnEvent((SevenBitNumber)pitch, (SevenBitNumber)n.Velocity)
                 {
-                    Channel = (FourBitNumber)drums,
+                    Channel = (FourBitNumber)channel,
                 }));
                 // ordre à tick égal : fin avant début, pour un legato toujours tenu
                 events.Add((n.Start + len, 0, new NoteOffEvent((SevenBitNumber)pitch, (SevenBitNumber)0)
                 {
-                    Channel = (FourBitNumber)drums,
+                    Channel = (FourBitNumber)channel,
                 }));
             }
             foreach (var c in loop.Controls.Where(c => c.Tick < loop.LengthTicks))
-                events.Add((c.Tick, 1, c.Number == 128
-                    ? new PitchBendEvent((ushort)c.Value) { Channel = (FourBitNumber)drums }
+                events.Add((c.Tick, 1, c.Number == MidiControl.PitchBend
+                    ? new PitchBendEvent((ushort)c.Value) { Channel = (FourBitNumber)channel }
                     : new ControlChangeEvent((SevenBitNumber)c.Number, (SevenBitNumber)c.Value)
                     {
-                        Channel = (FourBitNumber)drums,
+                        Channel = (FourBitNumber)channel,
                     }));
             var track = new TrackChunk(new SequenceTrackNameEvent(name));
             long last = 0;

@@ -106,9 +106,9 @@ public static class ProjectSerializer
         string dir = Path.GetDirectoryName(Path.GetFullPath(path))!;
         // Relative paths are resolved against the project file's folder, which mirrors what Save
         // does.
-        foreach (var file in project.Tracks.SelectMany(t => t.Slots).OfType<AudioLoop>())
-            if (!Path.IsPathRooted(file.FilePath))
-                file.FilePath = Path.GetFullPath(Path.Combine(dir, file.FilePath));
+        foreach (var audio in project.Tracks.SelectMany(t => t.Slots).OfType<AudioLoop>())
+            if (!Path.IsPathRooted(audio.FilePath))
+                audio.FilePath = Path.GetFullPath(Path.Combine(dir, audio.FilePath));
         project.Normalize();
         return project;
     }
@@ -139,11 +139,11 @@ public static class ProjectSerializer
         if (root.ValueKind != JsonValueKind.Object)
             throw new InvalidDataException("ce n'est pas un fichier projet Boucle en Scène.");
         int tracks = ArrayLength(root, "Tracks");
-        if (tracks > 256)
-            throw new InvalidDataException($"{tracks} pistes, au plus {256} sont acceptées.");
+        if (tracks > Project.MaxTracks)
+            throw new InvalidDataException($"{tracks} pistes, au plus {Project.MaxTracks} sont acceptées.");
         int scenes = ArrayLength(root, "Scenes");
-        if (scenes > 1024)
-            throw new InvalidDataException($"{scenes} scènes, au plus {1024} sont acceptées.");
+        if (scenes > Project.MaxScenes)
+            throw new InvalidDataException($"{scenes} scènes, au plus {Project.MaxScenes} sont acceptées.");
         // When Tracks is missing or not an array, the count is 0, so GetProperty below is only
         // reached when the array exists.
         if (tracks == 0)
@@ -151,8 +151,8 @@ public static class ProjectSerializer
         foreach (var track in root.GetProperty("Tracks").EnumerateArray())
         {
             int slots = ArrayLength(track, "Slots");
-            if (slots > 1024)
-                throw new InvalidDataException($"piste de {slots} emplacements, au plus {1024} sont acceptés.");
+            if (slots > Project.MaxScenes)
+                throw new InvalidDataException($"piste de {slots} emplacements, au plus {Project.MaxScenes} sont acceptés.");
         }
     }
 

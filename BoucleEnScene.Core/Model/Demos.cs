@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace BoucleEnScene.Core.Model;
 
 /// <summary>
@@ -27,10 +25,10 @@ public static class Demos
 internal static class DemoKit
 {
     // Durées en ticks.
-    public const int Q = 96;   // noire
+    public const int Q = Timing.Ppq;   // noire
     public const int E = 48;   // croche
     public const int S = 24;   // double croche
-    public const int Bar = 384; // mesure à 4/4
+    public const int Bar = Timing.TicksPerBar; // mesure à 4/4
 
     // Percussions General MIDI.
     public const int Kick = 36;
@@ -138,7 +136,7 @@ internal static class DemoKit
     /// Pitch bend en demi-tons, relatif à un bend de ±2 demi-tons (valeur 8192 = neutre).
     /// </summary>
     public static int Bend(double semitones) =>
-        Math.Clamp((int)Math.Round(8192 + (semitones / 2.0) * 8192), 0, 16383);
+        Math.Clamp((int)Math.Round(MidiControl.BendCenter + (semitones / 2.0) * 8192), 0, MidiControl.MaxBend);
 
     /// <summary>Rampe linéaire d'un contrôleur continu entre deux instants.</summary>
     public static IEnumerable<MidiControl> Ramp(int number, int from, int to, int fromValue, int toValue, int step = 6)
@@ -156,10 +154,10 @@ internal static class DemoKit
     /// Bend ascendant puis redescente : un glissando complet en quelques lignes de composition.
     /// </summary>
     public static IEnumerable<MidiControl> BendUpAndBack(int start, int rise, int end, double semitones) =>
-        Ramp(128, start, start + rise, 8192, Bend(semitones), 6)
-            .Concat(Ramp(128, end - rise, end, Bend(semitones), 8192));
+        Ramp(MidiControl.PitchBend, start, start + rise, MidiControl.BendCenter, Bend(semitones), 6)
+            .Concat(Ramp(MidiControl.PitchBend, end - rise, end, Bend(semitones), MidiControl.BendCenter));
 
     /// <summary>Modulation croissante jusqu'à la fin de la note, puis remise à zéro.</summary>
     public static IEnumerable<MidiControl> Vibrato(int start, int end, int depth) =>
-        Ramp(1, start, end - S, 0, depth, 8).Append(new MidiControl(end, 1, 0));
+        Ramp(MidiControl.Modulation, start, end - S, 0, depth, 8).Append(new MidiControl(end, MidiControl.Modulation, 0));
 }

@@ -44,7 +44,7 @@ internal static class ElectroDemo
         // --- Build-up : le riser fait monter la tension, puis l'impact. ---
         var impact = DemoKit.Loop(drums, "Montée", 4, BuildUp());
         impact.Final = new FinalBeat { Notes = new[] { DemoKit.N(0, 384, 49, 120), DemoKit.N(0, 24, 36, 120) } };
-        var selection = new[]
+        var buildUpLoops = new[]
         {
             impact,
             DemoKit.Loop(riser, "Riser", 4, new[]
@@ -54,14 +54,14 @@ internal static class ElectroDemo
             DemoKit.Loop(arp, "Arpège montée", 4, Arpeggio(Rise, 40, 18)),
             DemoKit.Loop(bass, "Basse montée", 4, PumpingBass()),
         };
-        // This array is paired by index with selection, so both must list the same tracks in the
+        // This array is paired by index with buildUpLoops, so both must list the same tracks in the
         // same order.
-        var montee = new[] { drums, riser, arp, bass };
-        for (var i = 0; i < selection.Length; i++)
+        var buildUpTracks = new[] { drums, riser, arp, bass };
+        for (var i = 0; i < buildUpLoops.Length; i++)
         {
             // Each build-up loop plays once, so the section lasts four bars before moving on.
-            selection[i].Passes = 1;
-            montee[i].SetLoop(Montee, selection[i]);
+            buildUpLoops[i].Passes = 1;
+            buildUpTracks[i].SetLoop(Montee, buildUpLoops[i]);
         }
 
         // --- Drop : le kick et la basse roulante prennent le relais,
@@ -162,15 +162,15 @@ internal static class ElectroDemo
             foreach (var note in HouseBeat(bar * 384)) yield return note;
         // There are eight eighths, 48 ticks apart, from 768 to 1104, with velocity rising from 60
         // to 88.
-        for (var bar = 0; bar < 8; bar++)
-            yield return DemoKit.N(768 + bar * 48, 24, 38, 60 + bar * 4);
+        for (var eighth = 0; eighth < 8; eighth++)
+            yield return DemoKit.N(768 + eighth * 48, 24, 38, 60 + eighth * 4);
         // There are sixteen sixteenths from 1152 to 1512, with velocity rising from 80 to 125, so
         // the highest stays under 127.
-        for (var bar = 0; bar < 16; bar++)
-            yield return DemoKit.N(1152 + bar * 24, 24, 38, 80 + bar * 3);
+        for (var sixteenth = 0; sixteenth < 16; sixteenth++)
+            yield return DemoKit.N(1152 + sixteenth * 24, 24, 38, 80 + sixteenth * 3);
         // The kick is on every beat of bars 3 and 4, from tick 768 to 1440.
-        for (var bar = 0; bar < 8; bar++)
-            yield return DemoKit.N(768 + bar * 96, 24, 36, 116);
+        for (var beat = 0; beat < 8; beat++)
+            yield return DemoKit.N(768 + beat * 96, 24, 36, 116);
     }
 
     /// <summary>
@@ -314,12 +314,12 @@ internal static class ElectroDemo
     }
 
     // Un glissé vers la note en début de deuxième mesure, un vibrato, puis un pitch bend aller-retour.
-    static IEnumerable<MidiControl> LeadCurves() =>
+    private static IEnumerable<MidiControl> LeadCurves() =>
         DemoKit.Ramp(128, 384, 408, DemoKit.Bend(-2), 8192, 4)
             .Concat(DemoKit.Vibrato(936, 1052, 100))
             .Concat(DemoKit.BendUpAndBack(1200, 48, 1386, 2));
 
-    static IEnumerable<MidiControl> RiserCurves() =>
+    private static IEnumerable<MidiControl> RiserCurves() =>
         DemoKit.Ramp(128, 0, 1440, DemoKit.Bend(-2), DemoKit.Bend(2), 24)
             .Concat(DemoKit.Ramp(1, 0, 1440, 0, 127, 24))
             .Append(new(1534, 128, 8192)).Append(new(1534, 1, 0));

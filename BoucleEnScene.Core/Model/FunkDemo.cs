@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-
 namespace BoucleEnScene.Core.Model;
 
 /// <summary>
@@ -52,7 +49,7 @@ internal static class FunkDemo
         var drums   = DemoKit.Setup(tracks[0], "Batterie",      program: 0,  color: 5,  volume: 0.85f, pan: 0f, true);
         var bass    = DemoKit.Setup(tracks[1], "Basse slap",    program: 36, color: 9,  volume: 0.8f,  pan: 0f);
         var guitar  = DemoKit.Setup(tracks[2], "Guitare",       program: 27, color: 13, volume: 0.55f, pan: -0.5f);
-        var epiano  = DemoKit.Setup(tracks[3], "Clavinet",      program: 7,  color: 17, volume: 0.55f, pan: 0.4f);
+        var clavinet = DemoKit.Setup(tracks[3], "Clavinet",      program: 7,  color: 17, volume: 0.55f, pan: 0.4f);
         var rhodes  = DemoKit.Setup(tracks[4], "Rhodes",        program: 4,  color: 37, volume: 0.65f, pan: -0.2f);
         var brass   = DemoKit.Setup(tracks[5], "Cuivres",       program: 61, color: 57, volume: 0.6f,  pan: 0.25f);
         var organ   = DemoKit.Setup(tracks[6], "Orgue",         program: 16, color: 49, volume: 0.4f,  pan: 0.1f);
@@ -72,7 +69,7 @@ internal static class FunkDemo
             (drums,  DemoKit.Loop(drums, "Groove",      1, FunkBeat(openHat: false))),
             (bass,   DemoKit.Loop(bass,  "Basse slap",  2, Slap(Vamp))),
             (guitar, DemoKit.Clone(scratched, 0)),
-            (epiano, DemoKit.Loop(epiano, "Riff clavinet", 2, ClavRiff())),
+            (clavinet, DemoKit.Loop(clavinet, "Riff clavinet", 2, ClavRiff())),
             (organ,  DemoKit.Loop(organ, "Orgue nappe",    2, Held(Vamp, 48)))
         ];
 
@@ -111,7 +108,6 @@ internal static class FunkDemo
         // The solo reuses the verse loops, the drums as they are and the others with an offset of 5.
         foreach (var (track, loop) in verse)
         {
-            // The drums are cloned with 0 while the other verse loops get 5.
             track.SetLoop(Solo, DemoKit.Clone(loop, track == drums ? 0 : 5));
         }
 
@@ -149,11 +145,11 @@ internal static class FunkDemo
     private static IEnumerable<MidiNote> Hats()
     {
         yield return DemoKit.N(0, 24, 36, 100); // one kick under the intro
-        for (var beat = 0; beat < 16; beat++)
+        for (var step = 0; step < 16; step++)
         {
-            // beat % 4 == 2 is the "and" of each beat and gets 92; other even steps get 70 and odd
+            // step % 4 == 2 is the "and" of each beat and gets 92; other even steps get 70 and odd
             // steps 42.
-            yield return DemoKit.N(beat * 24, 12, 42, beat % 4 == 2 ? 92 : beat % 2 == 0 ? 70 : 42);
+            yield return DemoKit.N(step * 24, 12, 42, step % 4 == 2 ? 92 : step % 2 == 0 ? 70 : 42);
         }
     }
 
@@ -168,8 +164,8 @@ internal static class FunkDemo
         yield return DemoKit.N(288, 24, 38, 114);
         foreach (var tick in new[] { 72, 216, 264, 360 })
         {
-            // tick % 7 keeps the ghost velocities between 30 and 36; 72 gives 32, 216 gives 32,
-            // 264 gives 37 and 360 gives 31.
+            // tick % 7 keeps the ghost velocities between 30 and 36; 72 gives 32, 216 gives 36,
+            // 264 gives 35 and 360 gives 33.
             yield return DemoKit.N(tick, 24, 38, 30 + tick % 7); // the ghosts
         }
         for (var i = 0; i < 16; i++)
@@ -340,7 +336,7 @@ internal static class FunkDemo
             var at = bar * 384 - 48;
             // The first chord is left out here because it already sounds from the scene's opening
             // downbeat; with last, it comes back ahead of the loop's end instead.
-            if (bar > 0) // bar 1 is sounding from the scene's opening downbeat
+            if (bar > 0)
             {
                 foreach (var note in DemoKit.Chord(at, 144, voicing, 88))
                 {

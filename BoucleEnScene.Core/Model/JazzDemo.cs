@@ -45,8 +45,8 @@ internal static class JazzDemo
 
         // La valse change de mesure et de vitesse, et la ballade ralentit : un tempo et un métronome par scène.
         project.Scenes[ValseScene].Bpm = 150;
-        // The Valse scene takes the same TimeSignature instance that its clips receive through the
-        // time argument.
+        // The Valse scene takes the same time signature that its clips receive through the
+        // signature argument.
         project.Scenes[ValseScene].TimeSignature = Waltz;
         project.Scenes[BalladeScene].Bpm = 72;
 
@@ -92,7 +92,7 @@ internal static class JazzDemo
 
         // Ballade (72 au métronome, sans changer la mesure) : piano arpégé, cordes, basse et saxophone.
         piano.SetLoop(BalladeScene, DemoKit.Loop(piano, "Piano ballade", 4, Rolled(), BalladPedal()));
-        strings.SetLoop(BalladeScene, DemoKit.Loop(strings, "Cordes ballade", 4, Runs().SelectMany(r => DemoKit.Chord(r.Start, r.Length - 8, r.Voicing.Voicing, 52, 12))));
+        strings.SetLoop(BalladeScene, DemoKit.Loop(strings, "Cordes ballade", 4, Runs().SelectMany(r => DemoKit.Chord(r.Start, r.Length - 8, r.Chord.Voicing, 52, 12))));
         bass.SetLoop(BalladeScene, DemoKit.Loop(bass, "Basse ballade", 4, BalladBass()));
         sax.SetLoop(BalladeScene, DemoKit.Loop(sax, "Sax ballade", 4, BalladTune(), BalladCurves()));
 
@@ -131,10 +131,10 @@ internal static class JazzDemo
             // A bar is 4 beats of 96 ticks, which is 384. Clave and kick positions are counted in
             // sixteenths of 24 ticks.
             var at = bar * 4 * 96;
-            foreach (var beat in clave[bar]) yield return DemoKit.N(at + beat * 24, 24, 37, 84);
+            foreach (var step in clave[bar]) yield return DemoKit.N(at + step * 24, 24, 37, 84);
             // The kick plays on beats 1 and 3, with softer pickups a sixteenth before beats 2 and
             // 4.
-            foreach (var (beat, velocity) in new[] { (0, 82), (6, 58), (8, 82), (14, 58) }) yield return DemoKit.N(at + beat * 24, 24, 36, velocity);
+            foreach (var (step, velocity) in new[] { (0, 82), (6, 58), (8, 82), (14, 58) }) yield return DemoKit.N(at + step * 24, 24, 36, velocity);
             // The hi-hat plays every eighth (48 ticks), with on-beat hits louder than off-beat
             // ones.
             for (var i = 0; i < 8; i++) yield return DemoKit.N(at + i * 48, 24, 42, i % 2 == 0 ? 46 : 32);
@@ -192,7 +192,7 @@ internal static class JazzDemo
 
     private static IEnumerable<MidiNote> BossaGuitar(Harmony[] chords)
     {
-        // The two comp rhythms alternate by bar parity. Hits are in sixteenths, and beat % 4 == 0
+        // The two comp rhythms alternate by bar parity. Hits are in sixteenths, and step % 4 == 0
         // marks hits that fall on a beat, which are played louder.
         int[][] hits = [[0, 3, 6, 10, 12], [2, 6, 10, 13]];
         for (var bar = 0; bar < chords.Length; bar++)
@@ -202,8 +202,8 @@ internal static class JazzDemo
             var thumb = chords[bar].Root + 12;
             yield return DemoKit.N(at, 88, thumb, 84);
             yield return DemoKit.N(at + 192, 88, thumb + 7, 78);
-            foreach (var beat in hits[bar % 2])
-                foreach (var note in DemoKit.Chord(at + beat * 24, 44, chords[bar].Voicing, beat % 4 == 0 ? 70 : 62))
+            foreach (var step in hits[bar % 2])
+                foreach (var note in DemoKit.Chord(at + step * 24, 44, chords[bar].Voicing, step % 4 == 0 ? 70 : 62))
                     yield return note;
         }
     }
@@ -242,7 +242,7 @@ internal static class JazzDemo
             .Concat(DemoKit.Ramp(128, 2976, 3062, 8192, 0, 6));
 
     /// <summary>
-    /// This ramp runs from one unit of bend below over 24 ticks back to 8192, which is the centre
+    /// This ramp runs from one semitone below over 24 ticks back to 8192, which is the centre
     /// of the 14-bit pitch bend range, so the note ends in tune.
     /// </summary>
     private static IEnumerable<MidiControl> Scoop(int at) => DemoKit.Ramp(128, at, at + 24, DemoKit.Bend(-1), 8192, 4);
@@ -287,7 +287,7 @@ internal static class JazzDemo
     #region Ballade
 
     // Regroupe les accords répétés de la ballade en une seule tenue.
-    private static IEnumerable<(Harmony Voicing, int Start, int Length)> Runs()
+    private static IEnumerable<(Harmony Chord, int Start, int Length)> Runs()
     {
         // The loop advances by jumping i to end rather than by i++, so each run is yielded once.
         for (var i = 0; i < Ballad.Length;)
@@ -300,13 +300,13 @@ internal static class JazzDemo
     }
 
     // La fondamentale une octave plus haut, puis l'accord égrené de bas en haut.
-    private static IEnumerable<MidiNote> Rolled() => Runs().SelectMany(r => r.Voicing.Voicing.Select((pitch, i) => DemoKit.N(r.Start + 8 + i * 8, r.Length - 16 - i * 8, pitch, 66 + i * 3)).Prepend(DemoKit.N(r.Start, r.Length - 8, r.Voicing.Root + 12, 76)));
+    private static IEnumerable<MidiNote> Rolled() => Runs().SelectMany(r => r.Chord.Voicing.Select((pitch, i) => DemoKit.N(r.Start + 8 + i * 8, r.Length - 16 - i * 8, pitch, 66 + i * 3)).Prepend(DemoKit.N(r.Start, r.Length - 8, r.Chord.Root + 12, 76)));
 
     // La pédale se relève juste avant chaque changement d'accord.
     private static IEnumerable<MidiControl> BalladPedal() => DemoKit.Pedal([.. Runs().Select(r => (r.Start + 12, r.Start + r.Length - 2))]);
 
     // Cordes et basse tiennent chaque accord sur toute sa durée.
-    private static IEnumerable<MidiNote> BalladBass() => Runs().Select(r => DemoKit.N(r.Start, r.Length - 8, r.Voicing.Root, 92));
+    private static IEnumerable<MidiNote> BalladBass() => Runs().Select(r => DemoKit.N(r.Start, r.Length - 8, r.Chord.Root, 92));
     /// <summary>
     /// Each chord is held for a full 4/4 bar minus 8 ticks, so consecutive chords do not overlap.
     /// The shift value transposes the whole voicing.
@@ -360,7 +360,7 @@ internal static class JazzDemo
         Notes = [.. DemoKit.Chord(168, 24, Cmaj7.Voicing, 80, 12), DemoKit.N(288, 480, 36, 84), DemoKit.N(288, 480, 48, 80),
             .. Cmaj7.Voicing.Select((pitch, i) => DemoKit.N(294 + i * 6, 474 - i * 6, pitch + 12, 72 + i * 3)),
             DemoKit.N(324, 444, 81, 78)],
-        Controls = [.. DemoKit.Pedal([(300, 748 + 18)])],
+        Controls = [.. DemoKit.Pedal([(300, 766)])],
     };
 
     #endregion

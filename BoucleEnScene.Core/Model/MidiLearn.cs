@@ -1,8 +1,8 @@
 namespace BoucleEnScene.Core.Model;
 
 /// <summary>
-/// A continuous controller (or a pedal): what <c>LoopRecorder.Controls</c> carries and
-/// <c>LoopPlayer</c> plays back.
+/// A continuous controller (or a pedal): what <see cref="MidiLoop.Controls"/> carries and
+/// <c>LiveEngine</c> plays back.
 /// </summary>
 public readonly record struct MidiControl(int Tick, int Number, int Value)
 {

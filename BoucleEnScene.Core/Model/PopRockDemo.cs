@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-
 namespace BoucleEnScene.Core.Model;
 
 internal static class PopRockDemo
@@ -28,23 +25,22 @@ internal static class PopRockDemo
 
     public static Project Create()
     {
-        // The numbers paired with the section names are passed as given; 116 is the tempo
-        // argument.
+        // The number paired with each section name is its colour; 116 is the tempo.
         var project = DemoKit.Song("Démo pop-rock", 116, ("Intro", 37), ("Couplet", 21),
             ("Pré-refrain", 13), ("Refrain", 9), ("Pont", 49), ("Refrain final", 5),
             ("Fin", 3));
 
-        var rt = project.Tracks;
+        var tracks = project.Tracks;
         // The same DemoKit.Setup call builds all eight tracks; only the drums pass drums: true and
         // leave the last positional value at 0.
-        var drums = DemoKit.Setup(rt[0], "Batterie", 0, 5, 0.85f, 0, drums: true);
-        var bass = DemoKit.Setup(rt[1], "Basse", 33, 9, 0.80f);
-        var guitar = DemoKit.Setup(rt[2], "Guitare", 29, 13, 0.6f, -0.45f);
-        var keys = DemoKit.Setup(rt[3], "Piano", 0, 37, 0.7f, 0.25f);
-        var organ = DemoKit.Setup(rt[4], "Orgue", 18, 49, 0.5f, 0.4f);
-        var strings = DemoKit.Setup(rt[5], "Cordes", 48, 29, 0.55f, -0.25f);
-        var choir = DemoKit.Setup(rt[6], "Chœurs", 52, 57, 0.5f, 0.15f);
-        var lead = DemoKit.Setup(rt[7], "Solo", 30, 53, 0.7f, 0.1f);
+        var drums = DemoKit.Setup(tracks[0], "Batterie", 0, 5, 0.85f, 0, drums: true);
+        var bass = DemoKit.Setup(tracks[1], "Basse", 33, 9, 0.80f);
+        var guitar = DemoKit.Setup(tracks[2], "Guitare", 29, 13, 0.6f, -0.45f);
+        var keys = DemoKit.Setup(tracks[3], "Piano", 0, 37, 0.7f, 0.25f);
+        var organ = DemoKit.Setup(tracks[4], "Orgue", 18, 49, 0.5f, 0.4f);
+        var strings = DemoKit.Setup(tracks[5], "Cordes", 48, 29, 0.55f, -0.25f);
+        var choir = DemoKit.Setup(tracks[6], "Chœurs", 52, 57, 0.5f, 0.15f);
+        var lead = DemoKit.Setup(tracks[7], "Solo", 30, 53, 0.7f, 0.1f);
 
         // Intro : charleston et arpèges.
         drums.SetLoop(Intro, DemoKit.Loop(drums, "Charleston", 1, HiHats()));
@@ -54,8 +50,7 @@ internal static class PopRockDemo
 
         // Couplet.
         var verseBeat = DemoKit.Loop(drums, "Beat couplet", 1, VerseBeat());
-        // Section loops with a Final are given one; the same CrashFinal shape closes the verse,
-        // the build-up and the chorus beat.
+        // The same CrashFinal shape closes the verse, the build-up and the chorus beat.
         verseBeat.Final = CrashFinal();
         drums.SetLoop(Couplet, verseBeat);
         bass.SetLoop(Couplet, DemoKit.Loop(bass, "Basse couplet", 4, EighthBass(Verse, approach: true)));
@@ -205,13 +200,13 @@ internal static class PopRockDemo
             {
                 yield return DemoKit.N(at + 96, 24, 38, 98 + bar * 5);
                 yield return DemoKit.N(at + 288, 24, 38, 100 + bar * 5);
-                for (var beat = 0; beat < 8; beat++)
-                    yield return DemoKit.N(at + beat * 48, 24, bar < 2 ? 42 : 46,
-                        beat % 2 == 0 ? 80 : 55);
+                for (var eighth = 0; eighth < 8; eighth++)
+                    yield return DemoKit.N(at + eighth * 48, 24, bar < 2 ? 42 : 46,
+                        eighth % 2 == 0 ? 80 : 55);
             }
             else
-                for (var beat = 0; beat < 16; beat++) // roulement de caisse claire sur la dernière mesure
-                    yield return DemoKit.N(at + beat * 24, 24, 38, 55 + beat * 4);
+                for (var sixteenth = 0; sixteenth < 16; sixteenth++) // roulement de caisse claire sur la dernière mesure
+                    yield return DemoKit.N(at + sixteenth * 24, 24, 38, 55 + sixteenth * 4);
         }
     }
 
@@ -230,9 +225,9 @@ internal static class PopRockDemo
             yield return DemoKit.N(at + 96, 24, 38, 110);
             if (!fill)
                 yield return DemoKit.N(at + 288, 24, 38, 112);
-            for (var beat = 0; beat < (fill ? 6 : 8); beat++)
+            for (var eighth = 0; eighth < (fill ? 6 : 8); eighth++)
                 // Ride en croches.
-                yield return DemoKit.N(at + beat * 48, 24, 51, beat % 2 == 0 ? 82 : 60);
+                yield return DemoKit.N(at + eighth * 48, 24, 51, eighth % 2 == 0 ? 82 : 60);
         }
         int[] toms = [50, 47, 45, 41]; // toms du plus aigu au plus grave
         for (var i = 0; i < toms.Length; i++)

@@ -1,5 +1,3 @@
-using BoucleEnScene.Core.Model;
-
 namespace BoucleEnScene.Core.Model;
 
 /// <summary>
@@ -31,7 +29,7 @@ public sealed class Project
         set => Volatile.Write(ref _scenes, (value ?? Array.Empty<Scene>()).ToArray());
     }
 
-    /// <summary>The mixer's strips.</summary>
+    /// <summary>Where the panels and windows lie, and the grid zoom.</summary>
     public Workspace? Workspace { get; set; }
 
     /// <summary>Bars captured by a punch-in; the length of every loop it produces.</summary>

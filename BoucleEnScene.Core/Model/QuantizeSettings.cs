@@ -7,9 +7,8 @@ public sealed class QuantizeSettings
     public int Grid
     {
         get => _grid;
-        // 384 is Timing.TicksPerBar; a zero or negative grid would break snapping, hence the lower
-        // bound of 1.
-        set => _grid = Math.Clamp(value, 1, 384);
+        // A zero or negative grid would break snapping, hence the lower bound of 1.
+        set => _grid = Math.Clamp(value, 1, Timing.TicksPerBar);
     }
 
     public double Strength

@@ -7,8 +7,8 @@ namespace BoucleEnScene.Core.Model;
 /// that fraction is carried across buffers, which keeps the relation <c>BPM = 60*sampleRate/(ppq*samplesPerTick)</c>
 /// exact no matter where a buffer boundary falls.
 ///
-/// The bar <i>length</i> comes from the project's <see cref="TimeSignature"/> now; <see cref="TicksPerBar"/>
-/// survives as the 4/4 default.
+/// The bar <i>length</i> comes from the project's <see cref="TimeSignature"/>; <see cref="TicksPerBar"/>
+/// is the 4/4 default.
 /// </summary>
 public static class Timing
 {

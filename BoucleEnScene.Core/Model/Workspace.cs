@@ -39,7 +39,7 @@ public sealed class Workspace
     public static double StepGridZoom(double zoom, int steps)
     {
         // On a tie the lower step wins, because only a strictly smaller distance replaces the
-        // nearest one; 0.55 therefore maps to 0.5.
+        // nearest one; 1.375 therefore maps to 1.25.
         var nearest = 0;
         for (var i = 1; i < GridZoomSteps.Length; i++)
         {
